@@ -1,0 +1,9 @@
+namespace SELSAREN.Desktop.Services.Communication;
+
+public interface IProcessLauncher
+{
+    /// <summary>
+    /// Starts an external file or program.
+    /// </summary>
+    Task StartAsync(string fileName, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,9 @@
+namespace SELSAREN.Shared.Contracts.Enums;
+
+public enum CommunicationQueueStatus
+{
+    Pending = 1,
+    Processing = 2,
+    Completed = 3,
+    Failed = 4
+}

@@ -1,0 +1,7 @@
+namespace SELSAREN.Shared.Contracts.Enums;
+
+public enum CustomerStatus
+{
+    Active = 1,
+    Inactive = 2
+}

@@ -1,0 +1,7 @@
+namespace SELSAREN.Shared.Contracts.Enums;
+
+public enum UserStatus
+{
+    Active = 1,
+    Inactive = 2
+}

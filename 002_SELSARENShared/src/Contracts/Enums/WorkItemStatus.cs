@@ -1,0 +1,9 @@
+namespace SELSAREN.Shared.Contracts.Enums;
+
+public enum WorkItemStatus
+{
+    Active = 1,
+    Paused = 2,
+    Completed = 3,
+    Cancelled = 4
+}

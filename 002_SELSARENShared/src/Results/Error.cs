@@ -1,0 +1,9 @@
+namespace SELSAREN.Shared.Results;
+
+public record Error(string Code, string Message, ErrorType Type)
+{
+    /// <summary>
+    /// None has empty code and message and stands for the absence of an error.
+    /// </summary>
+    public static readonly Error None = new(string.Empty, string.Empty, ErrorType.Business);
+}
