@@ -81,7 +81,7 @@ public sealed class DeviceIdentityProvider : IDeviceIdentityProvider
         }
 
         // (3) Development kind only: read the FlowDesk-dev DB straight off disk
-        if (_profile.Kind == RuntimeKind.Development)
+        if (_profile.Kind == DesktopProfileKind.Development)
         {
             // Passes the parent of the profile's data folder as the base folder, which falls back
             // to LocalAppData when it has no parent.

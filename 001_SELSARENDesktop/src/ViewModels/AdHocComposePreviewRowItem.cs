@@ -1,6 +1,3 @@
-using SELSAREN.Desktop.Services.Compose;
-using SELSAREN.Desktop.Services.Excel;
-using SELSAREN.Desktop.Services.Messaging;
 using SELSAREN.Desktop.Services.WorkItems;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

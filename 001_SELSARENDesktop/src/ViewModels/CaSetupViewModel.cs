@@ -9,7 +9,7 @@ using SELSAREN.Desktop.Services.Communication;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.IO;
-using SELSAREN.Shared.Contracts;
+using Constants = SELSAREN.Shared.Contracts.Constants;
 using SELSAREN.Desktop.Services.Templates;
 
 namespace SELSAREN.Desktop.ViewModels;
@@ -158,7 +158,7 @@ public partial class CaSetupViewModel : ObservableObject
         // The fixed year only supplies a valid date for month-name formatting. Any year gives the
         // same names.
         MonthOptions = Enumerable.Range(1, 12)
-            .Select(month => (month, new DateOnly(2026, month, 1).ToString("MMMM")))
+            .Select(month => new MonthOption(month, new DateOnly(2026, month, 1).ToString("MMMM")))
             .ToList();
         NewSteps = new ObservableCollection<CaSetupNewStepDraft>();
         PlaceholderNames = new ObservableCollection<string>();
@@ -199,7 +199,7 @@ public partial class CaSetupViewModel : ObservableObject
 
     public IReadOnlyList<string> FrequencyOptions { get; }
 
-    public IReadOnlyList<(int Month, string Name)> MonthOptions { get; }
+    public IReadOnlyList<MonthOption> MonthOptions { get; }
 
     public ObservableCollection<CaSetupNewStepDraft> NewSteps { get; }
 

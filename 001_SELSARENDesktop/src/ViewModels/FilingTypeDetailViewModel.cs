@@ -68,7 +68,7 @@ public partial class FilingTypeDetailViewModel : ObservableObject
         // The fixed year only serves to build a date for formatting the month name; any year gives
         // the same names for months 1 to 12.
         MonthOptions = Enumerable.Range(1, 12)
-            .Select(month => (Month: month, Name: new DateOnly(2026, month, 1).ToString("MMMM")))
+            .Select(month => new MonthOption(month, new DateOnly(2026, month, 1).ToString("MMMM")))
             .ToList();
     }
 
@@ -80,7 +80,7 @@ public partial class FilingTypeDetailViewModel : ObservableObject
 
     public IReadOnlyList<string> FrequencyOptions { get; }
 
-    public IReadOnlyList<(int Month, string Name)> MonthOptions { get; }
+    public IReadOnlyList<MonthOption> MonthOptions { get; }
 
     /// <summary>
     /// ShowMonthPicker is computed, so it gets no change notice of its own; it has to be raised

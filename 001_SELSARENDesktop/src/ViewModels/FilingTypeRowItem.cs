@@ -1,7 +1,6 @@
 using SELSAREN.Desktop.Infrastructure;
 using SELSAREN.Desktop.Navigation;
 using SELSAREN.Desktop.Services.Catalog;
-using SELSAREN.Desktop.Services.Filings.Workflows;
 using SELSAREN.Desktop.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -49,7 +49,7 @@ public partial class FilingTypesViewModel : ObservableObject
 
     public bool HasErrorMessage => !string.IsNullOrWhiteSpace(ErrorMessage);
     public bool HasSelection => SelectedFilingType is not null;
-    public bool CanOpenWorkflow => SelectedFilingType?.HasLinkedWorkflow == true;
+    public bool CanOpenWorkflow => SelectedFilingType?.LinkedWorkflowId.HasValue == true;
     public string ToggleActiveLabel => SelectedFilingType?.IsActive == true ? "Deactivate" : "Activate";
 
     public ObservableCollection<FilingTypeRowItem> FilingTypes { get; }

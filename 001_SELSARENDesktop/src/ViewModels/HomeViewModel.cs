@@ -313,8 +313,8 @@ public partial class HomeViewModel : ObservableObject
         // describe those batches alone, not the whole history.
         var results = await _adHocSendService.SearchAsync(new AdHocBatchSearchRequest { Take = 20 });
         var activeBatches = results.Count(batch =>
-            batch.Status is Shared.Contracts.Enums.AdHocBatchStatus.Pending
-                or Shared.Contracts.Enums.AdHocBatchStatus.Processing);
+            batch.Status is Shared.Contracts.Enums.AdHocBatchStatus.Queued
+                or Shared.Contracts.Enums.AdHocBatchStatus.Sending);
         var recentFailedRows = results.Sum(batch => batch.FailedCount);
 
         SummaryText = results.Count == 0

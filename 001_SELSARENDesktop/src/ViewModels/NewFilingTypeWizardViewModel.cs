@@ -149,7 +149,7 @@ public partial class NewFilingTypeWizardViewModel : ObservableObject
         // The year only gives a valid date from which to format the month name; any year would
         // produce the same names.
         MonthOptions = Enumerable.Range(1, 12)
-            .Select(month => (month, new DateOnly(2026, month, 1).ToString("MMMM", CultureInfo.CurrentCulture)))
+            .Select(month => new MonthOption(month, new DateOnly(2026, month, 1).ToString("MMMM", CultureInfo.CurrentCulture)))
             .ToList();
         PlaceholderNames = new ObservableCollection<string>();
     }
@@ -168,7 +168,7 @@ public partial class NewFilingTypeWizardViewModel : ObservableObject
 
     public IReadOnlyList<string> FrequencyOptions { get; }
 
-    public IReadOnlyList<(int Month, string Name)> MonthOptions { get; }
+    public IReadOnlyList<MonthOption> MonthOptions { get; }
 
     public ObservableCollection<string> PlaceholderNames { get; }
 

@@ -220,8 +220,8 @@ public partial class TemplatesViewModel : ObservableObject
             // The filter strings must match enum member names exactly, since Enum.Parse throws on
             // anything else; "All" is the only value mapped to null, meaning no filter.
             // ApprovalFilters and ChannelFilters are built from nameof for this reason.
-            var approvalStatus = ApprovalFilter == "All" ? null : Enum.Parse<WhatsAppApprovalStatus>(ApprovalFilter);
-            var channel = ChannelFilter == "All" ? null : Enum.Parse<CommunicationProvider>(ChannelFilter);
+            var approvalStatus = ApprovalFilter == "All" ? (WhatsAppApprovalStatus?)null : Enum.Parse<WhatsAppApprovalStatus>(ApprovalFilter);
+            var channel = ChannelFilter == "All" ? (CommunicationProvider?)null : Enum.Parse<CommunicationProvider>(ChannelFilter);
             var templates = await _templateService.ListAsync(SearchText, approvalStatus, channel);
             Templates.Clear();
 

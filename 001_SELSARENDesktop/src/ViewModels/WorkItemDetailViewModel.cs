@@ -201,9 +201,9 @@ public partial class WorkItemDetailViewModel : ObservableObject
     /// The year only serves to build a valid date for the month name. Names follow the current
     /// culture.
     /// </summary>
-    public IReadOnlyList<(int Month, string Name)> MonthOptions { get; } =
+    public IReadOnlyList<MonthOption> MonthOptions { get; } =
         Enumerable.Range(1, 12)
-            .Select(month => (month, new DateOnly(2026, month, 1).ToString("MMMM")))
+            .Select(month => new MonthOption(month, new DateOnly(2026, month, 1).ToString("MMMM")))
             .ToList();
 
     public bool ShowTitleTextBox => !IsCaModule;
@@ -471,7 +471,7 @@ public partial class WorkItemDetailViewModel : ObservableObject
 
     private async Task LoadAsync(Guid workItemId)
     {
-        LicWorkItemDetail? detail = await _workItemService.GetForEditAsync(workItemId);
+        LicWorkItemDetail? detail = await _workItemService.GetByIdAsync(workItemId);
         if (detail is null)
         {
             ErrorMessage = "Work item not found.";
@@ -900,35 +900,4 @@ public partial class WorkItemDetailViewModel : ObservableObject
 
         ApplyFilingTypeSelection(value, true);
     }
-}
-
-public sealed class WorkItemCustomerOption
-{
-    public Guid Id { get; init; }
-
-    public string Display { get; init; } = null!;
-}
-
-public sealed class WorkItemWorkflowOption
-{
-    public Guid Id { get; init; }
-
-    public string Display { get; init; } = null!;
-
-    public string? FilingTypeCode { get; init; }
-
-    public bool IsDefault { get; init; }
-}
-
-public sealed class WorkItemFilingTypeOption
-{
-    public string Code { get; init; } = null!;
-
-    public string Display { get; init; } = null!;
-
-    public string? DefaultPaymentFrequency { get; init; }
-
-    public int? DefaultDayOfMonth { get; init; }
-
-    public int? DefaultMonth { get; init; }
 }

@@ -238,7 +238,7 @@ public partial class WorkItemsViewModel : PagedGridViewModel
             var result = await _workItemService.MarkOccurrenceCompletedAsync(
                 SelectedWorkItem.Id,
                 IsCaModule ? "DocumentsSubmitted" : "Paid",
-                executed: true);
+                advanceToNextDueDate: true);
 
             // Service failures are returned as results rather than thrown; only unexpected
             // exceptions reach the catch below.

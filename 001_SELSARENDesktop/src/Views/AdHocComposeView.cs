@@ -561,19 +561,19 @@ public partial class AdHocComposeView : UserControl, INavigationAware, IDefaultA
         previewGrid.AutoGenerateColumns = false;
         WinFormsViewBinding.ConfigureDataGrid(previewGrid);
         previewGrid.Columns.Clear();
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.RowNumber), HeaderText = "Row", FillWeight = 8 });
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.MobileNumber), HeaderText = "Mobile", FillWeight = 14 });
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.DisplayName), HeaderText = "Name", FillWeight = 14 });
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.MessageVariantNumber), HeaderText = "Msg#", FillWeight = 8 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.RowNumber), HeaderText = "Row", FillWeight = 8 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.MobileNumber), HeaderText = "Mobile", FillWeight = 14 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.DisplayName), HeaderText = "Name", FillWeight = 14 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.MessageVariantNumber), HeaderText = "Msg#", FillWeight = 8 });
         previewGrid.Columns.Add(new DataGridViewTextBoxColumn
         {
-            DataPropertyName = nameof(AdHocPreviewRowModel.RenderedIntroBody),
+            DataPropertyName = nameof(AdHocComposePreviewRowItem.RenderedIntroBody),
             HeaderText = "Intro (unsaved only)",
             FillWeight = 18,
             Name = "IntroColumn"
         });
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.RenderedBody), HeaderText = "Message preview", FillWeight = 28 });
-        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocPreviewRowModel.ErrorMessage), HeaderText = "Error", FillWeight = 20 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.RenderedBody), HeaderText = "Message preview", FillWeight = 28 });
+        previewGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocComposePreviewRowItem.ErrorMessage), HeaderText = "Error", FillWeight = 20 });
         _previewGridConfigured = true;
         // The column visibility is applied now, because earlier calls ran before the grid was
         // configured.

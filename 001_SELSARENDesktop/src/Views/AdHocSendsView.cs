@@ -155,8 +155,8 @@ public class AdHocSendsView : UserControl, INavigationAware, IDefaultActionView
 
         // Polling stops once no listed batch and no selected header is Pending or Dispatching, so
         // finished batches are never reloaded by the timer.
-        if (!_viewModel.Batches.Any(batch => batch.Status is AdHocBatchStatus.Pending or AdHocBatchStatus.Dispatching)
-            && _viewModel.SelectedBatchHeader?.Status is not (AdHocBatchStatus.Pending or AdHocBatchStatus.Dispatching))
+        if (!_viewModel.Batches.Any(batch => batch.Status is AdHocBatchStatus.Queued or AdHocBatchStatus.Sending)
+            && _viewModel.SelectedBatchHeader?.Status is not (AdHocBatchStatus.Queued or AdHocBatchStatus.Sending))
         {
             return;
         }
@@ -223,12 +223,12 @@ public class AdHocSendsView : UserControl, INavigationAware, IDefaultActionView
         rowsGrid.AutoGenerateColumns = false;
         WinFormsViewBinding.ConfigureDataGrid(rowsGrid);
         rowsGrid.DataSource = _viewModel.Rows;
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.RowNumber), HeaderText = "#", FillWeight = 6 });
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.MobileNumber), HeaderText = "Mobile", FillWeight = 16 });
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.DisplayName), HeaderText = "Name", FillWeight = 18 });
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.StatusDisplay), HeaderText = "Status", FillWeight = 14 });
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.IntroOutcome), HeaderText = "Intro", FillWeight = 14 });
-        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocListCollectItem.LastError), HeaderText = "Error", FillWeight = 32 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.RowNumber), HeaderText = "#", FillWeight = 6 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.MobileNumber), HeaderText = "Mobile", FillWeight = 16 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.DisplayName), HeaderText = "Name", FillWeight = 18 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.StatusDisplay), HeaderText = "Status", FillWeight = 14 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.IntroOutcome), HeaderText = "Intro", FillWeight = 14 });
+        rowsGrid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(AdHocBatchRowItem.LastError), HeaderText = "Error", FillWeight = 32 });
 
         // User selection changes reload only the detail rows, not the batch list.
         batchesGrid.SelectionChanged += async (_, _) =>

@@ -1,5 +1,6 @@
 using SELSAREN.Desktop.Navigation;
 using SELSAREN.Desktop.ViewModels;
+using SELSAREN.Desktop.Services.Ops;
 
 namespace SELSAREN.Desktop.Views;
 
@@ -54,7 +55,7 @@ public class DashboardView : UserControl, INavigationAware, IDefaultActionView
             if (args.PropertyName == nameof(DashboardViewModel.UpcomingReminders) || args.PropertyName is null)
             {
                 upcomingListBox.DataSource = null;
-                upcomingListBox.DisplayMember = nameof(DashboardViewModel.UpcomingReminderItemViewModel.DisplayText);
+                upcomingListBox.DisplayMember = nameof(UpcomingReminderItem.DisplayText);
                 upcomingListBox.DataSource = _viewModel.UpcomingReminders;
             }
         };
@@ -243,7 +244,7 @@ public class DashboardView : UserControl, INavigationAware, IDefaultActionView
         upcomingListBox.Location = new Point(40, 416);
         upcomingListBox.Size = new Size(760, 160);
         upcomingListBox.IntegralHeight = false;
-        upcomingListBox.DisplayMember = nameof(DashboardViewModel.UpcomingReminderItemViewModel.DisplayText);
+        upcomingListBox.DisplayMember = nameof(UpcomingReminderItem.DisplayText);
 
         errorLabel.AutoSize = true;
         errorLabel.ForeColor = Color.Firebrick;

@@ -25,7 +25,7 @@ partial class LoginView
     private void InitializeComponent()
     {
         formPanel = new Panel();
-        logoPanel = new BrandingLogoPanel(BrandingAssets.LargeLogo, showFooter: false);
+        logoPanel = new BrandingLogoPanel(BrandingAssets.LargeLogo, useSoftSurface: false);
         titleLabel = new Label();
         subtitleLabel = new Label();
         emailLabel = new Label();

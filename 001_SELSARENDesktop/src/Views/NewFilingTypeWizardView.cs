@@ -85,15 +85,15 @@ public partial class NewFilingTypeWizardView : UserControl, INavigationAware, ID
         WinFormsViewBinding.BindMessageLabel(
             errorLabel,
             _viewModel,
-            getter: () => _viewModel.ErrorMessage,
-            visibility: () => _viewModel.HasErrorMessage,
+            getMessage: () => _viewModel.ErrorMessage,
+            hasMessage: () => _viewModel.HasErrorMessage,
             nameof(_viewModel.ErrorMessage),
             nameof(_viewModel.HasErrorMessage));
         WinFormsViewBinding.BindMessageLabel(
             statusLabel,
             _viewModel,
-            getter: () => _viewModel.StatusMessage,
-            visibility: () => _viewModel.HasStatusMessage,
+            getMessage: () => _viewModel.StatusMessage,
+            hasMessage: () => _viewModel.HasStatusMessage,
             nameof(_viewModel.StatusMessage),
             nameof(_viewModel.HasStatusMessage));
 

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SELSAREN.Desktop.Presentation;
 using SELSAREN.Desktop.ViewModels;
 using SELSAREN;
 using SELSAREN.Desktop.Navigation;

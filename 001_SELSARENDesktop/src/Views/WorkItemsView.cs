@@ -87,7 +87,7 @@ public class WorkItemsView : UserControl, INavigationAware, IDefaultActionView, 
             false, DataSourceUpdateMode.OnPropertyChanged);
         searchTextBox.DataBindings.Add(nameof(TextBox.Text), _viewModel, nameof(WorkItemsViewModel.SearchText),
             false, DataSourceUpdateMode.OnPropertyChanged);
-        searchTextBox.DataBindings.Add(nameof(TextBox.PlaceholderText), _viewModel,
+        searchTextBox.DataBindings.Add("PlaceholderText", _viewModel,
             nameof(WorkItemsViewModel.SearchPlaceholder), false, DataSourceUpdateMode.OnPropertyChanged);
         // Bound to a copied list, so later changes to StatusFilters do not reach the combo box.
         statusFilterComboBox.DataSource = _viewModel.StatusFilters.ToList();

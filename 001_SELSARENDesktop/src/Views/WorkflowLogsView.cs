@@ -69,7 +69,7 @@ public partial class WorkflowLogsView : UserControl, INavigationAware, IDefaultA
     private void WireViewModel()
     {
         searchTextBox.DataBindings.Add(nameof(TextBox.Text), _viewModel, nameof(WorkflowLogsViewModel.SearchText), false, DataSourceUpdateMode.OnPropertyChanged);
-        searchTextBox.DataBindings.Add(nameof(TextBox.PlaceholderText), _viewModel, nameof(WorkflowLogsViewModel.SearchPlaceholder), false, DataSourceUpdateMode.OnPropertyChanged);
+        searchTextBox.DataBindings.Add("PlaceholderText", _viewModel, nameof(WorkflowLogsViewModel.SearchPlaceholder), false, DataSourceUpdateMode.OnPropertyChanged);
         markCompletedButton.DataBindings.Add(nameof(Button.Text), _viewModel, nameof(WorkflowLogsViewModel.CompletionActionLabel), false, DataSourceUpdateMode.OnPropertyChanged);
 
         statusFilterComboBox.DataSource = _viewModel.StatusFilters.ToList();

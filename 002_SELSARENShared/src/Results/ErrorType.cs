@@ -14,5 +14,9 @@ public enum ErrorType
     Business,
     Configuration,
     Provider,
-    System
+    System,
+    /// <summary>
+    /// A general failure that names no narrower category; the default for two-argument errors.
+    /// </summary>
+    Failure
 }

@@ -32,7 +32,7 @@ public sealed class AppSettingsStore : IAppSettingsStore
 
     public async Task<string?> GetAsync(string key, CancellationToken cancellationToken = default)
     {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var setting = await context.AppSettings.AsNoTracking()
             .FirstOrDefaultAsync(item => item.Key == key, cancellationToken);
         return setting?.Value;
@@ -44,7 +44,7 @@ public sealed class AppSettingsStore : IAppSettingsStore
     /// </summary>
     public async Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
     {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var existing = await context.AppSettings.FirstOrDefaultAsync(item => item.Key == key, cancellationToken);
         if (existing is null)
         {

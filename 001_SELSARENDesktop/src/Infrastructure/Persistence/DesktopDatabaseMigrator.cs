@@ -27,7 +27,7 @@ internal static class DesktopDatabaseMigrator
             .UseSqlite(connectionString, sqlite => sqlite.CommandTimeout(MigrationCommandTimeoutSeconds))
             .Options;
 
-        await using var context = new DesktopDbContext(options);
+        using var context = new DesktopDbContext(options);
         // The longer command timeout covers migrations whose table rebuilds take longer than the
         // default allows.
         await context.Database.MigrateAsync(cancellationToken).ConfigureAwait(false);
@@ -45,7 +45,7 @@ internal static class DesktopDatabaseMigrator
         Microsoft.Extensions.Logging.ILogger? logger = null,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = new SqliteConnection(connectionString);
+        using var connection = new SqliteConnection(connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
         // A database that has never run migrations has no lock table; return early rather than
@@ -63,7 +63,7 @@ internal static class DesktopDatabaseMigrator
             return;
         }
 
-        await using var deleteCommand = connection.CreateCommand();
+        using var deleteCommand = connection.CreateCommand();
         deleteCommand.CommandText = "DELETE FROM \"__EFMigrationsLock\";";
         var deleted = await deleteCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         if (deleted > 0)
@@ -76,7 +76,7 @@ internal static class DesktopDatabaseMigrator
 
     private static async Task<bool> LockTableExistsAsync(SqliteConnection connection, CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT COUNT(*)
             FROM sqlite_master
@@ -90,7 +90,7 @@ internal static class DesktopDatabaseMigrator
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT "Timestamp" FROM "__EFMigrationsLock" WHERE "Id" = 1 LIMIT 1;
             """;

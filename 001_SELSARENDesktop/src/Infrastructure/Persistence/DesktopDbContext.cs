@@ -40,6 +40,7 @@ public sealed class DesktopDbContext : DbContext
         // Base is called last; anything it configures can override the assembly configurations
         // applied just before it.
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(DesktopDbContext).Assembly);
+        modelBuilder.ApplyDateOnlyConversions();
         base.OnModelCreating(modelBuilder);
     }
 }

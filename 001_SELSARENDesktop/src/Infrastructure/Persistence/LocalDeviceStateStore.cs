@@ -20,7 +20,7 @@ public sealed class LocalDeviceStateStore : ILocalDeviceStateStore
     /// </summary>
     public async Task<LocalDeviceState> GetAsync(CancellationToken cancellationToken = default)
     {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var state = await context.LocalDeviceStates.AsNoTracking()
             .FirstOrDefaultAsync(item => item.Id == 1, cancellationToken);
         if (state is not null)
@@ -40,7 +40,7 @@ public sealed class LocalDeviceStateStore : ILocalDeviceStateStore
     /// </summary>
     public async Task SaveAsync(LocalDeviceState state, CancellationToken cancellationToken = default)
     {
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var existing = await context.LocalDeviceStates.FirstOrDefaultAsync(item => item.Id == 1, cancellationToken);
         if (existing is null)
         {

@@ -93,7 +93,7 @@ public sealed class AdHocQueueRequest
 
     public required AdHocPreview Preview { get; init; }
 
-    public OneTimeSendSource Source { get; init; } = OneTimeSendSource.FileUpload;
+    public OneTimeSendSource Source { get; init; } = OneTimeSendSource.Manual;
 
     public bool EnableAutoSend { get; init; }
 

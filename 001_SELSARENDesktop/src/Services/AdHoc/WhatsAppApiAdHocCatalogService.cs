@@ -22,14 +22,14 @@ public sealed class WhatsAppApiAdHocCatalogService(
 {
     public async Task<IReadOnlyList<AdHocTemplateOption>> ListApprovedAsync(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken)
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(true);
         // The database filter drops deleted, non-WhatsApp, unapproved and unnamed templates first,
         // so the in-memory mapper check below only runs over a short list.
         var templates = await dbContext.Templates.AsNoTracking()
             .Where(template =>
                 !template.IsDeleted &&
-                template.Channel == CommunicationChannel.WhatsApp &&
+                template.Channel == CommunicationProvider.WhatsApp &&
                 template.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Approved &&
                 template.MetaTemplateName != null && template.MetaTemplateName != "")
             .OrderBy(template => template.Name)
@@ -49,7 +49,7 @@ public sealed class WhatsAppApiAdHocCatalogService(
         Guid catalogTemplateId,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken)
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken)
             .ConfigureAwait(true);
         // This looks up by id and deleted flag only, without the approval filter, so an unknown id
         // gives NotFound and a known but unapproved one gives the approval error.
@@ -83,7 +83,7 @@ public sealed class WhatsAppApiAdHocCatalogService(
             return Result.Failure(new Error(
                 "provider_unavailable",
                 "WhatsApp API is disabled. Enable it in configuration before sending.",
-                ErrorType.BusinessRule));
+                ErrorType.Business));
         }
 
         // The token comes from the credential store, while the phone number ID comes from the
@@ -100,7 +100,7 @@ public sealed class WhatsAppApiAdHocCatalogService(
             return Result.Failure(new Error(
                 "provider_unavailable",
                 "WhatsApp API access token and Phone Number ID are required in System Settings.",
-                ErrorType.BusinessRule));
+                ErrorType.Business));
         }
 
         return Result.Success();
@@ -109,7 +109,7 @@ public sealed class WhatsAppApiAdHocCatalogService(
     public static Error NotApprovedError() => new(
         "whatsapp_api_template_not_approved",
         "Cannot send until a WhatsApp template is approved. Pick a Meta-approved template, or submit one from the Templates screen and wait for approval.",
-        ErrorType.BusinessRule);
+        ErrorType.Business);
 
     /// <summary>
     /// The intro is always empty for catalog templates. The Meta language falls back to the

@@ -86,11 +86,11 @@ public static class ApiEnvelopeMapper
 
         var errorType = statusCode switch
         {
-            HttpStatusCode.Unauthorized => ErrorType.Unauthorized,
-            HttpStatusCode.Forbidden => ErrorType.Forbidden,
+            HttpStatusCode.Unauthorized => ErrorType.Authentication,
+            HttpStatusCode.Forbidden => ErrorType.Authorization,
             HttpStatusCode.NotFound => ErrorType.NotFound,
             HttpStatusCode.Conflict => ErrorType.Conflict,
-            _ => ErrorType.Unexpected
+            _ => ErrorType.System
         };
 
         // Every status other than 401 gets "validation_error", which in AuthErrorMessages shows

@@ -65,7 +65,7 @@ public sealed class SessionService : ISessionService
     {
         var refreshToken = _secureTokenStore.GetRefreshToken();
         if (string.IsNullOrWhiteSpace(refreshToken))
-            return Result.Failure(new Error("authentication_required", "No stored session.", ErrorType.Unauthorized));
+            return Result.Failure(new Error("authentication_required", "No stored session.", ErrorType.Authentication));
 
         var deviceId = await _deviceIdentityProvider.GenerateMachineIdentityAsync(cancellationToken);
         var tenantId = await _appSettingsStore.GetAsync("LastTenantId", cancellationToken);

@@ -119,8 +119,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
             var existing = await _templateRepository.GetByIdAsync(existingId, cancellationToken);
             if (existing is not null
                 && existing.WhatsAppApprovalStatus is WhatsAppApprovalStatus.Pending
-                    or WhatsAppApprovalStatus.Approved
-                    or WhatsAppApprovalStatus.InReview)
+                    or WhatsAppApprovalStatus.Approved)
             {
                 // The comparison is ordinal and case-sensitive after trimming, so a change in case
                 // alone counts as new content.
@@ -129,8 +128,8 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
                     return Result.Success(new TemplateSubmitResult
                     {
                         Outcome = existing.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Approved
-                            ? TemplateSubmitOutcome.AlreadyApproved
-                            : TemplateSubmitOutcome.AlreadyPending,
+                            ? TemplateSubmitOutcome.ReusedApproved
+                            : TemplateSubmitOutcome.AlreadyInReview,
                         Message = existing.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Approved
                             ? "Template is already approved."
                             : "Template is already submitted for approval.",
@@ -207,7 +206,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
             request.Code.Trim().ToUpperInvariant(),
             request.WorkflowName,
             request.WorkflowDescription,
-            cloneDefaultSteps: true,
+            isDefault: true,
             request.WorkflowIsActive,
             cancellationToken);
 
@@ -273,7 +272,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
             request.Code.Trim().ToUpperInvariant(),
             request.WorkflowName,
             request.WorkflowDescription,
-            cloneDefaultSteps: true,
+            isDefault: true,
             request.WorkflowIsActive,
             cancellationToken);
 
@@ -390,7 +389,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
         {
             // A step with no template id, or whose template is not found, is shown as NotSubmitted
             // with no code or name.
-            var approvalStatus = WhatsAppApprovalStatus.NotSubmitted;
+            var approvalStatus = WhatsAppApprovalStatus.Draft;
             string? templateCode = null;
             string? templateName = null;
 

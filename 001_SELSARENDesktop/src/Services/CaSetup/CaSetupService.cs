@@ -3,8 +3,6 @@ using SELSAREN.Desktop.Infrastructure.Persistence;
 using SELSAREN.Desktop.Infrastructure.Persistence.Entities;
 using SELSAREN.Desktop.Services.Auth;
 using SELSAREN.Desktop.Services.Catalog;
-using SELSAREN.Desktop.Services.Integrations;
-using SELSAREN.Desktop.Services.Validation;
 using SELSAREN.Desktop.Services.Workflows;
 using SELSAREN.Shared.Contracts.Constants;
 using SELSAREN.Shared.Contracts.Enums;
@@ -30,12 +28,12 @@ public sealed class CaSetupStepPackage
     public required WorkflowStepOverrideItem Step { get; init; }
     public string? TemplateCode { get; init; }
     public string? TemplateName { get; init; }
-    public WhatsAppApprovalStatus ApprovalStatus { get; init; } = WhatsAppApprovalStatus.Unknown;
+    public WhatsAppApprovalStatus ApprovalStatus { get; init; } = WhatsAppApprovalStatus.Draft;
     /// <summary>
     /// True once a template has been sent for approval, whatever the outcome; Unknown and any other
     /// status count as not submitted.
     /// </summary>
-    public bool IsTemplateSubmitted => ApprovalStatus is WhatsAppApprovalStatus.Submitted or WhatsAppApprovalStatus.Approved or WhatsAppApprovalStatus.Rejected;
+    public bool IsTemplateSubmitted => ApprovalStatus is WhatsAppApprovalStatus.Pending or WhatsAppApprovalStatus.Approved or WhatsAppApprovalStatus.Rejected;
 }
 
 public sealed class CaSetupNewStepDraft

@@ -5,7 +5,7 @@ using SELSAREN.Desktop.Infrastructure.Persistence.Entities;
 using SELSAREN.Desktop.Services.Api;
 using SELSAREN.Desktop.Services.Auth;
 using SELSAREN.Shared.Results;
-using SELSAREN.Shared.Contracts;
+using Constants = SELSAREN.Shared.Contracts.Constants;
 using SELSAREN.Shared.Contracts.DTOs;
 using SELSAREN.Shared.Contracts.Enums;
 
@@ -54,7 +54,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
         if (string.IsNullOrWhiteSpace(sessionService.Current.ModuleType))
         {
             logger.LogInformation("Organization has no business module type; soft-deleting local module catalog rows.");
-            await using var cleared = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var cleared = await dbContextFactory.CreateDbContextAsync(cancellationToken);
             await SoftDeleteAllCatalogAsync(cleared, cancellationToken);
             await cleared.SaveChangesAsync(cancellationToken);
             return Result.Success();
@@ -88,7 +88,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
 
         // Every catalog is applied through this one context and saved once at the end, so a
         // failure part way through saves none of the changes.
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var syncedAt = DateTimeOffset.UtcNow;
 
         // Templates are applied before workflow definitions, so edits the template pass keeps are
@@ -564,7 +564,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
         // sync.
         var approvalSource = candidates
             .Where(template => !string.IsNullOrWhiteSpace(template.MetaTemplateName)
-                || ApprovalProgress(template.WhatsAppApprovalStatus) > ApprovalProgress(WhatsAppApprovalStatus.PendingSubmission))
+                || ApprovalProgress(template.WhatsAppApprovalStatus) > ApprovalProgress(WhatsAppApprovalStatus.Draft))
             .OrderByDescending(template => template.LastSubmittedUtc)
             .ThenByDescending(template => ApprovalProgress(template.WhatsAppApprovalStatus))
             .ThenByDescending(template => template.LastSyncedUtc)
@@ -983,7 +983,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
         // PendingSubmission.
         if (channel == CommunicationProvider.WhatsApp && status == WhatsAppApprovalStatus.NotApplicable)
         {
-            return WhatsAppApprovalStatus.PendingSubmission;
+            return WhatsAppApprovalStatus.Draft;
         }
 
         return status;
@@ -1023,8 +1023,8 @@ public sealed class CatalogSyncService : ICatalogSyncService
         return status switch
         {
             WhatsAppApprovalStatus.Approved or WhatsAppApprovalStatus.Rejected or WhatsAppApprovalStatus.Paused => 3,
-            WhatsAppApprovalStatus.Submitted => 2,
-            WhatsAppApprovalStatus.PendingSubmission => 1,
+            WhatsAppApprovalStatus.Pending => 2,
+            WhatsAppApprovalStatus.Draft => 1,
             _ => 0
         };
     }

@@ -18,7 +18,7 @@ public sealed class CatalogUploadService(
     {
         // Each call uses its own short-lived context, so the entities loaded below are tracked
         // only for this upload.
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var workflow = await dbContext.WorkflowDefinitions
             .Include(x => x.Steps)
@@ -120,9 +120,9 @@ public sealed class CatalogUploadService(
         }
         else
         {
-            result = await apiClient.PostAsync<CreateReminderProfileRequest, ReminderProfileDto>(
+            result = await apiClient.PostAsync<UpdateReminderProfileRequest, ReminderProfileDto>(
                 "/api/v1/reminder-profiles",
-                new CreateReminderProfileRequest
+                new UpdateReminderProfileRequest
                 {
                     Name = workflow.Name,
                     Description = workflow.Description,
@@ -182,7 +182,7 @@ public sealed class CatalogUploadService(
 
     public async Task<Result> UploadFilingTypeAsync(Guid filingTypeCacheId, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var entry = await dbContext.FilingTypeCache
             .FirstOrDefaultAsync(item => item.Id == filingTypeCacheId, cancellationToken);

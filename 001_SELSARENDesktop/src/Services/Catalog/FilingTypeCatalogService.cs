@@ -139,7 +139,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
             return Array.Empty<FilingTypeCache>();
         }
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await dbContext.FilingTypeCache.AsNoTracking()
             .Where(entry => entry.ModuleType == normalized && entry.IsActive)
             .OrderBy(entry => entry.SortOrder)
@@ -163,7 +163,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
             return Array.Empty<FilingTypeListItem>();
         }
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var rows = await dbContext.FilingTypeCache.AsNoTracking()
             .Where(entry => entry.ModuleType == normalized)
             .OrderBy(entry => entry.SortOrder)
@@ -199,7 +199,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
         // Codes are stored trimmed and upper-cased by NormalizeCode, so the lookup value is
         // normalised the same way to match.
         var normalizedCode = code.Trim().ToUpperInvariant();
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await dbContext.FilingTypeCache.AsNoTracking()
             .FirstOrDefaultAsync(
                 entry => entry.ModuleType == normalizedModule && entry.Code == normalizedCode,
@@ -210,7 +210,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
         Guid id,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entry = await dbContext.FilingTypeCache.AsNoTracking()
             .FirstOrDefaultAsync(item => item.Id == id, cancellationToken);
 
@@ -253,7 +253,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
             return Result.Failure<Guid>(scheduleResult.Error);
         }
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         FilingTypeCache entry;
 
         if (request.Id is { } existingId)
@@ -349,7 +349,7 @@ public sealed class FilingTypeCatalogService : IFilingTypeCatalog
     /// </summary>
     public async Task<Result> DeactivateAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entry = await dbContext.FilingTypeCache
             .FirstOrDefaultAsync(item => item.Id == id, cancellationToken);
         if (entry is null)

@@ -39,7 +39,7 @@ public sealed class ModuleUiVocabularyService(
             normalized = moduleType.Trim();
         }
 
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entries = await dbContext.ModuleUiVocabularyCache
             .AsNoTracking()
             .Where(entry => entry.ModuleType == normalized)
@@ -103,7 +103,7 @@ public sealed class ModuleUiVocabularyService(
         // Only the key is trimmed here; case must match the stored key exactly, unlike the
         // dictionary lookup above.
         var normalizedKey = fieldKey.Trim();
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await dbContext.ModuleUiVocabularyCache
             .AsNoTracking()
             .SingleOrDefaultAsync(entry => entry.ModuleType == normalizedModule && entry.FieldKey == normalizedKey, cancellationToken);

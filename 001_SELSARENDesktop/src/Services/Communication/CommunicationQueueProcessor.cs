@@ -62,7 +62,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
 
     public async Task<Result> EnqueuePendingStepsAsync(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var pendingSteps = await dbContext.WorkflowStepInstances
             .Include(step => step.QueueItems)
@@ -81,7 +81,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
 
     public async Task<Result<int>> ProcessDueJobsAsync(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Processing rows can only exist here if an earlier run stopped mid-send, so they go back
         // to Pending before anything is selected; otherwise they would never be picked up again.
@@ -317,7 +317,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
     {
         var instances = await dbContext.WorkflowInstances
             .Include(instance => instance.StepInstances)
-            .Where(instance => instance.Status == WorkItemStatus.Pending)
+            .Where(instance => instance.Status == WorkflowInstanceStatus.Pending)
             .ToListAsync(cancellationToken);
 
         var changed = false;
@@ -373,7 +373,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         var workItem = step.WorkflowInstance.WorkItem;
         // An inactive work item skips the step instead of sending. The queue items and their logs
         // are loaded first so that SkipMissedStep has every job for the step to work on.
-        if (workItem.Status != WorkItemStatus.Pending)
+        if (workItem.Status != WorkItemStatus.Active)
         {
             await dbContext.Entry(step).Collection(entity => entity.QueueItems).LoadAsync(cancellationToken);
             foreach (var queueJob in step.QueueItems)
@@ -399,9 +399,9 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
             var provider = _providerManager.ResolveProvider(job.Provider);
             await provider.SendAsync(message, cancellationToken);
 
-            AddLog(dbContext, job, CommunicationLogStatus.Success, "Sent");
-            job.Status = CommunicationQueueStatus.Sent;
-            step.Status = WorkflowStepInstanceStatus.Executed;
+            AddLog(dbContext, job, CommunicationLogStatus.Succeeded, "Sent");
+            job.Status = CommunicationQueueStatus.Completed;
+            step.Status = WorkflowStepInstanceStatus.Sent;
             step.ExecutedOn = DateTimeOffset.UtcNow;
 
             await EnsureOccurrenceCompletedIfAllStepsDoneAsync(dbContext, step, cancellationToken);
@@ -421,7 +421,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
                 job.Status = CommunicationQueueStatus.Failed;
                 // A recipient who is not on WhatsApp is final: retrying cannot succeed, so the
                 // step is closed as ManuallyExecuted with no retry count.
-                step.Status = WorkflowStepInstanceStatus.ManuallyExecuted;
+                step.Status = WorkflowStepInstanceStatus.Failed;
                 step.ExecutedOn = DateTimeOffset.UtcNow;
                 await EnsureOccurrenceCompletedIfAllStepsDoneAsync(dbContext, step, cancellationToken);
                 await dbContext.SaveChangesAsync(cancellationToken);
@@ -453,7 +453,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
             if (job.RetryCount >= maxRetries)
             {
                 job.Status = CommunicationQueueStatus.Failed;
-                step.Status = WorkflowStepInstanceStatus.ManuallyExecuted;
+                step.Status = WorkflowStepInstanceStatus.Failed;
                 step.ExecutedOn = DateTimeOffset.UtcNow;
                 await EnsureOccurrenceCompletedIfAllStepsDoneAsync(dbContext, step, cancellationToken);
             }
@@ -508,8 +508,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         // main job is released at once. This covers an intro job that was reset after a crash.
         if (row.Status is AdHocBatchRowStatus.IntroSent or AdHocBatchRowStatus.IntroSkipped)
         {
-            job.Status = CommunicationQueueStatus.Sent;
-            AddLog(dbContext, job, CommunicationLogStatus.Success, "Intro already handled.");
+            job.Status = CommunicationQueueStatus.Completed;
+            AddLog(dbContext, job, CommunicationLogStatus.Succeeded, "Intro already handled.");
             await ReleaseMainJobAsync(dbContext, row, DateTimeOffset.UtcNow, cancellationToken);
             await dbContext.SaveChangesAsync(cancellationToken);
             return false;
@@ -554,8 +554,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
             }
 
             await SendAdHocBodyAsync(job, row, row.RenderedIntroBody, cancellationToken);
-            AddLog(dbContext, job, CommunicationLogStatus.Success, "Sent");
-            job.Status = CommunicationQueueStatus.Sent;
+            AddLog(dbContext, job, CommunicationLogStatus.Succeeded, "Sent");
+            job.Status = CommunicationQueueStatus.Completed;
             row.Status = AdHocBatchRowStatus.IntroSent;
             row.LastError = null;
 
@@ -626,8 +626,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
             }
 
             await SendAdHocBodyAsync(job, row, row.RenderedBody, cancellationToken);
-            AddLog(dbContext, job, CommunicationLogStatus.Success, "Sent");
-            job.Status = CommunicationQueueStatus.Sent;
+            AddLog(dbContext, job, CommunicationLogStatus.Succeeded, "Sent");
+            job.Status = CommunicationQueueStatus.Completed;
             row.Status = AdHocBatchRowStatus.Sent;
             row.LastError = null;
             // The row points at its main job once it is sent, and that job is the row's final
@@ -660,8 +660,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         row.Status = AdHocBatchRowStatus.Sending;
         // Only Pending or Paused batches become Running. Other batch states are left to
         // ApplyAggregates.
-        if (batch.Status is AdHocBatchStatus.Pending or AdHocBatchStatus.Paused)
-            batch.Status = AdHocBatchStatus.Running;
+        if (batch.Status is AdHocBatchStatus.Queued or AdHocBatchStatus.Paused)
+            batch.Status = AdHocBatchStatus.Sending;
     }
 
     private static void EnsureAdHocRecipient(AdHocBatchRow row)
@@ -721,8 +721,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         string reason,
         CancellationToken cancellationToken)
     {
-        AddLog(dbContext, job, CommunicationLogStatus.Success, reason);
-        job.Status = CommunicationQueueStatus.Sent;
+        AddLog(dbContext, job, CommunicationLogStatus.Succeeded, reason);
+        job.Status = CommunicationQueueStatus.Completed;
         row.Status = AdHocBatchRowStatus.IntroSkipped;
         row.LastError = null;
         await ReleaseMainJobAsync(dbContext, row, DateTimeOffset.UtcNow, cancellationToken);
@@ -749,7 +749,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         // A main job that is already Sent or Failed is left as it is, so a skipped or repeated
         // intro can never reopen it.
         if (mainJob is null ||
-            mainJob.Status is CommunicationQueueStatus.Sent or CommunicationQueueStatus.Failed)
+            mainJob.Status is CommunicationQueueStatus.Completed or CommunicationQueueStatus.Failed)
         {
             return;
         }
@@ -842,7 +842,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         if (job.MessageKind == CommunicationMessageKind.Main)
         {
             var intro = FindSibling(row, CommunicationMessageKind.Intro, job.Id);
-            if (intro is not null && intro.Status == CommunicationQueueStatus.Sent)
+            if (intro is not null && intro.Status == CommunicationQueueStatus.Completed)
             {
                 // A skipped intro is also stored as Sent, so a log entry containing "skipped" is
                 // the only thing that tells the two apart. This depends on the wording used in the
@@ -860,7 +860,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
     {
         var mainJob = FindSibling(row, CommunicationMessageKind.Main);
         if (mainJob is null ||
-            mainJob.Status is CommunicationQueueStatus.Sent or CommunicationQueueStatus.Failed)
+            mainJob.Status is CommunicationQueueStatus.Completed or CommunicationQueueStatus.Failed)
         {
             return;
         }
@@ -956,7 +956,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
                 template.Language,
                 template.MetaParameterNames,
                 variables,
-                templateContents: [template.Content]);
+                contents: [template.Content]);
             MetaTemplatePlaceholderMapper.EnsureCloudApiSendReady(metadata, variables);
 
             if (usesGroupRecipient)

@@ -27,7 +27,7 @@ public static class CommunicationQueueSync
             }
 
             // A processed queue item already exists for this step; no new row is added.
-            var hasProcessed = stepInstance.QueueItems.Any(job => job.Status == CommunicationQueueStatus.Processed);
+            var hasProcessed = stepInstance.QueueItems.Any(job => job.Status == CommunicationQueueStatus.Completed);
             // Once a send has been processed, re-ensuring the step never queues a second send.
             if (hasProcessed)
                 return;
@@ -65,7 +65,7 @@ public static class CommunicationQueueSync
                 Id = Guid.NewGuid(),
                 QueueId = job.Id,
                 Provider = job.Provider,
-                Status = CommunicationLogStatus.Error,
+                Status = CommunicationLogStatus.Failed,
                 Response = reason,
                 CreatedOn = DateTimeOffset.UtcNow
             });
@@ -154,7 +154,7 @@ public static class CommunicationQueueSync
                 Id = Guid.NewGuid(),
                 QueueId = job.Id,
                 Provider = job.Provider,
-                Status = CommunicationLogStatus.Success,
+                Status = CommunicationLogStatus.Succeeded,
                 Response = logReason,
                 CreatedOn = now
             });

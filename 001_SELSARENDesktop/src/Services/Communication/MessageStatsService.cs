@@ -35,7 +35,7 @@ public sealed class MessageStatsService : IMessageStatsService
         // January of the next year.
         var monthEnd = monthStart.AddMonths(1);
 
-        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         // The date filter runs in memory after loading, so every log for the provider is read each
         // call; DateTimeOffset comparisons work on the UTC instant regardless of stored offset.
         var logs = (await db.CommunicationLogs.AsNoTracking()
@@ -52,8 +52,8 @@ public sealed class MessageStatsService : IMessageStatsService
             .ToList();
 
         // Statuses other than success and error appear in neither count.
-        var succeeded = logs.Where(log => log.Status == Shared.Contracts.Enums.CommunicationLogStatus.Success).ToList();
-        var failed = logs.Where(log => log.Status == Shared.Contracts.Enums.CommunicationLogStatus.Error).ToList();
+        var succeeded = logs.Where(log => log.Status == Shared.Contracts.Enums.CommunicationLogStatus.Succeeded).ToList();
+        var failed = logs.Where(log => log.Status == Shared.Contracts.Enums.CommunicationLogStatus.Failed).ToList();
 
         // Each split counts a log only when its queue item has that id, so workflow plus ad hoc
         // equals the total only when every item has exactly one of the two.

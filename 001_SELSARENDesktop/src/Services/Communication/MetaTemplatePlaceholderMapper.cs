@@ -65,7 +65,7 @@ public static partial class MetaTemplatePlaceholderMapper
         // TemplateParametersJson is then not consulted at all.
         if (variables is { } vars)
         {
-            var lookup = new Dictionary<string, object?>(vars, StringComparer.OrdinalIgnoreCase);
+            var lookup = new Dictionary<string, object?>(vars.ToDictionary(pair => pair.Key, pair => pair.Value), StringComparer.OrdinalIgnoreCase);
             foreach (var name in names)
             {
                 // A value whose ToString is null, empty or whitespace counts as missing, as does
@@ -114,7 +114,7 @@ public static partial class MetaTemplatePlaceholderMapper
             return [];
         }
 
-        var lookup = new Dictionary<string, object?>(variables, StringComparer.OrdinalIgnoreCase);
+        var lookup = new Dictionary<string, object?>(variables.ToDictionary(pair => pair.Key, pair => pair.Value), StringComparer.OrdinalIgnoreCase);
         return parameterNames.Select(name => lookup.TryGetValue(name, out var value) ? value?.ToString() ?? string.Empty : string.Empty)
             .ToList();
     }

@@ -77,7 +77,7 @@ public sealed class DesktopDatabaseBackupService(
             return Result.Failure<string>(new Error(
                 "database_backup_failed",
                 "The database backup could not be created.",
-                ErrorType.Unexpected));
+                ErrorType.System));
         }
     }
 
@@ -132,7 +132,7 @@ public sealed class DesktopDatabaseBackupService(
                     return Result.Failure(new Error(
                         "database_restore_failed",
                         "Could not create a safety backup of the current database before restore.",
-                        ErrorType.Unexpected));
+                        ErrorType.System));
                 }
 
                 logger.LogInformation("Pre-restore safety backup created at {BackupPath}", safetyResult.Value);
@@ -162,7 +162,7 @@ public sealed class DesktopDatabaseBackupService(
             return Result.Failure(new Error(
                 "database_restore_failed",
                 "The database restore could not be completed.",
-                ErrorType.Unexpected));
+                ErrorType.System));
         }
         finally
         {
@@ -184,11 +184,11 @@ public sealed class DesktopDatabaseBackupService(
 
         // The SQLite online backup API copies a consistent snapshot, including committed WAL
         // content, without a checkpoint on the live database.
-        await using var sourceConnection = new SqliteConnection(
+        using var sourceConnection = new SqliteConnection(
             new SqliteConnectionStringBuilder { DataSource = sourceDatabasePath }.ToString());
         await sourceConnection.OpenAsync(cancellationToken);
 
-        await using var destinationConnection = new SqliteConnection(
+        using var destinationConnection = new SqliteConnection(
             new SqliteConnectionStringBuilder { DataSource = destinationDatabasePath, Pooling = false }.ToString());
         await destinationConnection.OpenAsync(cancellationToken);
 
@@ -207,17 +207,17 @@ public sealed class DesktopDatabaseBackupService(
         if (File.Exists(zipPath))
             File.Delete(zipPath);
 
-        await using var zipStream = new FileStream(zipPath, FileMode.CreateNew);
+        using var zipStream = new FileStream(zipPath, FileMode.CreateNew);
         using var archive = new ZipArchive(zipStream, ZipArchiveMode.Create);
         var entry = archive.CreateEntry(Path.GetFileName(tempDbPath), CompressionLevel.Optimal);
-        await using var entryStream = entry.Open();
-        await using var dbStream = new FileStream(tempDbPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var entryStream = entry.Open();
+        using var dbStream = new FileStream(tempDbPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         await dbStream.CopyToAsync(entryStream, cancellationToken);
     }
 
     private static async Task<string> ExtractDatabaseFromZipAsync(string zipPath, CancellationToken cancellationToken)
     {
-        await using var zipStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var zipStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var archive = new ZipArchive(zipStream, ZipArchiveMode.Read);
         // The first non-empty .db entry wins; other entries are ignored. An archive without one
         // throws and becomes a generic restore failure.
@@ -226,8 +226,8 @@ public sealed class DesktopDatabaseBackupService(
                       ?? throw new InvalidOperationException("The zip archive does not contain a .db file.");
 
         var extractedPath = Path.Combine(Path.GetTempPath(), $"selsaren-restore-{Guid.NewGuid():N}.db");
-        await using var entryStream = dbEntry.Open();
-        await using var outputStream = new FileStream(extractedPath, FileMode.CreateNew);
+        using var entryStream = dbEntry.Open();
+        using var outputStream = new FileStream(extractedPath, FileMode.CreateNew);
         await entryStream.CopyToAsync(outputStream, cancellationToken);
         return extractedPath;
     }

@@ -18,7 +18,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
         Guid? workflowInstanceId = null,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         // SourceMessageId acts as the idempotency key: a message already stored returns its
         // existing row and no second file is written.
         var existing = await dbContext.WorkItemAttachments
@@ -34,7 +34,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // CreateNew throws if the target file already exists, so an existing file is never
         // overwritten; the exception reaches the caller.
-        await using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+        using (var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true))
             await content.CopyToAsync(file, cancellationToken);
 
         var attachment = new WorkItemAttachment
@@ -47,7 +47,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
             ContentType = contentType,
             SourceMessageId = sourceMessageId,
             ReceivedUtc = receivedUtc,
-            SourceProvider = CommunicationProvider.Whatsapp
+            SourceProvider = CommunicationProvider.WhatsApp
         };
         // The row is saved only after the file is fully written. If saving fails, the file stays
         // on disk with no row pointing to it.
@@ -58,7 +58,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
 
     public async Task<IReadOnlyList<WorkItemAttachment>> ListAsync(Guid workItemId, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         // Newest first. An unknown work item id gives an empty list, not an error.
         return await dbContext.WorkItemAttachments
             .AsNoTracking()
@@ -72,7 +72,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
     /// </summary>
     public async Task RemoveAsync(Guid attachmentId, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         var attachment = await dbContext.WorkItemAttachments.FirstOrDefaultAsync(item => item.Id == attachmentId, cancellationToken);
         if (attachment is null)
             return;

@@ -85,7 +85,7 @@ public sealed class GenericExportService : IGenericExportService
 
         // Filters are applied before the query runs, so the status and search checks are evaluated
         // by the database.
-        await using DesktopDbContext dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using DesktopDbContext dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         IQueryable<WorkItem> query = dbContext.WorkItems
             .AsNoTracking()

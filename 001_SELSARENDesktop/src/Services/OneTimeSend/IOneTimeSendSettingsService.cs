@@ -7,18 +7,6 @@ namespace SELSAREN.Desktop.Services.OneTimeSend;
 /// <summary>One-time-send behaviour toggles, shared by manual + auto-send paths.</summary>
 public interface IOneTimeSendSettingsService
 {
-    /// <summary>Default state of the auto-send intro greeting (U1).</summary>
-    const bool DefaultIntroMessageEnabled = true;
-
-    /// <summary>Default jittered delay (5min ±20%) between auto-send greeting (U1) and main message (U2).</summary>
-    const int DefaultIntroToMainDelayMinutes = 5;
-
-    /// <summary>Lower bound (inclusive) enforced when persisting a custom delay.</summary>
-    const int MinIntroToMainDelayMinutes = 1;
-
-    /// <summary>Upper bound (inclusive) enforced when persisting a custom delay.</summary>
-    const int MaxIntroToMainDelayMinutes = 60;
-
     /// <summary>
     /// Returns whether the auto-send intro greeting (U1) is sent before the main message (U2).
     /// Default is <c>true</c>.

@@ -24,5 +24,6 @@ public enum OpsHealthAction
     None,
     OpenSettings,
     OpenReminderHistory,
-    OpenCostDashboard
+    OpenCostDashboard,
+    OpenApiOnboarding
 }

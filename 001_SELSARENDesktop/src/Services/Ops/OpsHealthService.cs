@@ -4,8 +4,7 @@ using SELSAREN.Desktop.Services.Communication;
 using SELSAREN.Desktop.Services.Communication.WhatsApp;
 using SELSAREN.Desktop.Services.Licensing;
 using SELSAREN.Desktop.Services.WhatsApp;
-using SELSAREN.Shared.Enums.Communication;
-using SELSAREN.Shared.Enums.Workflow;
+using SELSAREN.Shared.Contracts.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace SELSAREN.Desktop.Services.Ops;
@@ -68,7 +67,7 @@ public sealed class OpsHealthService : IOpsHealthService
             });
         }
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var today = DateOnly.FromDateTime(DateTime.Today);
         // The month boundary is midnight UTC on the first of the local month, so entries made in
@@ -89,7 +88,7 @@ public sealed class OpsHealthService : IOpsHealthService
 
         var failedLogDates = await dbContext.CommunicationLogs
             .AsNoTracking()
-            .Where(log => log.Status == CommunicationDeliveryStatus.Failed)
+            .Where(log => log.Status == CommunicationLogStatus.Failed)
             .Select(log => log.CreatedOn)
             .ToListAsync(cancellationToken);
         // CreatedOn is compared in memory after loading every failed log, so only rows from the
@@ -98,7 +97,7 @@ public sealed class OpsHealthService : IOpsHealthService
 
         var failedThisMonthStepInstances = (await dbContext.WorkflowStepInstances
             .AsNoTracking()
-            .Where(step => step.Status == StepInstanceStatus.Failed && step.ExecutedOn != null)
+            .Where(step => step.Status == WorkflowStepInstanceStatus.Failed && step.ExecutedOn != null)
             .Select(step => step.ExecutedOn)
             .ToListAsync(cancellationToken))
             .Count(executedOn => executedOn >= monthStart);
@@ -119,7 +118,7 @@ public sealed class OpsHealthService : IOpsHealthService
 
         var queueToday = await dbContext.CommunicationQueue
             .AsNoTracking()
-            .Where(job => job.Status == QueueJobStatus.Pending)
+            .Where(job => job.Status == CommunicationQueueStatus.Pending)
             .Select(job => new { job.Provider, job.ScheduledTime })
             .ToListAsync(cancellationToken);
 
@@ -168,7 +167,7 @@ public sealed class OpsHealthService : IOpsHealthService
     {
         var failedSteps = await dbContext.WorkflowStepInstances
             .AsNoTracking()
-            .Where(step => step.Status == StepInstanceStatus.Skipped && step.ExecutedOn != null)
+            .Where(step => step.Status == WorkflowStepInstanceStatus.Skipped && step.ExecutedOn != null)
             .Select(step => new { step.Id, step.ExecutedOn })
             .ToListAsync(cancellationToken);
 

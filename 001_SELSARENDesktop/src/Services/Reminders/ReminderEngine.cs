@@ -20,7 +20,7 @@ namespace SELSAREN.Desktop.Services.Reminders
         {
             // Each operation uses its own short-lived context, so nothing is tracked between
             // calls.
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var workItem = await dbContext.WorkItems
                 .Include(item => item.RecurrenceRule)
@@ -152,7 +152,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> CancelPendingInstancesAsync(Guid workItemId, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var workItem = await dbContext.WorkItems
                 .Include(item => item.WorkflowDefinition!)
@@ -174,7 +174,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> CompletePendingInstanceAsync(Guid workItemId, string? completionReason = null, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var workItem = await dbContext.WorkItems
                 .Include(item => item.WorkflowDefinition!)
@@ -208,7 +208,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> RefreshActiveWorkItemsAsync(CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var workItems = await dbContext.WorkItems
                 .AsNoTracking()
@@ -285,7 +285,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> TriggerFirstStepImmediatelyAsync(Guid workItemId, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var instance = await dbContext.WorkflowInstances
                 .Include(entity => entity.StepInstances)
@@ -330,7 +330,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> RetryFailedStepAsync(Guid stepInstanceId, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var step = await dbContext.WorkflowStepInstances
                 .Include(entity => entity.WorkflowInstance)
@@ -362,7 +362,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result> ProcessSkippedStepAsync(Guid stepInstanceId, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var step = await dbContext.WorkflowStepInstances
                 .Include(entity => entity.WorkflowInstance)
@@ -392,7 +392,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<Result<int>> ProcessSkippedStepsForDayAsync(DateOnly sendDay, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             // Loaded in full and filtered by local date in memory, because ToLocalDate cannot be
             // translated to SQL.
@@ -430,7 +430,7 @@ namespace SELSAREN.Desktop.Services.Reminders
 
         public async Task<int> CountSkippedStepsForDayAsync(DateOnly sendDay, CancellationToken cancellationToken = default)
         {
-            await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
             var skippedSteps = await dbContext.WorkflowStepInstances
                 .AsNoTracking()

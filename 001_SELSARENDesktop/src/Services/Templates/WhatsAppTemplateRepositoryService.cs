@@ -66,7 +66,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
         CommunicationProvider? channel = null,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         IQueryable<Template> query = dbContext.Templates
             .AsNoTracking()
@@ -101,7 +101,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
 
     public async Task<Template?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await dbContext.Templates
             .AsNoTracking()
             .FirstOrDefaultAsync(template => template.Id == id && !template.IsDeleted, cancellationToken);
@@ -126,7 +126,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
             ? null
             : _sessionService.Current.ModuleType;
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         Template entity;
         if (request.Id is { } existingId)
@@ -160,9 +160,9 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
 
             // Moving a disabled template onto the WhatsApp channel makes it submittable again.
             if (existing.Channel == CommunicationProvider.WhatsApp
-                && existing.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Disabled)
+                && existing.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Paused)
             {
-                existing.WhatsAppApprovalStatus = WhatsAppApprovalStatus.NotSubmitted;
+                existing.WhatsAppApprovalStatus = WhatsAppApprovalStatus.Draft;
             }
 
             // A new code means a new Meta name, so the old link is dropped and the next submit
@@ -180,7 +180,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
                     or WhatsAppApprovalStatus.Rejected
                     or WhatsAppApprovalStatus.Paused)
             {
-                existing.WhatsAppApprovalStatus = WhatsAppApprovalStatus.NotSubmitted;
+                existing.WhatsAppApprovalStatus = WhatsAppApprovalStatus.Draft;
                 existing.MetaRejectionReason = null;
             }
 
@@ -199,7 +199,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
                 Content = request.Content,
                 MetaCategory = NormalizeCategory(request.MetaCategory),
                 MetaLanguage = string.IsNullOrWhiteSpace(request.Language) ? "en" : request.Language.Trim(),
-                WhatsAppApprovalStatus = WhatsAppApprovalStatus.NotSubmitted,
+                WhatsAppApprovalStatus = WhatsAppApprovalStatus.Draft,
                 IsLocallyModified = true,
                 IsDeleted = false
             };
@@ -220,7 +220,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// </summary>
     public async Task<Result> SoftDeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entity = await dbContext.Templates.FirstOrDefaultAsync(template => template.Id == id, cancellationToken);
         if (entity is null)
         {
@@ -238,7 +238,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// </summary>
     public async Task<Result<TemplateSubmitResult>> SubmitForApprovalAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entity = await dbContext.Templates
             .FirstOrDefaultAsync(template => template.Id == id && !template.IsDeleted, cancellationToken);
 
@@ -343,7 +343,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
 
     public async Task<Result<Template>> RefreshStatusAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var entity = await dbContext.Templates
             .FirstOrDefaultAsync(template => template.Id == id && !template.IsDeleted, cancellationToken);
 
@@ -373,10 +373,10 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// </summary>
     public async Task<Result> RefreshPendingAsync(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var pending = await dbContext.Templates
             .Where(template => !template.IsDeleted
-                && template.WhatsAppApprovalStatus == WhatsAppApprovalStatus.PendingApproval)
+                && template.WhatsAppApprovalStatus == WhatsAppApprovalStatus.Pending)
             .ToListAsync(cancellationToken);
 
         foreach (var template in pending)
@@ -437,7 +437,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
         // or rejected.
         if (found.Value is null)
         {
-            entity.WhatsAppApprovalStatus = WhatsAppApprovalStatus.PendingApproval;
+            entity.WhatsAppApprovalStatus = WhatsAppApprovalStatus.Pending;
             return Result.Success();
         }
 
@@ -591,7 +591,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
                     dbContext,
                     entity,
                     match,
-                    WhatsAppApprovalStatus.PendingApproval,
+                    WhatsAppApprovalStatus.Pending,
                     TemplateSubmitOutcome.AlreadyInReview,
                     "A template with this code is already in review. Wait for Meta approval, then Refresh status.",
                     null,
@@ -613,7 +613,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
             var deleted = await DeleteMetaTemplateAsync(client, accessToken, wabaId, match, cancellationToken);
             if (deleted.IsFailure)
             {
-                entity.WhatsAppApprovalStatus = WhatsAppApprovalStatus.PendingApproval;
+                entity.WhatsAppApprovalStatus = WhatsAppApprovalStatus.Pending;
                 await dbContext.SaveChangesAsync(cancellationToken);
                 return Result.Failure<TemplateSubmitResult>(deleted.Error);
             }
@@ -681,7 +681,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
             dbContext,
             entity,
             match,
-            WhatsAppApprovalStatus.PendingApproval,
+            WhatsAppApprovalStatus.Pending,
             TemplateSubmitOutcome.AlreadyInReview,
             $"A WhatsApp template named '{metaName}' already exists ({status}). Linked locally.",
             null,
@@ -1096,7 +1096,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
         {
         }
 
-        return WhatsAppApprovalStatus.PendingApproval;
+        return WhatsAppApprovalStatus.Pending;
     }
 
     /// <summary>
@@ -1109,8 +1109,8 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
             "APPROVED" => WhatsAppApprovalStatus.Approved,
             "REJECTED" => WhatsAppApprovalStatus.Rejected,
             "PAUSED" or "DISABLED" => WhatsAppApprovalStatus.Paused,
-            "PENDING" or "IN_REVIEW" => WhatsAppApprovalStatus.PendingApproval,
-            _ => WhatsAppApprovalStatus.PendingApproval
+            "PENDING" or "IN_REVIEW" => WhatsAppApprovalStatus.Pending,
+            _ => WhatsAppApprovalStatus.Pending
         };
 
     /// <summary>
@@ -1165,7 +1165,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// </summary>
     private static string? BuildReuseWarning(Template entity, MetaTemplateMatch match)
     {
-        var localCount = MetaTemplatePlaceholderMapper.ToMetaBody(entity.Content).ParameterNames.Count;
+        var localCount = MetaTemplatePlaceholderMapper.ToMetaBody(entity.Content).Names.Count;
         var remoteCount = CountPositionalPlaceholders(match.BodyText);
         if (localCount == remoteCount)
         {

@@ -177,8 +177,8 @@ public sealed class DesktopUpdateService : IDesktopUpdateService, IUpdateService
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
 
-        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-        await using (var destination = File.Create(destinationPath))
+        using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        using (var destination = File.Create(destinationPath))
         {
             await source.CopyToAsync(destination, cancellationToken);
         }
@@ -212,7 +212,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService, IUpdateService
             return false;
         }
 
-        await using var stream = File.OpenRead(updatePath);
+        using var stream = File.OpenRead(updatePath);
         var hash = await SHA512.HashDataAsync(stream, cancellationToken);
         // ToHexString returns upper-case hex, so the comparison ignores case to match either
         // casing from the API.
@@ -253,7 +253,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService, IUpdateService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to download desktop update {Version}.", manifest.TargetVersion);
-            return Result.Failure(new Error("update_download_failed", ex.Message, ErrorType.Unexpected));
+            return Result.Failure(new Error("update_download_failed", ex.Message, ErrorType.System));
         }
 
         // A file that fails verification is deleted so it is not kept in the updates folder;
@@ -295,7 +295,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService, IUpdateService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to launch setup for desktop update {Version}.", manifest.TargetVersion);
-            return Result.Failure(new Error("update_apply_failed", ex.Message, ErrorType.Unexpected));
+            return Result.Failure(new Error("update_apply_failed", ex.Message, ErrorType.System));
         }
 
         return Result.Success();

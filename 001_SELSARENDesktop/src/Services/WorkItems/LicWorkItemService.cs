@@ -1,9 +1,6 @@
 using System.Net.Http.Json;
 using SELSAREN.Shared.Contracts.DTOs;
 using SELSAREN.Shared.Contracts.Enums;
-using SELSAREN.Shared.Contracts.Requests.WorkItems;
-using SELSAREN.Shared.Contracts.Responses;
-using SELSAREN.Shared.Contracts.Responses.WorkItems;
 using SELSAREN.Shared.Results;
 using Microsoft.Extensions.Logging;
 

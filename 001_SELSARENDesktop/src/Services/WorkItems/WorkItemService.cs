@@ -46,7 +46,7 @@ public sealed class WorkItemService : IWorkItemService
             ? null
             : filingTypeCode.Trim();
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Module, reference and filing type together form the lookup key, the same key
         // UpsertLicAsync uses to decide between insert and update.
@@ -67,7 +67,7 @@ public sealed class WorkItemService : IWorkItemService
         CancellationToken cancellationToken = default,
         string moduleType = "LIC")
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Ordering by due date and then reference keeps page boundaries stable between calls; a
         // negative skip is treated as 0 and take is kept within 1 to 500.
@@ -97,14 +97,14 @@ public sealed class WorkItemService : IWorkItemService
         CancellationToken cancellationToken = default,
         string moduleType = "LIC")
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         // Uses the same filters as SearchAsync, so the total agrees with the paged results.
         return await ApplySearchFilters(dbContext, query, status, moduleType).CountAsync(cancellationToken);
     }
 
     public async Task<LicWorkItemDetail?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var workItem = await dbContext.WorkItems.AsNoTracking()
             .Include(item => item.Customer)
@@ -130,7 +130,7 @@ public sealed class WorkItemService : IWorkItemService
             ? null
             : filingTypeCode.Trim();
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Deleted or inactive definitions are never returned.
         var query = dbContext.WorkflowDefinitions.AsNoTracking()
@@ -156,7 +156,7 @@ public sealed class WorkItemService : IWorkItemService
         WorkItemStatus status,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         // Only LIC items can have their status set here; items of other modules come back as not
         // found.
         var workItem = await dbContext.WorkItems
@@ -207,7 +207,7 @@ public sealed class WorkItemService : IWorkItemService
         bool advanceToNextDueDate = true,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var workItem = await dbContext.WorkItems
             .Include(item => item.RecurrenceRule)
@@ -225,7 +225,7 @@ public sealed class WorkItemService : IWorkItemService
         // fails with a validation error instead of advancing the date.
         var hasPending = await dbContext.WorkflowInstances.AnyAsync(
             instance => instance.WorkItemId == workItemId
-                && instance.Status == InstanceStatus.Pending,
+                && instance.Status == WorkflowInstanceStatus.Pending,
             cancellationToken);
 
         if (!hasPending)
@@ -265,7 +265,7 @@ public sealed class WorkItemService : IWorkItemService
         // count toward the rule's limit.
         var existingInstanceCount = await dbContext.WorkflowInstances.CountAsync(
             instance => instance.WorkItemId == workItemId
-                && instance.Status != InstanceStatus.Cancelled,
+                && instance.Status != WorkflowInstanceStatus.Cancelled,
             cancellationToken);
         // When the rule allows no further occurrence, completion still succeeds and StartDate
         // stays where it is.
@@ -352,7 +352,7 @@ public sealed class WorkItemService : IWorkItemService
             title = filingTypeCode ?? $"{moduleType} {referenceNumber}";
         }
 
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var customerExists = await dbContext.Customers.AnyAsync(
             customer => customer.Id == request.CustomerId,
             cancellationToken);

@@ -24,7 +24,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
         string? moduleType = null,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var query = dbContext.WorkflowDefinitions
             .AsNoTracking()
@@ -61,7 +61,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
 
     public async Task<WorkflowDefinitionDetail?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Unlike ListAsync, this lookup does not filter IsDeleted, so a soft-deleted workflow can
         // still be opened by id.
@@ -119,7 +119,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
         string? templateContent = null,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var step = await dbContext.WorkflowStepDefinitions
             .Include(entity => entity.WorkflowDefinition)
@@ -217,7 +217,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
                 ErrorType.Validation));
         }
 
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // Steps are loaded so the next sequence can be computed. This lookup does not exclude
         // soft-deleted workflows.
@@ -299,7 +299,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
         bool isActive,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var workflowDefinition = await dbContext.WorkflowDefinitions
             .FirstOrDefaultAsync(item => item.Id == workflowDefinitionId && !item.IsDeleted, cancellationToken);
@@ -329,7 +329,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
         TimeOnly? preferredSendTime,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var workflowDefinition = await dbContext.WorkflowDefinitions
             .FirstOrDefaultAsync(item => item.Id == workflowDefinitionId && !item.IsDeleted, cancellationToken);
@@ -376,7 +376,7 @@ public sealed class WorkflowCatalogService : IWorkflowCatalogService
                 ErrorType.Validation));
         }
 
-        await using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await this.dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         var id = Guid.NewGuid();
         dbContext.WorkflowDefinitions.Add(new WorkflowDefinition

@@ -12,13 +12,13 @@ public sealed class WorkflowLogService(IDbContextFactory<DesktopDbContext> dbCon
 {
     public async Task<bool> HasAnyAsync(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         return await dbContext.WorkflowInstances.AsNoTracking().AnyAsync(cancellationToken);
     }
 
     public async Task<IReadOnlyList<WorkflowLogFlatItem>> SearchAsync(WorkflowLogSearchRequest request, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
 
         // A negative Skip is treated as 0. A Take of zero or less falls back to 100, and any other
         // value is clamped to 1..500, so 1000 becomes 500.
@@ -103,7 +103,7 @@ public sealed class WorkflowLogService(IDbContextFactory<DesktopDbContext> dbCon
 
     public async Task<int> CountAsync(WorkflowLogSearchRequest request, CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         // This uses the same filters as SearchAsync, so the total matches the rows that paging can
         // reach.
         return await ApplySearchFilters(dbContext, request).CountAsync(cancellationToken);

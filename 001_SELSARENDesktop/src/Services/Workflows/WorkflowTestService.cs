@@ -54,7 +54,7 @@ public sealed class WorkflowTestService : IWorkflowTestService
         string? expectedModuleType = null,
         CancellationToken cancellationToken = default)
     {
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        using var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
         var item = await dbContext.WorkItems
             .AsNoTracking()
             .Include(item => item.Customer)
@@ -238,7 +238,7 @@ public sealed class WorkflowTestService : IWorkflowTestService
         SELSAREN.Desktop.Infrastructure.Persistence.Entities.Template? template;
         // A short-lived context is disposed before mapping, so no connection is held during
         // placeholder work.
-        await using (var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken))
+        using (var dbContext = await _dbContextFactory.CreateDbContextAsync(cancellationToken))
         {
             template = await dbContext.Templates
                 .AsNoTracking()

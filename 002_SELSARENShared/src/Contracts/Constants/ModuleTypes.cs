@@ -36,7 +36,7 @@ public static class ModuleTypes
     /// The set ignores case itself, but the lookup above scans it with its own case-insensitive
     /// comparison and hands back the stored spelling.
     /// </summary>
-    public static IReadOnlySet<string> All { get; } = new HashSet<string>(
+    public static IReadOnlySet<string> All { get; } = new ReadOnlyHashSet<string>(
         StringComparer.OrdinalIgnoreCase)
     {
         Lic,

@@ -11,5 +11,9 @@ public enum AdHocBatchStatus
     Sending = 3,
     Completed = 4,
     CompletedWithFailures = 5,
-    Cancelled = 6
+    Cancelled = 6,
+    /// <summary>
+    /// Held back by the sending gate; the queue resumes it as Sending.
+    /// </summary>
+    Paused = 7
 }

@@ -10,4 +10,6 @@ public enum WorkflowInstanceStatus
     Cancelled = 3,
     Expired = 4,
     Completed = 5,
+    Failed = 6,
+    Skipped = 7,
 }

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace SELSAREN.Desktop.Infrastructure.Persistence.Entities;
 
 /// <summary>
@@ -5,6 +7,7 @@ namespace SELSAREN.Desktop.Infrastructure.Persistence.Entities;
 /// </summary>
 public sealed class AppSetting
 {
+    [Key]
     public string Key { get; set; } = string.Empty;
 
     public string? Value { get; set; }

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using SELSAREN.Shared.Contracts.Enums;
 
 namespace SELSAREN.Desktop.Infrastructure.Persistence.Entities;
@@ -22,5 +23,6 @@ public sealed class CommunicationLog
 
     public DateTimeOffset CreatedOn { get; set; }
 
+    [ForeignKey(nameof(QueueId))]
     public CommunicationQueueItem? QueueItem { get; set; }
 }

@@ -13,7 +13,7 @@ public sealed class WorkflowInstance
 
     public DateOnly DueDate { get; set; }
 
-    public WorkflowInstanceStatus Status { get; set; } = WorkflowInstanceStatus.Active;
+    public WorkflowInstanceStatus Status { get; set; } = WorkflowInstanceStatus.Pending;
 
     public DateTimeOffset? CompletedOn { get; set; }
 

@@ -176,7 +176,7 @@ public sealed class WhatsAppInboundSetupService
         return Result.Failure(new Error(
             "whatsapp_graph_failed",
             error.UserMessage,
-            ErrorType.InternalError));
+            ErrorType.System));
     }
 
     private async Task<Result> RegisterPhoneAsync(string phoneNumberId, string token, string pin, CancellationToken cancellationToken)
@@ -203,7 +203,7 @@ public sealed class WhatsAppInboundSetupService
             ? "whatsapp_pin_mismatch"
             : "whatsapp_graph_failed";
 
-        return Result.Failure(new Error(errorCode, error.UserMessage, ErrorType.InternalError));
+        return Result.Failure(new Error(errorCode, error.UserMessage, ErrorType.System));
     }
 
     private HttpClient GraphClient() => _httpClientFactory.CreateClient("WhatsApp.Graph");

@@ -19,7 +19,7 @@ public sealed class CsvSpreadsheetReader : ISpreadsheetReader
         string filePath,
         CancellationToken cancellationToken = default)
     {
-        await using FileStream stream = File.OpenRead(filePath);
+        using FileStream stream = File.OpenRead(filePath);
         using StreamReader reader = new(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
 
         CsvConfiguration configuration = new(CultureInfo.InvariantCulture)

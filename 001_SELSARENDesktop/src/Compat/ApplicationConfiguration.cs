@@ -1,0 +1,13 @@
+/// <summary>
+/// Stands for the WinForms start-up settings that newer SDKs generate: visual styles, GDI+ text,
+/// and the PlaceholderText binding that .NET Framework's TextBox lacks.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        FrameworkExtensions.RegisterPlaceholderTextBinding();
+    }
+}

@@ -1,0 +1,107 @@
+using System.Globalization;
+
+namespace System;
+
+/// <summary>
+/// .NET Framework has no TimeOnly; this stands in for the members the code uses: a time of day
+/// from midnight up to, not including, the next midnight.
+/// </summary>
+[Text.Json.Serialization.JsonConverter(typeof(TimeOnlyJsonConverter))]
+public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, IComparable, IFormattable
+{
+    private readonly long _ticks;
+
+    public TimeOnly(long ticks) => _ticks = ((ticks % TimeSpan.TicksPerDay) + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay;
+
+    public TimeOnly(int hour, int minute)
+        : this(new TimeSpan(hour, minute, 0).Ticks)
+    {
+    }
+
+    public TimeOnly(int hour, int minute, int second)
+        : this(new TimeSpan(hour, minute, second).Ticks)
+    {
+    }
+
+    public static TimeOnly MinValue => new(0);
+    public static TimeOnly MaxValue => new(TimeSpan.TicksPerDay - 1);
+
+    public int Hour => ToTimeSpan().Hours;
+    public int Minute => ToTimeSpan().Minutes;
+    public int Second => ToTimeSpan().Seconds;
+    public long Ticks => _ticks;
+
+    public static TimeOnly FromDateTime(DateTime dateTime) => new(dateTime.TimeOfDay.Ticks);
+    public static TimeOnly FromTimeSpan(TimeSpan timeSpan) => new(timeSpan.Ticks);
+
+    public TimeSpan ToTimeSpan() => new(_ticks);
+
+    public TimeOnly Add(TimeSpan value) => new(_ticks + value.Ticks);
+    public TimeOnly AddHours(double hours) => Add(TimeSpan.FromHours(hours));
+    public TimeOnly AddMinutes(double minutes) => Add(TimeSpan.FromMinutes(minutes));
+
+    /// <summary>
+    /// True when this time falls in [start, end), wrapping past midnight when end is before start.
+    /// </summary>
+    public bool IsBetween(TimeOnly start, TimeOnly end) =>
+        start._ticks <= end._ticks
+            ? _ticks >= start._ticks && _ticks < end._ticks
+            : _ticks >= start._ticks || _ticks < end._ticks;
+
+    public static TimeOnly Parse(string s) => Parse(s, CultureInfo.CurrentCulture);
+    public static TimeOnly Parse(string s, IFormatProvider? provider) =>
+        TryParse(s, provider, DateTimeStyles.None, out var value) ? value : throw new FormatException($"'{s}' is not a time of day.");
+
+    public static bool TryParse(string? s, out TimeOnly result) =>
+        TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out result);
+
+    public static bool TryParse(string? s, IFormatProvider? provider, DateTimeStyles style, out TimeOnly result)
+    {
+        result = default;
+        if (string.IsNullOrWhiteSpace(s))
+        {
+            return false;
+        }
+
+        if (TimeSpan.TryParse(s, provider, out var span) && span >= TimeSpan.Zero && span.Ticks < TimeSpan.TicksPerDay)
+        {
+            result = new TimeOnly(span.Ticks);
+            return true;
+        }
+
+        if (DateTime.TryParse(s, provider, style | DateTimeStyles.NoCurrentDateDefault, out var value) && value.Date == DateTime.MinValue.Date)
+        {
+            result = FromDateTime(value);
+            return true;
+        }
+
+        return false;
+    }
+
+    public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out TimeOnly result)
+    {
+        var ok = DateTime.TryParseExact(s, format, provider, style, out var value);
+        result = ok ? FromDateTime(value) : default;
+        return ok;
+    }
+
+    public int CompareTo(TimeOnly other) => _ticks.CompareTo(other._ticks);
+    public int CompareTo(object? obj) => obj is TimeOnly other ? CompareTo(other) : 1;
+    public bool Equals(TimeOnly other) => _ticks == other._ticks;
+    public override bool Equals(object? obj) => obj is TimeOnly other && Equals(other);
+    public override int GetHashCode() => _ticks.GetHashCode();
+
+    public override string ToString() => ToString("t", CultureInfo.CurrentCulture);
+    public string ToString(string? format) => ToString(format, CultureInfo.CurrentCulture);
+    public string ToString(IFormatProvider? provider) => ToString("t", provider);
+    public string ToString(string? format, IFormatProvider? provider) =>
+        new DateTime(_ticks).ToString(string.IsNullOrEmpty(format) ? "t" : format, provider);
+
+    public static bool operator ==(TimeOnly left, TimeOnly right) => left._ticks == right._ticks;
+    public static bool operator !=(TimeOnly left, TimeOnly right) => left._ticks != right._ticks;
+    public static bool operator <(TimeOnly left, TimeOnly right) => left._ticks < right._ticks;
+    public static bool operator >(TimeOnly left, TimeOnly right) => left._ticks > right._ticks;
+    public static bool operator <=(TimeOnly left, TimeOnly right) => left._ticks <= right._ticks;
+    public static bool operator >=(TimeOnly left, TimeOnly right) => left._ticks >= right._ticks;
+    public static TimeSpan operator -(TimeOnly left, TimeOnly right) => new((left._ticks - right._ticks + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay);
+}
