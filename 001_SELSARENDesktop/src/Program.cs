@@ -4,6 +4,7 @@ using SELSAREN.Desktop.Infrastructure.Persistence;
 using SELSAREN.Desktop.Navigation;
 using SELSAREN.Desktop.Services;
 using SELSAREN.Desktop.Views;
+using SELSAREN.Shared.Contracts.Constants;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -180,8 +181,8 @@ internal static class Program
         }
 
         MessageBox.Show(
-            $"{title}:\n\n{details}\n\nClose any other {BrandingStrings.ProductName} window and try again.",
-            BrandingStrings.ProductName,
+            $"{title}:\n\n{details}\n\nClose any other {ProductBrand.ShortName} window and try again.",
+            ProductBrand.ShortName,
             MessageBoxButtons.OK,
             MessageBoxIcon.Error);
         // Ends the message loop, which makes Main return and dispose the guard.

@@ -7,6 +7,7 @@ namespace System;
 /// from midnight up to, not including, the next midnight.
 /// </summary>
 [Text.Json.Serialization.JsonConverter(typeof(TimeOnlyJsonConverter))]
+[ComponentModel.TypeConverter(typeof(TimeOnlyTypeConverter))]
 public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, IComparable, IFormattable
 {
     private readonly long _ticks;
@@ -104,4 +105,16 @@ public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, I
     public static bool operator <=(TimeOnly left, TimeOnly right) => left._ticks <= right._ticks;
     public static bool operator >=(TimeOnly left, TimeOnly right) => left._ticks >= right._ticks;
     public static TimeSpan operator -(TimeOnly left, TimeOnly right) => new((left._ticks - right._ticks + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay);
+}
+
+/// <summary>
+/// Lets settings files give a time of day as text ("21:00:00"), as options binding asks for.
+/// </summary>
+public sealed class TimeOnlyTypeConverter : ComponentModel.TypeConverter
+{
+    public override bool CanConvertFrom(ComponentModel.ITypeDescriptorContext? context, Type sourceType) =>
+        sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+    public override object? ConvertFrom(ComponentModel.ITypeDescriptorContext? context, CultureInfo? culture, object value) =>
+        value is string text ? TimeOnly.Parse(text, CultureInfo.InvariantCulture) : base.ConvertFrom(context, culture, value);
 }
