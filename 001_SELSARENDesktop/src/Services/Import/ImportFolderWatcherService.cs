@@ -31,7 +31,14 @@ public sealed class ImportFolderWatcherService : BackgroundService
         _logger = logger;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    /// <summary>
+    /// The host starts on the UI thread; the loop runs on the thread pool so an import never holds
+    /// the window.
+    /// </summary>
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        Task.Run(() => PollLoopAsync(stoppingToken), stoppingToken);
+
+    private async Task PollLoopAsync(CancellationToken stoppingToken)
     {
         while (!stoppingToken.IsCancellationRequested)
         {
