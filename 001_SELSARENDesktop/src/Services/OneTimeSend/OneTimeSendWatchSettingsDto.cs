@@ -14,6 +14,7 @@ public sealed class OneTimeSendWatchSettingsDto
     public Guid? TemplateId { get; init; }
     public Guid? CatalogTemplateId { get; init; }
     public CommunicationProvider Provider { get; init; }
+    public string? MobileHeaderName { get; init; }
     public string? LastSeenFileName { get; init; }
     public DateTimeOffset? LastProcessedUtc { get; init; }
     public string ProcessedSubfolderName { get; init; } = "_processed";
