@@ -24,7 +24,14 @@ public sealed class OneTimeSendFolderWatcherService(
     private string? _folder;
     private DateTimeOffset _since;
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    /// <summary>
+    /// The host starts on the UI thread; the loop runs on the thread pool so reading and queueing a
+    /// file never holds the window.
+    /// </summary>
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        Task.Run(() => PollLoopAsync(stoppingToken), stoppingToken);
+
+    private async Task PollLoopAsync(CancellationToken stoppingToken)
     {
         while (!stoppingToken.IsCancellationRequested)
         {
