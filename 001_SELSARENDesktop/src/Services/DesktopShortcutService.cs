@@ -21,7 +21,7 @@ public sealed class DesktopShortcutService : IDesktopShortcutService
 
     public void SetAutoStart(bool enabled)
     {
-        using var runKey = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true)
+        using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath)
             ?? throw new InvalidOperationException("Unable to open the Windows Run registry key.");
 
         if (enabled)

@@ -236,9 +236,8 @@ internal static class InstallerService
 
     public static void SetAutoStart(bool enabled)
     {
-        using var key = Registry.CurrentUser.OpenSubKey(
-                            @"Software\Microsoft\Windows\CurrentVersion\Run",
-                            writable: true)
+        using var key = Registry.CurrentUser.CreateSubKey(
+                            @"Software\Microsoft\Windows\CurrentVersion\Run")
                         ?? throw new InvalidOperationException("Unable to open the Windows Run registry key.");
 
         if (enabled)
