@@ -52,6 +52,9 @@ internal static class Program
         Services = host.Services;
 
         var splash = new StartupSplashForm();
+        // The first control installed the WinForms context; work from background threads
+        // (heartbeat, watchers) is marshalled through it.
+        WinFormsUiThread.SetContext(SynchronizationContext.Current!);
         // The splash is the first main form so the message loop runs while startup work is
         // awaited.
         var appContext = new ApplicationContext(splash);
