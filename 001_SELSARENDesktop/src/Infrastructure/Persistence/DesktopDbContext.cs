@@ -41,6 +41,15 @@ public sealed class DesktopDbContext : DbContext
         // applied just before it.
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(DesktopDbContext).Assembly);
         modelBuilder.ApplyDateOnlyConversions();
+        // Guid keys are always set by the code. Left as generated, a new row reached only through a
+        // navigation (a queue job added to a step) is taken for an existing one and updated.
+        foreach (var key in modelBuilder.Model.GetEntityTypes().Select(type => type.FindPrimaryKey()))
+        {
+            if (key?.Properties is [{ ClrType: var type } id] && type == typeof(Guid))
+            {
+                id.ValueGenerated = Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never;
+            }
+        }
         base.OnModelCreating(modelBuilder);
     }
 }
