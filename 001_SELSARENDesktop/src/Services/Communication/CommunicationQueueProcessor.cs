@@ -140,6 +140,13 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         {
             cancellationToken.ThrowIfCancellationRequested();
 
+            // A main released by its intro earlier in this pass was moved to after the intro
+            // delay, so it waits for that time instead of going out now.
+            if (job.ScheduledTime > now)
+            {
+                continue;
+            }
+
             // API jobs are held, not failed, until onboarding completes. They stay Pending and are
             // looked at again on every poll.
             if (IsWhatsAppApi(job.Provider) && !whatsAppApiOnboardingComplete)
