@@ -109,7 +109,7 @@ public partial class WorkflowLogsViewModel : PagedGridViewModel
         try
         {
             // With no module chosen yet the history covers every module.
-            var moduleType = _sessionService.Current.ModuleType;
+            var moduleType = _sessionService.Current?.ModuleType;
             CompletionActionLabel = ModuleWorkItemCopy.CompletionAction(moduleType);
             var request = new WorkflowLogSearchRequest
             {

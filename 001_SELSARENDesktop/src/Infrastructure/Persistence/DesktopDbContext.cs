@@ -41,6 +41,16 @@ public sealed class DesktopDbContext : DbContext
         // applied just before it.
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(DesktopDbContext).Assembly);
         modelBuilder.ApplyDateOnlyConversions();
+        // Guid keys are always set by the code. Taken as generated, a new row with its key set that
+        // is reached only through a navigation (a queue job added to a step) would count as an
+        // existing row, and its UPDATE would fail the save.
+        foreach (var key in modelBuilder.Model.GetEntityTypes().Select(type => type.FindPrimaryKey()))
+        {
+            if (key?.Properties is [var id] && id.ClrType == typeof(Guid))
+            {
+                id.ValueGenerated = Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never;
+            }
+        }
         base.OnModelCreating(modelBuilder);
     }
 }
