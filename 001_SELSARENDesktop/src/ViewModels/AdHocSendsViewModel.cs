@@ -96,7 +96,6 @@ public partial class AdHocSendsViewModel : PagedGridViewModel
             SelectedBatch = null;
             SelectedBatchHeader = null;
             DetailHeader = string.Empty;
-            RowPaging.ResetPageIndex();
             RowPaging.TotalCount = 0;
 
             if (selectBatchId.HasValue)
