@@ -34,6 +34,8 @@ internal static class PropertyChangedBindings
             if (binding.DataSource is INotifyPropertyChanged source && !Hooked.TryGetValue(binding, out _))
             {
                 Hooked.Add(binding, source);
+                // A change made between the binding and this first idle raised no hooked event.
+                binding.ReadValue();
                 var field = binding.BindingMemberInfo.BindingField;
                 source.PropertyChanged += (_, e) =>
                 {
