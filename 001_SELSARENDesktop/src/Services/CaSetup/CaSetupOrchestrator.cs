@@ -222,7 +222,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
                 step.Name,
                 step.OffsetDays,
                 step.IsActive,
-                CommunicationProvider.WhatsApp,
+                CommunicationProvider.WhatsAppApi,
                 step.TemplateContent,
                 cancellationToken);
 
@@ -292,7 +292,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
             step.Name,
             step.OffsetDays,
             step.IsActive,
-            CommunicationProvider.WhatsApp,
+            CommunicationProvider.WhatsAppApi,
             step.TemplateContent,
             cancellationToken);
 
