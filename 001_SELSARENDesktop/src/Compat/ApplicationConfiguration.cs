@@ -1,7 +1,7 @@
 /// <summary>
 /// Stands for the WinForms start-up settings that newer SDKs generate: visual styles, GDI+ text,
-/// the PlaceholderText binding that .NET Framework's TextBox lacks, and bindings that follow
-/// property changes under Mono.
+/// the PlaceholderText binding that .NET Framework's TextBox lacks, bindings that follow property
+/// changes under Mono, and the ComboBox SelectedItem change event that Mono's binding listens for.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -11,5 +11,6 @@ internal static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
         FrameworkExtensions.RegisterPlaceholderTextBinding();
         PropertyChangedBindings.Register();
+        ComboBoxSelectedItemBinding.Register();
     }
 }
