@@ -265,11 +265,12 @@ internal static class InstallerService
 
     /// <summary>
     /// Uses WScript.Shell through late-bound COM. If the ProgID or an object is unavailable, the
-    /// shortcut is skipped without error.
+    /// shortcut is skipped without error. Off Windows there is no COM activation (Mono's ProgID
+    /// lookup throws), so there is no ProgID either.
     /// </summary>
     private static void CreateShortcut(string shortcutPath)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        var shellType = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : null;
         if (shellType is null)
         {
             return;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Linq;
 
 namespace SELSAREN.Desktop.Setup;
 
@@ -63,7 +64,7 @@ internal static class RunningDesktopProcess
 
         foreach (var name in ProcessNames)
         {
-            foreach (var process in Process.GetProcessesByName(name))
+            foreach (var process in Process.GetProcessesByName(name).Concat(MonoHostedProcesses(name)))
             {
                 try
                 {
@@ -84,6 +85,30 @@ internal static class RunningDesktopProcess
         }
 
         return processes.ToArray();
+    }
+
+    /// <summary>
+    /// Under Mono a managed program's process is named after the runtime ("mono-sgen"), so the exe
+    /// it runs is read from its command line instead.
+    /// </summary>
+    private static IEnumerable<Process> MonoHostedProcesses(string name) =>
+        Type.GetType("Mono.Runtime") is null
+            ? []
+            : Process.GetProcessesByName("mono-sgen").Concat(Process.GetProcessesByName("mono"))
+                .Where(process => RunsExe(process.Id, name + ".exe"));
+
+    private static bool RunsExe(int processId, string exeName)
+    {
+        try
+        {
+            return File.ReadAllText($"/proc/{processId}/cmdline").Split('\0')
+                .Any(arg => string.Equals(Path.GetFileName(arg), exeName, StringComparison.OrdinalIgnoreCase));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Gone meanwhile, or not ours to read.
+            return false;
+        }
     }
 
     private static void TryCloseMainWindow(Process process)
