@@ -288,10 +288,12 @@ public partial class SystemSettingsViewModel : ObservableObject
 		finally
 		{
 			IsBusy = false;
-			// Watch command availability depends on IsBusy and on flags set during load, so every
-			// CanExecute is re-raised after IsBusy drops back to false, including when load
-			// failed.
+			// Watch and update command availability depends on IsBusy and on flags set during
+			// load, so every CanExecute is re-raised after IsBusy drops back to false, including
+			// when load failed.
 			NotifyWatchCommandStates();
+			OnPropertyChanged(nameof(CanCheckForUpdates));
+			OnPropertyChanged(nameof(CanApplyUpdate));
 		}
 	}
 
