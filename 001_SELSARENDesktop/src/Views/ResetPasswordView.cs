@@ -34,6 +34,7 @@ public class ResetPasswordView : UserControl, INavigationAware, IDefaultActionVi
     {
         _viewModel = viewModel;
         InitializeComponent();
+        WinFormsTabOrder.ApplyVisualOrder(this);
         WireViewModel();
     }
 
