@@ -1,6 +1,7 @@
 /// <summary>
 /// Stands for the WinForms start-up settings that newer SDKs generate: visual styles, GDI+ text,
-/// and the PlaceholderText binding that .NET Framework's TextBox lacks.
+/// the PlaceholderText binding that .NET Framework's TextBox lacks, and view model change events
+/// that Mono's binding listens for.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -9,5 +10,6 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         FrameworkExtensions.RegisterPlaceholderTextBinding();
+        PropertyChangedBinding.Register();
     }
 }
