@@ -51,30 +51,46 @@ public sealed class DesktopHost : IDisposable
     public HttpClient Stub() => new() { BaseAddress = new Uri(ApiBase + "/") };
 
     /// <summary>
-    /// Runs a test body on an STA thread with a WinForms message loop, as the program's UI thread
-    /// is, so navigation and view models behave as they do in the program.
+    /// Runs a test body on the STA thread with a WinForms message loop that these tests share, as
+    /// the program's UI thread is. One thread for all: Mono's WinForms marshals and quits through
+    /// windows of the first thread that used it, so a later UI thread would never see its posts.
     /// </summary>
     public static void RunOnUiThread(Func<Task> body)
     {
-        Exception? error = null;
+        var done = new TaskCompletionSource<bool>();
+        UiContext.Value.Post(async _ =>
+        {
+            try
+            {
+                await body();
+                done.SetResult(true);
+            }
+            catch (Exception exception)
+            {
+                done.SetException(exception);
+            }
+        }, null);
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        var started = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(SynchronizationContext.Current!);
-            var task = body();
-            task.ContinueWith(_ => Application.ExitThread(), TaskScheduler.FromCurrentSynchronizationContext());
+            // Controls would otherwise install Mono's WindowsFormsSynchronizationContext, which
+            // posts to that first thread, over this one.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var context = new UiThreadContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(context);
+            started.SetResult(context);
             Application.Run();
-            error = task.Exception?.InnerException;
-            SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
-        });
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (error is not null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        }
-    }
+        return started.Task.Result;
+    });
 
     public void Dispose()
     {
@@ -144,6 +160,20 @@ public sealed class DesktopHost : IDisposable
 
         throw new InvalidOperationException("The platform stand-in did not start.");
     }
+}
+
+/// <summary>Posts through a control of the UI thread itself, as .NET's WinForms context does.</summary>
+internal sealed class UiThreadContext : SynchronizationContext
+{
+    private readonly Control _control = new();
+
+    public UiThreadContext() => _control.CreateControl();
+
+    public override void Post(SendOrPostCallback d, object? state) => _control.BeginInvoke(d, state);
+
+    public override void Send(SendOrPostCallback d, object? state) => _control.Invoke(d, state);
+
+    public override SynchronizationContext CreateCopy() => this;
 }
 
 [CollectionDefinition(Name, DisableParallelization = true)]
