@@ -1,144 +1,265 @@
-using System.Net;
+using System.Globalization;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using SELSAREN.Desktop.Configuration;
+using SELSAREN.Desktop;
 using SELSAREN.Desktop.Infrastructure;
 using SELSAREN.Desktop.Infrastructure.Persistence;
-using SELSAREN.Desktop.Services.Api;
+using SELSAREN.Desktop.Navigation;
+using SELSAREN.Desktop.Services;
 using SELSAREN.Desktop.Services.Auth;
 using SELSAREN.Desktop.Services.Licensing;
-using SELSAREN.Shared.Abstractions.Licensing;
-using SELSAREN.Shared.Abstractions.System;
-using SELSAREN.Shared.Contracts.DTOs;
+using SELSAREN.Desktop.Services.WhatsApp;
+using SELSAREN.Desktop.ViewModels;
+using SELSAREN.Desktop.Views;
 using SELSAREN.Shared.Results;
+using SELSAREN.Tests.Support;
 
 namespace SELSAREN.Tests;
 
 /// <summary>
-/// The start path's account services (J6 registration, J7 licence, J27 heartbeat), wired as
-/// AppHost wires them, against a handler that answers as the platform does.
+/// The account jobs (sign in, e-mail verification, password reset, session restore, device
+/// registration, licence, heartbeat, routing) from the program's start against the stand-in.
 /// </summary>
-public sealed class AccountTests : IDisposable
+[Collection(DesktopHostCollection.Name)]
+public sealed class AccountTests
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "flowdesk-account-" + Guid.NewGuid().ToString("N"));
-    private readonly Platform _platform = new();
-    private readonly ServiceProvider _services;
-
-    public AccountTests()
-    {
-        Directory.CreateDirectory(_root);
-        var connectionString = $"Data Source={Path.Combine(_root, "flowdesk.desktop.db")}";
-        DesktopDatabaseMigrator.ApplyPendingMigrationsAsync(connectionString).GetAwaiter().GetResult();
-
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(DesktopRuntimeProfile.Resolve(Path.Combine(_root, "bin"), _root));
-        services.Configure<HeartbeatOptions>(options => options.IntervalMinutes = 0.001);
-        services.AddDbContextFactory<DesktopDbContext>(options => options.UseSqlite(connectionString));
-        services.AddSingleton<ISecureTokenStore>(_ => new SecureTokenStore("FlowDesk.Tests." + Guid.NewGuid().ToString("N")));
-        services.AddSingleton<IMachineIdentityStore>(_ => new MachineIdentityStore(Path.Combine(_root, "machine.identity")));
-        services.AddSingleton<IDeviceIdentityProvider, DeviceIdentityProvider>();
-        services.AddSingleton<ILocalDeviceStateStore, LocalDeviceStateStore>();
-        services.AddSingleton<IAppSettingsStore, AppSettingsStore>();
-        services.AddSingleton<IApplicationInfo, DesktopApplicationInfo>();
-        services.AddSingleton<IAuthenticationService, AuthenticationService>();
-        services.AddSingleton<ISessionService, SessionService>();
-        services.AddSingleton<LicensingService>();
-        services.AddSingleton<IDeviceRegistrationService, DeviceRegistrationService>();
-        services.AddSingleton<DeviceHeartbeatBackgroundService>();
-        services.AddHttpClient<PlatformApiClient>(client => client.BaseAddress = new Uri("http://platform.test/"))
-            .ConfigurePrimaryHttpMessageHandler(() => _platform);
-        _services = services.BuildServiceProvider();
-        _services.GetRequiredService<ISessionService>().Current!.OrganizationId = "org-1";
-    }
-
-    public void Dispose()
-    {
-        _services.GetRequiredService<ISecureTokenStore>().ClearAll();
-        _services.Dispose();
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_root, recursive: true);
-    }
+    private const string Agent = "agent@flowdesk.test";
+    private const string Password = "Passw0rd!";
 
     [Fact]
-    public async Task Refused_activation_returns_the_platform_code_and_stores_no_key()
+    public void Sign_in_validates_the_email_first_shows_the_servers_refusal_then_goes_on() => Run(async (host, navigation) =>
     {
-        _platform.Answer = _ => Platform.Fail("invalid_license_key", ErrorType.Business);
-        var licensing = _services.GetRequiredService<LicensingService>();
+        var tokens = host.Get<ISecureTokenStore>();
+        var empty = await SignInAsync(host, string.Empty);
+        Assert.Equal(("Email is required.", null), (empty.EmailError, empty.ErrorMessage));
 
-        var result = await licensing.ActivateAsync("FD-0000-0000");
+        Assert.Equal("Invalid email or password.", (await SignInAsync(host, Agent, "wrong-password")).ErrorMessage);
+        Assert.Null(tokens.GetRefreshToken());
 
-        Assert.Equal("invalid_license_key", result.Error.Code);
+        Assert.Null((await SignInAsync(host, Agent)).ErrorMessage);
+        Assert.NotNull(tokens.GetRefreshToken());
+        Assert.Equal(typeof(WhatsAppApiOnboardingView), navigation.CurrentViewType);
+    });
+
+    [Fact]
+    public void Unverified_user_resends_and_verifies_with_the_mailed_code() => Run(async (host, navigation) =>
+    {
+        const string email = "new@flowdesk.test";
+        await SignInAsync(host, email);
+        Assert.Equal(typeof(VerifyEmailView), navigation.CurrentViewType);
+
+        var verify = host.Get<VerifyEmailViewModel>();
+        verify.ApplyParameter(email);
+        await verify.ResendCommand.ExecuteAsync(null);
+        Assert.True(verify.IsTokenEntryVisible);
+        var codes = await OutboxAsync(host, email, "verification");
+        Assert.Equal(2, codes.Count);
+        verify.Token = codes[1];
+        await verify.VerifyCommand.ExecuteAsync(null);
+        Assert.Equal(typeof(LoginView), navigation.CurrentViewType);
+
+        await SignInAsync(host, email);
+        Assert.Equal(typeof(WhatsAppApiOnboardingView), navigation.CurrentViewType);
+    });
+
+    [Fact]
+    public void Forgotten_password_is_reset_with_the_mailed_token_and_the_new_one_signs_in() => Run(async (host, navigation) =>
+    {
+        var forgot = host.Get<ForgotPasswordViewModel>();
+        forgot.Email = Agent;
+        await forgot.SendCommand.ExecuteAsync(null);
+        Assert.Equal(typeof(ResetPasswordView), navigation.CurrentViewType);
+
+        var reset = host.Get<ResetPasswordViewModel>();
+        reset.Token = (await OutboxAsync(host, Agent, "reset")).Single();
+        reset.NewPassword = reset.ConfirmPassword = "NewPassw0rd!";
+        await reset.ResetCommand.ExecuteAsync(null);
+        Assert.Equal(typeof(LoginView), navigation.CurrentViewType);
+
+        Assert.Equal("Invalid email or password.", (await SignInAsync(host, Agent)).ErrorMessage);
+        await SignInAsync(host, Agent, "NewPassw0rd!");
+        Assert.Equal(typeof(WhatsAppApiOnboardingView), navigation.CurrentViewType);
+    });
+
+    [Fact]
+    public void Restart_restores_the_session_from_the_stored_refresh_token_without_the_sign_in_view() => Run(async (host, _) =>
+    {
+        await SignInAsync(host, Agent);
+
+        using var restarted = AppHost.Create();
+        await restarted.StartAsync();
+        var navigation = restarted.Services.GetRequiredService<INavigationService>();
+        navigation.Initialize(restarted.Services.GetRequiredService<MainForm>().ContentHost);
+        var views = new List<Type?>();
+        navigation.Navigated += (_, view) => views.Add(view);
+        await restarted.Services.GetRequiredService<IAppStartupService>().InitializeAsync();
+        await restarted.StopAsync();
+
+        Assert.Equal([typeof(WhatsAppApiOnboardingView)], views);
+    });
+
+    [Fact]
+    public void First_sign_in_registers_the_device() => Run(async (host, _) =>
+    {
+        var store = host.Get<ILocalDeviceStateStore>();
+        Assert.False((await store.GetAsync())!.IsRegistered);
+
+        await SignInAsync(host, Agent);
+
+        var state = await store.GetAsync();
+        Assert.True(state!.IsRegistered);
+        Assert.NotNull(state.PlatformDeviceId);
+    });
+
+    [Fact]
+    public void Without_a_stored_key_startup_goes_on_and_activation_shows_the_platforms_refusal() => Run(async (host, navigation) =>
+    {
+        await SignInAsync(host, Agent);
+        var licensing = host.Get<ILicensingService>();
+        Assert.Null(licensing.GetStoredLicenseKey());
+        Assert.Equal(typeof(WhatsAppApiOnboardingView), navigation.CurrentViewType);
+
+        var activation = host.Get<LicenseActivationViewModel>();
+        activation.LicenseKey = "FD-1234-5678-ABCD";
+        await activation.ActivateCommand.ExecuteAsync(null);
+
+        Assert.Equal("The license key is invalid.", activation.ErrorMessage);
         Assert.Null(licensing.GetStoredLicenseKey());
         Assert.Equal(ErrorCodes.LicenseNotFound, (await licensing.ValidateAsync()).Error.Code);
-        var (path, body) = Assert.Single(_platform.Requests);
-        Assert.Equal(("/api/v1/licenses/activate", "FD-0000-0000", "org-1"), (path, body.GetProperty("licenseKey").GetString(), body.GetProperty("organizationId").GetString()));
-    }
+    });
 
     [Fact]
-    public async Task Registration_and_heartbeat_are_kept_in_the_local_device_state()
+    public void Heartbeat_beats_on_its_interval_and_a_revoked_device_opens_license_activation() => Run(async (host, navigation) =>
     {
-        var beat = new DateTimeOffset(2025, 1, 2, 3, 4, 5, TimeSpan.Zero);
-        _platform.Answer = path => Platform.Ok(new DeviceDto { Id = "platform-device-7", LastHeartbeatUtc = path.EndsWith("heartbeat") ? beat : null });
-        var registration = _services.GetRequiredService<IDeviceRegistrationService>();
+        var heartbeat = host.Get<IHeartbeatController>();
+        Error? lost = null;
+        heartbeat.DeviceAccessLost += (_, error) => lost = error;
+        Assert.False(heartbeat.IsRunning);
+        await SignInAsync(host, Agent);
+        Assert.True(heartbeat.IsRunning);
 
-        Assert.True((await registration.RegisterAsync()).IsSuccess);
-        Assert.True((await registration.HeartbeatAsync()).IsSuccess);
+        var store = host.Get<ILocalDeviceStateStore>();
+        await UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc is not null);
+        var first = (await store.GetAsync())!.LastHeartbeatUtc;
+        await UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc > first);
+        Assert.NotEqual(first, (await store.GetAsync())!.LastHeartbeatUtc);
 
-        var state = await _services.GetRequiredService<ILocalDeviceStateStore>().GetAsync();
-        Assert.Equal((true, "platform-device-7", beat), (state!.IsRegistered, state.PlatformDeviceId, state.LastHeartbeatUtc));
-        var register = _platform.Requests[0].Body;
-        Assert.Equal((state.MachineIdentity, Environment.MachineName, "org-1"), (register.GetProperty("deviceId").GetString(), register.GetProperty("deviceName").GetString(), register.GetProperty("organizationId").GetString()));
-    }
+        using var stub = host.Stub();
+        (await stub.PostAsync($"stub/devices/{(await store.GetAsync())!.MachineIdentity}/revoke", null)).EnsureSuccessStatusCode();
+        await UntilAsync(() => Task.FromResult(navigation.CurrentViewType == typeof(LicenseActivationView)));
+
+        Assert.Equal(typeof(LicenseActivationView), navigation.CurrentViewType);
+        Assert.Equal(ErrorCodes.DeviceRevoked, lost?.Code);
+        Assert.False(heartbeat.IsRunning);
+    }, heartbeatMinutes: 0.005);
 
     [Fact]
-    public async Task Heartbeat_of_a_revoked_device_raises_device_access_lost_only_while_started()
+    public void Startup_routes_onboarding_first_then_ca_setup_or_the_shell_and_sign_out_returns_to_sign_in() => Run(async (host, navigation) =>
     {
-        _platform.Answer = _ => Platform.Fail("device_revoked", ErrorType.Business);
-        var heartbeat = _services.GetRequiredService<DeviceHeartbeatBackgroundService>();
-        var lost = new TaskCompletionSource<Error>();
-        heartbeat.DeviceAccessLost += (_, error) => lost.TrySetResult(error);
+        var startup = host.Get<IAppStartupService>();
+        await SignInAsync(host, "ca@flowdesk.test");
+        Assert.Equal(typeof(WhatsAppApiOnboardingView), navigation.CurrentViewType);
 
-        await heartbeat.StartAsync(CancellationToken.None);
-        await Task.Delay(300);
-        Assert.Empty(_platform.Requests);
-        heartbeat.Start();
-        var first = await Task.WhenAny(lost.Task, Task.Delay(TimeSpan.FromSeconds(10)));
-        await heartbeat.StopAsync(CancellationToken.None);
+        await host.Get<IWhatsAppApiOnboardingService>().CompleteAsync();
+        await startup.ContinueAfterLicensingAsync();
+        Assert.Equal(typeof(CaSetupView), navigation.CurrentViewType);
+        await startup.SignOutAsync();
 
-        Assert.Same(lost.Task, first);
-        Assert.Equal("device_revoked", lost.Task.Result.Code);
-    }
+        var views = new List<Type?>();
+        navigation.Navigated += (_, view) => views.Add(view);
+        await SignInAsync(host, Agent);
+        Assert.Contains(typeof(AppShellView), views);
+        Assert.Contains(typeof(HomeView), views);
 
-    /// <summary>Answers every call with the platform's envelope and keeps what was sent.</summary>
-    private sealed class Platform : HttpMessageHandler
+        await host.Get<AppShellViewModel>().SignOutCommand.ExecuteAsync(null);
+        Assert.Equal(typeof(LoginView), navigation.CurrentViewType);
+        Assert.Null(host.Get<ISecureTokenStore>().GetRefreshToken());
+    });
+
+    [Fact]
+    public void A_refused_registration_at_sign_in_opens_license_activation_instead_of_failing_the_sign_in() => Run(async (host, navigation) =>
     {
-        public Func<string, (HttpStatusCode Status, ApiEnvelope<object> Envelope)> Answer { get; set; } = _ => Fail("not_set", ErrorType.System);
+        await SignInAsync(host, Agent);
+        using var stub = host.Stub();
+        (await stub.PostAsync($"stub/devices/{(await host.Get<ILocalDeviceStateStore>().GetAsync())!.MachineIdentity}/revoke", null)).EnsureSuccessStatusCode();
+        await host.Get<IDeviceRegistrationService>().ClearRegistrationAsync();
+        await host.Get<IAppStartupService>().SignOutAsync();
 
-        public List<(string Path, JsonElement Body)> Requests { get; } = [];
+        var login = await SignInAsync(host, Agent);
 
-        public static (HttpStatusCode, ApiEnvelope<object>) Ok(object value)
-            => (HttpStatusCode.OK, new ApiEnvelope<object> { Success = true, Result = new ApiResultEnvelope<object> { IsSuccess = true, Value = value } });
+        Assert.Null(login.ErrorMessage);
+        Assert.Equal(typeof(LicenseActivationView), navigation.CurrentViewType);
+    });
 
-        public static (HttpStatusCode, ApiEnvelope<object>) Fail(string code, ErrorType type)
-            => ((HttpStatusCode)422, new ApiEnvelope<object>
-            {
-                FailureMessage = code,
-                Result = new ApiResultEnvelope<object> { Error = new ApiErrorEnvelope { Code = code, Message = code, Type = type } }
-            });
+    [Fact]
+    public void A_refused_refresh_at_start_clears_the_tokens_and_the_session() => Run(async (host, navigation) =>
+    {
+        await SignInAsync(host, Agent);
+        var tokens = host.Get<ISecureTokenStore>();
+        tokens.SaveTokens("stale-access", "stale-refresh");
 
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        await host.Get<IAppStartupService>().InitializeAsync();
+
+        Assert.Equal(typeof(LoginView), navigation.CurrentViewType);
+        Assert.Equal((null, null), (tokens.GetAccessToken(), tokens.GetRefreshToken()));
+        Assert.Null(host.Get<ISessionService>().Current.OrganizationId);
+    });
+
+    /// <summary>
+    /// Runs a job from the program's start (host started, main form's panel given to navigation,
+    /// startup routing on the sign-in view). The heartbeat interval is read when the host is built.
+    /// </summary>
+    private static void Run(Func<DesktopHost, INavigationService, Task> job, double? heartbeatMinutes = null) => DesktopHost.RunOnUiThread(async () =>
+    {
+        Environment.SetEnvironmentVariable("Heartbeat__IntervalMinutes", heartbeatMinutes?.ToString(CultureInfo.InvariantCulture));
+        DesktopHost host;
+        try
         {
-            var body = request.Content is null ? "null" : await request.Content.ReadAsStringAsync();
-            lock (Requests)
-            {
-                Requests.Add((request.RequestUri!.AbsolutePath, JsonDocument.Parse(body).RootElement.Clone()));
-            }
+            host = new DesktopHost();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Heartbeat__IntervalMinutes", null);
+        }
 
-            var (status, envelope) = Answer(request.RequestUri.AbsolutePath);
-            return new HttpResponseMessage(status) { Content = new StringContent(JsonSerializer.Serialize(envelope, PlatformApiJson.Options)) };
+        using (host)
+        {
+            await host.Host.StartAsync();
+            var navigation = host.Get<INavigationService>();
+            navigation.Initialize(host.Get<MainForm>().ContentHost);
+            await host.Get<IAppStartupService>().InitializeAsync();
+            Assert.Equal(typeof(LoginView), navigation.CurrentViewType);
+            await job(host, navigation);
+            await host.Host.StopAsync();
+        }
+    });
+
+    private static async Task<LoginViewModel> SignInAsync(DesktopHost host, string email, string password = Password)
+    {
+        var login = host.Get<LoginViewModel>();
+        login.Email = email;
+        login.Password = password;
+        await login.SignInCommand.ExecuteAsync(null);
+        return login;
+    }
+
+    /// <summary>The codes of one kind the stand-in "mailed" to an address, oldest first.</summary>
+    private static async Task<List<string>> OutboxAsync(DesktopHost host, string email, string kind)
+    {
+        using var stub = host.Stub();
+        using var outbox = JsonDocument.Parse(await stub.GetStringAsync("stub/outbox"));
+        return outbox.RootElement.GetProperty(email).EnumerateArray()
+            .Where(code => code.GetProperty("kind").GetString() == kind)
+            .Select(code => code.GetProperty("token").GetString()!)
+            .ToList();
+    }
+
+    /// <summary>Waits on the UI thread's loop (so posted work runs) for at most ten seconds.</summary>
+    private static async Task UntilAsync(Func<Task<bool>> condition)
+    {
+        for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
+        {
+            await Task.Delay(100);
         }
     }
 }
