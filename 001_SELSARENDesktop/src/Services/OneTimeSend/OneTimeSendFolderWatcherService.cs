@@ -20,7 +20,7 @@ public sealed class OneTimeSendFolderWatcherService(
 {
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(15);
 
-    private bool _polled;
+    private DateTimeOffset? _lastPoll;
     private string? _folder;
     private DateTimeOffset _since;
 
@@ -50,28 +50,32 @@ public sealed class OneTimeSendFolderWatcherService(
 
     /// <summary>
     /// Only files written after the watch started count as new drops: after the last processed
-    /// file when the app starts, or from the moment Auto Send is switched on or pointed at another
-    /// folder. Older spreadsheets already lying in the folder are never sent. Files go oldest
-    /// first, and a file still being copied stops the round so that nothing newer overtakes it.
+    /// file when the app starts, or, once Auto Send is switched on or pointed at another folder,
+    /// after the later of the poll that still saw it off and the file it was switched on with, so
+    /// a file dropped before the next poll is not missed. Older spreadsheets already lying in the
+    /// folder are never sent. Files go oldest first, and a file still being copied stops the round
+    /// so that nothing newer overtakes it.
     /// </summary>
     private async Task PollAsync(CancellationToken cancellationToken)
     {
+        var polledAt = DateTimeOffset.UtcNow;
         var settings = await watchSettings.GetAsync(cancellationToken);
         var folder = settings.WatchFolderPath;
         if (!settings.AutoSendEnabled || string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
         {
             _folder = null;
-            _polled = true;
+            _lastPoll = polledAt;
             return;
         }
 
         if (!string.Equals(_folder, folder, StringComparison.OrdinalIgnoreCase))
         {
-            _since = _polled ? DateTimeOffset.UtcNow : settings.LastProcessedUtc ?? DateTimeOffset.MinValue;
+            var processed = settings.LastProcessedUtc ?? DateTimeOffset.MinValue;
+            _since = _lastPoll > processed ? _lastPoll.Value : processed;
             _folder = folder;
         }
 
-        _polled = true;
+        _lastPoll = polledAt;
         var files = Directory.EnumerateFiles(folder)
             .Where(path => string.Equals(Path.GetExtension(path), "." + settings.FileExtension, StringComparison.OrdinalIgnoreCase))
             .Select(path => (Path: path, Written: LastTouchedUtc(path)))
