@@ -51,30 +51,53 @@ public sealed class DesktopHost : IDisposable
     public HttpClient Stub() => new() { BaseAddress = new Uri(ApiBase + "/") };
 
     /// <summary>
-    /// Runs a test body on an STA thread with a WinForms message loop, as the program's UI thread
-    /// is, so navigation and view models behave as they do in the program.
+    /// Runs a test body on the STA thread with a WinForms message loop, as the program's UI thread
+    /// is, so navigation and view models behave as they do in the program. There is one such
+    /// thread for all tests: Mono's WinForms synchronization context posts through a control made
+    /// on the first UI thread, so a later thread's posts would never run.
     /// </summary>
     public static void RunOnUiThread(Func<Task> body)
     {
-        Exception? error = null;
+        var done = new TaskCompletionSource<bool>();
+        UiThread.Value.Post(_ =>
+        {
+            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(SynchronizationContext.Current!);
+            Task task;
+            try
+            {
+                task = body();
+            }
+            catch (Exception ex)
+            {
+                task = Task.FromException(ex);
+            }
+
+            task.ContinueWith(t =>
+            {
+                SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
+                if (t.Exception is not null)
+                    done.SetException(t.Exception.InnerException!);
+                else
+                    done.SetResult(true);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }, null);
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    private static readonly Lazy<SynchronizationContext> UiThread = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(SynchronizationContext.Current!);
-            var task = body();
-            task.ContinueWith(_ => Application.ExitThread(), TaskScheduler.FromCurrentSynchronizationContext());
+            ready.SetResult(SynchronizationContext.Current!);
             Application.Run();
-            error = task.Exception?.InnerException;
-            SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
-        });
+        })
+        { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (error is not null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        }
-    }
+        return ready.Task.Result;
+    });
 
     public void Dispose()
     {
@@ -116,7 +139,9 @@ public sealed class DesktopHost : IDisposable
         var dll = Directory.GetFiles(Path.Combine(dir, "stubs", "PlatformApi", "bin"), "FlowDesk.Stubs.PlatformApi.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase}")
+        // Releases are offered from a downloads folder of this host's own (empty until a test puts
+        // an installer there).
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase} --downloads \"{Path.Combine(Root, "downloads")}\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
