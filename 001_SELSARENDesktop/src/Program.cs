@@ -63,6 +63,11 @@ internal static class Program
         splash.Shown += (_, _) => _ = RunStartupPipelineAsync(host, splash, appContext, singleInstance);
 
         Application.Run(appContext);
+
+        // The hosted services (heartbeat, queue, watchers) are stopped before the process ends;
+        // otherwise exit waits on them.
+        host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        host.Dispose();
     }
 
     private static async Task RunStartupPipelineAsync(

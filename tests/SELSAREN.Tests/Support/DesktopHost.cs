@@ -132,7 +132,9 @@ public sealed class DesktopHost : IDisposable
         var dll = Directory.GetFiles(Path.Combine(dir, "stubs", "PlatformApi", "bin"), "FlowDesk.Stubs.PlatformApi.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase}")
+        // Releases are offered from a downloads folder of this host's own (empty until a test puts
+        // an installer there).
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase} --downloads \"{Path.Combine(Root, "downloads")}\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
