@@ -3,7 +3,8 @@
 // plays a WhatsApp Desktop that is open and logged in: it keeps a contact book and writes what it
 // was asked to do (focus, Enter = a message sent, contacts added) to a log file in the temp folder.
 // The whatsapp:// link opened through IProcessLauncher does not reach it, so it cannot know the
-// text of a message, only that Enter was pressed.
+// text of a message, only that Enter was pressed. While a file named like the log with the
+// extension .logged-out exists beside it, it plays a logged-out WhatsApp that shows its QR code.
 namespace SELSAREN.Desktop.Services.Communication.WhatsApp;
 
 /// <summary>
@@ -13,6 +14,8 @@ namespace SELSAREN.Desktop.Services.Communication.WhatsApp;
 public sealed class Win32WhatsAppDesktopUiAutomation : IWhatsAppDesktopUiAutomation
 {
     public static readonly string LogPath = Path.Combine(Path.GetTempPath(), "flowdesk-whatsapp-desktop.log");
+
+    private static readonly string LoggedOutPath = Path.ChangeExtension(LogPath, ".logged-out");
 
     private readonly object _gate = new();
     private readonly Dictionary<string, string> _contacts = new(StringComparer.Ordinal);
@@ -45,10 +48,11 @@ public sealed class Win32WhatsAppDesktopUiAutomation : IWhatsAppDesktopUiAutomat
         return Task.CompletedTask;
     }
 
-    public bool TryProbeLoggedIn(IReadOnlyList<string> processNames) => true;
+    public bool TryProbeLoggedIn(IReadOnlyList<string> processNames) => !File.Exists(LoggedOutPath);
 
-    /// <summary>No error dialog ever shows in the stand-in.</summary>
-    public WhatsAppUiIssue? DetectBlockingUi(IReadOnlyList<string> processNames, IReadOnlyList<string> invalidRecipientPhrases) => null;
+    /// <summary>The only screen that blocks a send here is the QR code of a logged-out WhatsApp.</summary>
+    public WhatsAppUiIssue? DetectBlockingUi(IReadOnlyList<string> processNames, IReadOnlyList<string> invalidRecipientPhrases) =>
+        File.Exists(LoggedOutPath) ? new WhatsAppUiIssue(WhatsAppSendFailureKind.SessionRequired, "WhatsApp shows the QR code to link a device.") : null;
 
     public WhatsAppContactProbeResult ProbeOpenChatContact(
         IReadOnlyList<string> processNames,
