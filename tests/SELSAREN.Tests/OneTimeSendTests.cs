@@ -1,43 +1,32 @@
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging.Abstractions;
-using SELSAREN.Desktop.Infrastructure.Persistence;
+using ClosedXML.Excel;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using SELSAREN.Desktop.Services.AdHoc;
 using SELSAREN.Desktop.Services.Communication;
-using SELSAREN.Desktop.Services.Import.Readers;
 using SELSAREN.Desktop.Services.OneTimeSend;
+using SELSAREN.Desktop.Services.WhatsApp;
+using SELSAREN.Desktop.ViewModels;
 using SELSAREN.Shared.Contracts.Enums;
+using SELSAREN.Tests.Support;
 
 namespace SELSAREN.Tests;
 
 /// <summary>
-/// One-time sends: the message variants, finding the mobile column, checking and queueing a
-/// spreadsheet, retrying failed rows, and the Auto Send folder watcher, on a migrated database.
+/// One-time sends as the program runs them: composing from a spreadsheet, the history screen,
+/// saved templates and the Auto Send folder, plus the message and mobile-column rules under them.
 /// </summary>
+[Collection(DesktopHostCollection.Name)]
 public sealed class OneTimeSendTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "flowdesk-send-" + Guid.NewGuid().ToString("N"));
-    private readonly Factory _db;
-    private readonly OneTimeSendTemplateService _templates;
-    private readonly OneTimeSendWatchSettingsService _watch;
-    private readonly AdHocSendService _sends;
+    private readonly IDisposable _fast = SendingSetup.FastSending();
+    private DesktopHost? _host;
 
-    public OneTimeSendTests()
-    {
-        Directory.CreateDirectory(_root);
-        var connectionString = $"Data Source={Path.Combine(_root, "desktop.db")}";
-        DesktopDatabaseMigrator.ApplyPendingMigrationsAsync(connectionString).GetAwaiter().GetResult();
-        _db = new Factory(connectionString);
-        _templates = new OneTimeSendTemplateService(_db);
-        _watch = new OneTimeSendWatchSettingsService(_db, new AppSettingsStore(_db));
-        // The API catalog is only reached for WhatsApp API sends, which these tests do not make.
-        _sends = new AdHocSendService(_db, [new CsvSpreadsheetReader()], new TemplateRenderer(), null!, _templates, _watch);
-    }
+    private DesktopHost Host => _host ??= new DesktopHost();
 
     public void Dispose()
     {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_root, recursive: true);
+        _host?.Dispose();
+        _fast.Dispose();
     }
 
     [Fact]
@@ -61,94 +50,164 @@ public sealed class OneTimeSendTests : IDisposable
     }
 
     [Fact]
-    public async Task Preview_flags_the_bad_mobile_and_only_valid_rows_are_queued_with_intro_and_main()
+    public async Task Compose_from_xlsx_and_csv_flags_the_bad_row_and_queues_intro_and_main_into_history()
     {
-        var file = Write("people.csv", "Name,Mobile,City\nAsha,+91 98765-43210,Pune\nRavi,12ab,Delhi\nMeera,9123456789,Goa\n");
-        var request = new AdHocPreviewRequest
+        var sends = Host.Get<IAdHocSendService>();
+        var xlsx = Path.Combine(Host.Root, "renewals.xlsx");
+        using (var book = new XLWorkbook())
         {
-            FilePath = file,
-            MainMessages = new[] { "Hi {{Name}} from {{City}}", "Hello {{CustomerName}}" },
-            IntroContent = "Namaste",
-            Provider = CommunicationProvider.WhatsAppDesktop
-        };
-
-        var preview = (await _sends.PreviewAsync(request)).Value;
-        Assert.Equal("Mobile", preview.MobileHeaderName);
-        Assert.Equal(2, preview.ValidCount);
-        var bad = Assert.Single(preview.Rows, row => !row.IsValid);
-        Assert.Equal(3, bad.RowNumber);
-        Assert.Equal("'12ab' is not a valid mobile number.", bad.ErrorMessage);
-        Assert.Equal("+919876543210", preview.Rows[0].MobileNumber);
-        Assert.Equal(new[] { "Hi Asha from Pune", "Hello Ravi", "Hi Meera from Goa" }, preview.Rows.Select(row => row.RenderedBody));
-
-        var unknown = await _sends.PreviewAsync(new AdHocPreviewRequest { FilePath = file, MainMessages = new[] { "Hi {{Town}}" } });
-        Assert.Equal("{{Town}} does not match any column in the file.", unknown.Error.Message);
-
-        var batchId = (await _sends.QueueSendAsync(new AdHocQueueRequest { Name = "Renewals", Preview = preview })).Value;
-        using (var db = _db.CreateDbContext())
-        {
-            var batch = db.AdHocBatches.Include(item => item.Rows).ThenInclude(row => row.QueueItems).Single(item => item.Id == batchId);
-            Assert.Equal(AdHocBatchStatus.Queued, batch.Status);
-            Assert.Equal(2, batch.TotalCount);
-            Assert.All(batch.Rows, row => Assert.Equal("Main,Intro", string.Join(",", row.QueueItems.Select(job => job.MessageKind).OrderBy(kind => kind))));
-
-            // One row goes out, the other fails for good: the batch completes with failures.
-            var rows = batch.Rows.OrderBy(row => row.RowNumber).ToList();
-            rows[0].Status = AdHocBatchRowStatus.Sent;
-            rows[1].Status = AdHocBatchRowStatus.Failed;
-            foreach (var job in rows[1].QueueItems)
-                job.Status = CommunicationQueueStatus.Failed;
-            AdHocSendService.ApplyAggregates(batch);
-            Assert.Equal(AdHocBatchStatus.CompletedWithFailures, batch.Status);
-            db.SaveChanges();
+            var sheet = book.AddWorksheet("Sheet1");
+            string[][] cells = [["Name", "Phone Number", "City"], ["Asha", "+91 98765-43210", "Pune"], ["Ravi", "12ab", "Delhi"], ["Meera", "9123456789", "Goa"]];
+            for (var row = 0; row < cells.Length; row++)
+                for (var column = 0; column < 3; column++)
+                    sheet.Cell(row + 1, column + 1).Value = cells[row][column];
+            book.SaveAs(xlsx);
         }
 
-        Assert.Equal(1, (await _sends.RetryFailedAsync(batchId)).Value);
-        var header = (await _sends.GetDetailAsync(batchId)).Header;
-        Assert.Equal(AdHocBatchStatus.Sending, header.Status);
-        Assert.Equal(0, header.FailedCount);
-        var retried = Assert.Single(await _sends.SearchBatchRowsAsync(batchId, "Meera", null, 0, 10));
-        Assert.Equal("Pending", retried.QueueStatus);
+        var csv = Write("people.csv", "Name,Mobile No,City\nAsha,+91 98765-43210,Pune\nRavi,12ab,Delhi\nMeera,9123456789,Goa\n");
+        foreach (var file in new[] { xlsx, csv })
+        {
+            var headers = (await sends.InspectAsync(file)).Value.Headers;
+            var request = new AdHocPreviewRequest
+            {
+                FilePath = file,
+                MobileHeaderName = OneTimeSendHeaderResolver.SuggestMobileHeader(headers),
+                MainMessages = new[] { "Hi {{Name}} from {{City}}", "Hello {{CustomerName}}" },
+                IntroContent = "Namaste",
+                Provider = CommunicationProvider.WhatsAppDesktop
+            };
+            var preview = (await sends.PreviewAsync(request)).Value;
+
+            Assert.Equal(2, preview.ValidCount);
+            var bad = Assert.Single(preview.Rows, row => !row.IsValid);
+            Assert.Equal((3, "'12ab' is not a valid mobile number."), (bad.RowNumber, bad.ErrorMessage));
+            Assert.Equal("+919876543210", preview.Rows[0].MobileNumber);
+            Assert.Equal(new[] { "Hi Asha from Pune", "Hello Ravi", "Hi Meera from Goa" }, preview.Rows.Select(row => row.RenderedBody));
+            var unknown = await sends.PreviewAsync(new AdHocPreviewRequest { FilePath = file, MainMessages = new[] { "Hi {{Town}}" }, Provider = CommunicationProvider.WhatsAppDesktop });
+            Assert.Equal("{{Town}} does not match any column in the file.", unknown.Error.Message);
+
+            Assert.True((await sends.QueueSendAsync(new AdHocQueueRequest { Name = Path.GetFileName(file), Preview = preview })).IsSuccess);
+        }
+
+        var history = await sends.SearchAsync(new AdHocBatchSearchRequest());
+        Assert.Equal(new[] { "people.csv", "renewals.xlsx" }, history.Select(batch => batch.Name));
+        Assert.All(history, batch => Assert.Equal((AdHocBatchStatus.Queued, 2), (batch.Status, batch.TotalCount)));
+        // Each valid row waits with an intro job and a main job.
+        var rows = await sends.SearchBatchRowsAsync(history[1].BatchId, null, null, 0, 10);
+        Assert.All(rows, row => Assert.Equal(("Pending", "Pending"), (row.IntroOutcome, row.QueueStatus)));
     }
 
     [Fact]
-    public async Task Watcher_queues_a_dropped_file_and_rejects_one_without_a_mobile_column()
+    public void History_finds_a_batch_pages_its_rows_retries_rows_failed_three_times_and_copies_it() => DesktopHost.RunOnUiThread(async () =>
     {
-        var folder = Path.Combine(_root, "drop");
-        var template = (await _templates.CreateAsync("Greeting", new[] { "Hello {{Name}}" }, "Hi")).Value;
-        Assert.True((await _watch.EnableAutoSendAsync(folder, "csv", new[] { "Name" }, template.Id, "Mobile", CommunicationProvider.WhatsAppDesktop)).IsSuccess);
-        Write(Path.Combine("drop", "good.csv"), "Name,Mobile\nAsha,9876543210\n");
-        Write(Path.Combine("drop", "bad.csv"), "Name,City\nRavi,Delhi\n");
+        await Host.SignInConnectedAsync();
+        Host.Get<IWhatsAppConnectionService>().SaveAccessToken("bad-token");
+        var sends = Host.Get<IAdHocSendService>();
+        var catalog = Assert.Single(await sends.ListTemplatesAsync(CommunicationProvider.WhatsAppApi));
+        var lines = Enumerable.Range(1, 55).Select(i => $"Customer {i:00},9190000{i:00000},{1000 + i},POL-{i},15-Feb-2027");
+        var file = Write("premiums.csv", "Client Name,Mobile No,Premium,Policy No,Due Date\n" + string.Join("\n", lines));
+        var preview = (await sends.PreviewAsync(new AdHocPreviewRequest { FilePath = file, CatalogTemplateId = catalog.TemplateId, Provider = CommunicationProvider.WhatsAppApi })).Value;
+        var batchId = (await sends.QueueSendAsync(new AdHocQueueRequest { Name = "Premiums", Preview = preview })).Value;
 
-        var watcher = new OneTimeSendFolderWatcherService(_watch, _sends, _templates, new OneTimeSendSettingsService(new AppSettingsStore(_db)), NullLogger<OneTimeSendFolderWatcherService>.Instance);
+        // The Graph stand-in refuses the token; each pass is one try, and the third one is the last.
+        var processor = Host.Get<ICommunicationQueueProcessor>();
+        for (var pass = 1; pass <= 3; pass++)
+        {
+            await processor.ProcessDueJobsAsync();
+            Assert.Equal(pass < 3 ? 0 : 55, (await sends.GetDetailAsync(batchId)).Header.FailedCount);
+        }
+
+        Assert.Single(await sends.SearchAsync(new AdHocBatchSearchRequest { Text = "prem" }));
+        Assert.Empty(await sends.SearchAsync(new AdHocBatchSearchRequest { Text = "diwali" }));
+        var history = Host.Get<AdHocSendsViewModel>();
+        await history.LoadAsync(batchId);
+        await history.LoadSelectedDetailAsync();
+        Assert.Equal(AdHocBatchStatus.CompletedWithFailures, history.SelectedBatchHeader!.Status);
+        Assert.StartsWith("Send template message: Invalid OAuth access token", history.Rows[0].LastError);
+        history.RowPaging.PageSize = 50;
+        history.RowPaging.GoToNextPageCommand.Execute(null);
+        await history.LoadRowsAsync();
+        // The screen's periodic reload keeps the page it is on.
+        await history.LoadAsync(batchId);
+        await history.LoadSelectedDetailAsync();
+        Assert.Equal(("Showing 51–55 of 55", 5), (history.RowPaging.PageStatusText, history.Rows.Count));
+
+        Host.Get<IWhatsAppConnectionService>().SaveAccessToken("stub-graph-token");
+        Assert.True(await history.RetryFailedAsync());
+        Assert.Equal("Requeued 55 failed row(s).", history.StatusMessage);
+        await processor.ProcessDueJobsAsync();
+        Assert.Equal((AdHocBatchStatus.Completed, 55), ((await sends.GetDetailAsync(batchId)).Header.Status, (await sends.GetDetailAsync(batchId)).Header.SentCount));
+        Assert.Contains("Dear Customer 55, the premium of Rs 1055 for policy POL-55 is due on 2027-02-15.", await Host.Stub().GetStringAsync("stub/graph/messages"));
+
+        var compose = Host.Get<AdHocComposeViewModel>();
+        await compose.InitializeAsync((await sends.CreateCopySeedAsync(batchId)).Value);
+        Assert.Equal(("Premiums", true, catalog.TemplateId), (compose.BatchName, compose.IsWhatsAppApiChannel, compose.SelectedTemplateId));
+    });
+
+    [Fact]
+    public void Templates_are_created_edited_used_in_compose_and_deleted() => DesktopHost.RunOnUiThread(async () =>
+    {
+        var templates = Host.Get<IOneTimeSendTemplateService>();
+        var created = (await templates.CreateAsync("Greeting", new[] { "Hello {{Name}}" }, "Hi")).Value;
+        Assert.True((await templates.UpdateAsync(created.Id, "Greeting v2", new[] { "Hello {{Name}}", "Hey {{Name}}" }, "Namaste")).IsSuccess);
+
+        var compose = Host.Get<AdHocComposeViewModel>();
+        await compose.InitializeAsync();
+        await compose.ChangeProviderAsync("WhatsAppDesktop");
+        compose.SelectedTemplateLabel = "Greeting v2";
+        compose.ApplySelectedTemplate();
+        Assert.Equal(("Hello {{Name}}", "Hey {{Name}}", "Namaste", created.Id), (compose.MainMessage1, compose.MainMessage2, compose.IntroContent, compose.SelectedTemplateId));
+        compose.MainMessage1 = "Dear {{Name}}";
+        Assert.True(await compose.SaveAsTemplateAsync("From compose"));
+
+        var watch = Host.Get<IOneTimeSendWatchSettingsService>();
+        await watch.EnableAutoSendAsync(Path.Combine(Host.Root, "drop"), "csv", new[] { "Name" }, created.Id, "Mobile", CommunicationProvider.WhatsAppDesktop);
+        Assert.True((await templates.DeleteAsync(created.Id)).IsSuccess);
+        Assert.Equal(new[] { "From compose" }, (await templates.ListAsync()).Select(template => template.Name));
+        Assert.Null((await watch.GetAsync()).TemplateId);
+    });
+
+    [Fact]
+    public void Auto_send_queues_a_dropped_file_rejects_one_without_a_mobile_column_and_stops_from_settings() => DesktopHost.RunOnUiThread(async () =>
+    {
+        var sends = Host.Get<IAdHocSendService>();
+        var folder = Path.Combine(Host.Root, "drop");
+        var first = Write(Path.Combine("drop", "first.csv"), "Name,Mobile\nAsha,9876543210\n");
+        var preview = (await sends.PreviewAsync(new AdHocPreviewRequest { FilePath = first, MainMessages = new[] { "Hello {{Name}}" }, IntroContent = "Hi", Provider = CommunicationProvider.WhatsAppDesktop })).Value;
+        Assert.True((await sends.QueueSendAsync(new AdHocQueueRequest { Name = "Greeting", Preview = preview, EnableAutoSend = true, WatchFolderPath = folder })).IsSuccess);
+        Write(Path.Combine("drop", "good.csv"), "Name,Mobile\nRavi,9876543211\n");
+        Write(Path.Combine("drop", "bad.csv"), "Name,City\nMeera,Goa\n");
+
+        var watcher = Host.Services.GetServices<IHostedService>().OfType<OneTimeSendFolderWatcherService>().Single();
         await watcher.StartAsync(CancellationToken.None);
-        for (var wait = 0; wait < 100 && Directory.EnumerateFiles(folder).Any(); wait++)
+        for (var wait = 0; wait < 100 && Directory.EnumerateFiles(folder).Count() > 1; wait++)
             await Task.Delay(100);
         await watcher.StopAsync(CancellationToken.None);
 
         Assert.True(File.Exists(Path.Combine(folder, "_processed", "good.csv")));
         Assert.True(File.Exists(Path.Combine(folder, "_rejected", "bad.csv")));
-        var batches = await _sends.SearchAsync(new AdHocBatchSearchRequest());
-        var sent = Assert.Single(batches, batch => batch.Status == AdHocBatchStatus.Queued);
-        Assert.Equal((OneTimeSendSource.Auto, "good.csv", 1), (sent.Source, sent.SourceFileName, sent.TotalCount));
-        var detail = await _sends.GetDetailAsync(sent.BatchId);
-        Assert.Equal(("Hi", template.Id), (detail.IntroContent, detail.TemplateId));
-        var rejected = Assert.Single(batches, batch => batch.Status == AdHocBatchStatus.Cancelled);
-        Assert.Equal("Auto Send failed: The file has no mobile number column.", rejected.Name);
-        Assert.NotNull((await _watch.GetAsync()).LastProcessedUtc);
-    }
+        Assert.True(File.Exists(first));
+        var batches = await sends.SearchAsync(new AdHocBatchSearchRequest());
+        var auto = Assert.Single(batches, batch => batch.Name == "Auto Send good");
+        Assert.Equal((OneTimeSendSource.Auto, AdHocBatchStatus.Queued, 1), (auto.Source, auto.Status, auto.TotalCount));
+        var detail = await sends.GetDetailAsync(auto.BatchId);
+        Assert.Equal(("Hi", "Hello {{Name}}"), (detail.IntroContent, Assert.Single(detail.MainMessages)));
+        Assert.Contains(batches, batch => batch.Name == "Auto Send failed: Columns missing from the file: Mobile." && batch.Status == AdHocBatchStatus.Cancelled);
+
+        var settings = Host.Get<SystemSettingsViewModel>();
+        await settings.InitializeAsync();
+        await settings.StopAutoSendCommand.ExecuteAsync(null);
+        Assert.False((await Host.Get<IOneTimeSendWatchSettingsService>().GetAsync()).AutoSendEnabled);
+        await settings.ResumeAutoSendCommand.ExecuteAsync(null);
+        Assert.Equal("One-Time Send Auto Send is on.", settings.StatusMessage);
+        Assert.True((await Host.Get<IOneTimeSendWatchSettingsService>().GetAsync()).AutoSendEnabled);
+    });
 
     private string Write(string name, string text)
     {
-        var path = Path.Combine(_root, name);
+        var path = Path.Combine(Host.Root, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         return path;
-    }
-
-    private sealed class Factory(string connectionString) : IDbContextFactory<DesktopDbContext>
-    {
-        public DesktopDbContext CreateDbContext() =>
-            new(new DbContextOptionsBuilder<DesktopDbContext>().UseSqlite(connectionString).Options);
     }
 }
