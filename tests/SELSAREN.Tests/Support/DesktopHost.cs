@@ -7,6 +7,10 @@ using Microsoft.Extensions.Hosting;
 using SELSAREN.Desktop;
 using SELSAREN.Desktop.Infrastructure.Persistence;
 
+// The program's settings and profile folder come from process-wide environment variables, and the
+// stand-ins write to the shared temp folder: test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SELSAREN.Tests.Support;
 
 /// <summary>
@@ -146,15 +150,16 @@ public sealed class DesktopHost : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        using var client = new HttpClient();
-        for (var attempt = 0; attempt < 100; attempt++)
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        // A loaded machine can take a while to start a .NET process: up to a minute.
+        for (var attempt = 0; attempt < 600; attempt++)
         {
             try
             {
                 client.GetAsync(ApiBase + "/api/v1/whatsapp/pricing").GetAwaiter().GetResult();
                 return process;
             }
-            catch (HttpRequestException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 Thread.Sleep(100);
             }
