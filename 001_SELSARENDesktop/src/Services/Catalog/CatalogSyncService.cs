@@ -599,12 +599,13 @@ public sealed class CatalogSyncService : ICatalogSyncService
 
             syncedProfileIds.Add(platformProfileId);
 
-            // Definitions are looked up by Id only. A definition with a different Id but the same
-            // module and name is handled as superseded below.
+            // Definitions are looked up by Id, or by the platform id a local upload recorded. A
+            // definition with a different Id but the same module and name is handled as
+            // superseded below.
             var definition = await dbContext.WorkflowDefinitions
                 .Include(item => item.Steps)
                 .ThenInclude(step => step.Template)
-                .SingleOrDefaultAsync(item => item.Id == platformProfileId, cancellationToken);
+                .SingleOrDefaultAsync(item => item.Id == platformProfileId || item.SourcePlatformId == platformProfileId, cancellationToken);
 
             if (definition is null)
             {
@@ -697,10 +698,10 @@ public sealed class CatalogSyncService : ICatalogSyncService
 
             // The step is checked in the loaded collection first, then anywhere in the table. A
             // step moved between definitions on the platform keeps its row.
-            var existing = definition.Steps.SingleOrDefault(step => step.Id == platformStepId)
+            var existing = definition.Steps.SingleOrDefault(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId)
                 ?? await dbContext.WorkflowStepDefinitions
                     .Include(step => step.Template)
-                    .SingleOrDefaultAsync(step => step.Id == platformStepId, cancellationToken);
+                    .SingleOrDefaultAsync(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId, cancellationToken);
 
             if (existing is null)
             {
@@ -934,7 +935,8 @@ public sealed class CatalogSyncService : ICatalogSyncService
         // deleted with their definition instead of being soft-deleted.
         var superseded = (await dbContext.WorkflowDefinitions
                 .Include(definition => definition.Steps)
-                .Where(definition => !syncedProfileIds.Contains(definition.Id))
+                .Where(definition => !syncedProfileIds.Contains(definition.Id)
+                    && !(definition.SourcePlatformId.HasValue && syncedProfileIds.Contains(definition.SourcePlatformId.Value)))
                 .ToListAsync(cancellationToken))
             .Where(definition => syncedKeys.Contains((definition.ModuleType, definition.Name)))
             .ToList();
