@@ -599,13 +599,13 @@ public sealed class CatalogSyncService : ICatalogSyncService
 
             syncedProfileIds.Add(platformProfileId);
 
-            // Definitions are looked up by Id, or by the platform id a local upload recorded. A
-            // definition with a different Id but the same module and name is handled as
-            // superseded below.
+            // Definitions are looked up by Id, or by the platform id a local upload recorded (the
+            // first match, as older syncs may have left a copy under each). A definition with a
+            // different Id but the same module and name is handled as superseded below.
             var definition = await dbContext.WorkflowDefinitions
                 .Include(item => item.Steps)
                 .ThenInclude(step => step.Template)
-                .SingleOrDefaultAsync(item => item.Id == platformProfileId || item.SourcePlatformId == platformProfileId, cancellationToken);
+                .FirstOrDefaultAsync(item => item.Id == platformProfileId || item.SourcePlatformId == platformProfileId, cancellationToken);
 
             if (definition is null)
             {
@@ -696,12 +696,13 @@ public sealed class CatalogSyncService : ICatalogSyncService
                 ? templateGuid
                 : (Guid?)null;
 
-            // The step is checked in the loaded collection first, then anywhere in the table. A
-            // step moved between definitions on the platform keeps its row.
-            var existing = definition.Steps.SingleOrDefault(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId)
+            // The step is checked in the loaded collection first, then anywhere in the table, by
+            // Id or by the platform id a local upload recorded. A step moved between definitions
+            // on the platform keeps its row.
+            var existing = definition.Steps.FirstOrDefault(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId)
                 ?? await dbContext.WorkflowStepDefinitions
                     .Include(step => step.Template)
-                    .SingleOrDefaultAsync(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId, cancellationToken);
+                    .FirstOrDefaultAsync(step => step.Id == platformStepId || step.SourcePlatformId == platformStepId, cancellationToken);
 
             if (existing is null)
             {
