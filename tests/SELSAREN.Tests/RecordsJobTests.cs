@@ -34,10 +34,10 @@ public sealed class RecordsJobTests
     private const string Lic = "agent@flowdesk.test";
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
 
-    /// <summary>Program.Main prepares WinForms this way (the views bind PlaceholderText) before the host.</summary>
+    /// <summary>Program.Main prepares WinForms before the host; two views bind PlaceholderText.</summary>
     private static readonly Lazy<bool> WinForms = new(() =>
     {
-        ApplicationConfiguration.Initialize();
+        FrameworkExtensions.RegisterPlaceholderTextBinding();
         return true;
     });
 

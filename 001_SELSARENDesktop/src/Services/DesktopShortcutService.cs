@@ -87,7 +87,7 @@ public sealed class DesktopShortcutService : IDesktopShortcutService
     /// </summary>
     private static void CreateShortcut(string shortcutPath)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell")
+        var shellType = (OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : null)
             ?? throw new InvalidOperationException("WScript.Shell is unavailable on this machine.");
         var shell = Activator.CreateInstance(shellType)
             ?? throw new InvalidOperationException("Unable to create WScript.Shell.");
