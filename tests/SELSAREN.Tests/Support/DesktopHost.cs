@@ -19,6 +19,16 @@ public sealed class DesktopHost : IDisposable
 {
     private readonly Process _platform;
 
+    /// <summary>
+    /// The binding helpers Program's start-up settings register once before any view exists (the
+    /// visual-style calls there may only run before the first window, which other tests create).
+    /// </summary>
+    static DesktopHost()
+    {
+        FrameworkExtensions.RegisterPlaceholderTextBinding();
+        PropertyChangedBinding.Register();
+    }
+
     public DesktopHost()
     {
         Root = Path.Combine(Path.GetTempPath(), "flowdesk-host-" + Guid.NewGuid().ToString("N"));
@@ -51,29 +61,50 @@ public sealed class DesktopHost : IDisposable
     public HttpClient Stub() => new() { BaseAddress = new Uri(ApiBase + "/") };
 
     /// <summary>
-    /// Runs a test body on an STA thread with a WinForms message loop, as the program's UI thread
-    /// is, so navigation and view models behave as they do in the program.
+    /// One STA thread with a WinForms message loop for the whole test run, as the program has one
+    /// UI thread: Mono's WindowsFormsSynchronizationContext posts through a control made on the
+    /// first thread that used it, so a second UI thread would never see its continuations.
+    /// </summary>
+    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new Thread(() =>
+        {
+            ready.SetResult(new WindowsFormsSynchronizationContext());
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
+    /// <summary>
+    /// Runs a test body on the UI thread, so navigation and view models behave as they do in the
+    /// program, and waits for it.
     /// </summary>
     public static void RunOnUiThread(Func<Task> body)
     {
-        Exception? error = null;
-        var thread = new Thread(() =>
+        var done = new TaskCompletionSource<bool>();
+        var context = UiContext.Value;
+        context.Post(async _ =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(SynchronizationContext.Current!);
-            var task = body();
-            task.ContinueWith(_ => Application.ExitThread(), TaskScheduler.FromCurrentSynchronizationContext());
-            Application.Run();
-            error = task.Exception?.InnerException;
-            SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error is not null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
-        }
+            SynchronizationContext.SetSynchronizationContext(context);
+            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(context);
+            try
+            {
+                await body();
+                done.SetResult(true);
+            }
+            catch (Exception exception)
+            {
+                done.SetException(exception);
+            }
+            finally
+            {
+                SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
+            }
+        }, null);
+        done.Task.GetAwaiter().GetResult();
     }
 
     public void Dispose()
