@@ -1,7 +1,7 @@
 /// <summary>
 /// Stands for the WinForms start-up settings that newer SDKs generate: visual styles, GDI+ text,
-/// the PlaceholderText binding that .NET Framework's TextBox lacks, and view model change events
-/// that Mono's binding listens for.
+/// the PlaceholderText binding that .NET Framework's TextBox lacks, bindings that follow property
+/// changes under Mono, and the ComboBox SelectedItem change event that Mono's binding listens for.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -10,6 +10,7 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         FrameworkExtensions.RegisterPlaceholderTextBinding();
-        PropertyChangedBinding.Register();
+        PropertyChangedBindings.Register();
+        ComboBoxSelectedItemBinding.Register();
     }
 }

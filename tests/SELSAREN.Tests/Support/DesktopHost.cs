@@ -7,6 +7,10 @@ using Microsoft.Extensions.Hosting;
 using SELSAREN.Desktop;
 using SELSAREN.Desktop.Infrastructure.Persistence;
 
+// The program's settings and profile folder come from process-wide environment variables, and the
+// stand-ins write to the shared temp folder: test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SELSAREN.Tests.Support;
 
 /// <summary>
@@ -19,15 +23,8 @@ public sealed class DesktopHost : IDisposable
 {
     private readonly Process _platform;
 
-    /// <summary>
-    /// The binding helpers Program's start-up settings register once before any view exists (the
-    /// visual-style calls there may only run before the first window, which other tests create).
-    /// </summary>
-    static DesktopHost()
-    {
-        FrameworkExtensions.RegisterPlaceholderTextBinding();
-        PropertyChangedBinding.Register();
-    }
+    /// <summary>The PlaceholderText binding Program's start-up settings register before any view exists.</summary>
+    static DesktopHost() => FrameworkExtensions.RegisterPlaceholderTextBinding();
 
     public DesktopHost()
     {
@@ -61,35 +58,15 @@ public sealed class DesktopHost : IDisposable
     public HttpClient Stub() => new() { BaseAddress = new Uri(ApiBase + "/") };
 
     /// <summary>
-    /// One STA thread with a WinForms message loop for the whole test run, as the program has one
-    /// UI thread: Mono's WindowsFormsSynchronizationContext posts through a control made on the
-    /// first thread that used it, so a second UI thread would never see its continuations.
-    /// </summary>
-    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
-    {
-        var ready = new TaskCompletionSource<SynchronizationContext>();
-        var thread = new Thread(() =>
-        {
-            ready.SetResult(new WindowsFormsSynchronizationContext());
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return ready.Task.Result;
-    });
-
-    /// <summary>
-    /// Runs a test body on the UI thread, so navigation and view models behave as they do in the
-    /// program, and waits for it.
+    /// Runs a test body on the STA thread with a WinForms message loop that these tests share, as
+    /// the program's UI thread is. One thread for all: Mono's WinForms marshals and quits through
+    /// windows of the first thread that used it, so a later UI thread would never see its posts.
     /// </summary>
     public static void RunOnUiThread(Func<Task> body)
     {
         var done = new TaskCompletionSource<bool>();
-        var context = UiContext.Value;
-        context.Post(async _ =>
+        UiContext.Value.Post(async _ =>
         {
-            SynchronizationContext.SetSynchronizationContext(context);
-            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(context);
             try
             {
                 await body();
@@ -99,13 +76,28 @@ public sealed class DesktopHost : IDisposable
             {
                 done.SetException(exception);
             }
-            finally
-            {
-                SELSAREN.Desktop.Views.WinFormsUiThread.ResetContext();
-            }
         }, null);
         done.Task.GetAwaiter().GetResult();
     }
+
+    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        var started = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new Thread(() =>
+        {
+            // Controls would otherwise install Mono's WindowsFormsSynchronizationContext, which
+            // posts to that first thread, over this one.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var context = new UiThreadContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            SELSAREN.Desktop.Views.WinFormsUiThread.SetContext(context);
+            started.SetResult(context);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return started.Task.Result;
+    });
 
     public void Dispose()
     {
@@ -147,7 +139,9 @@ public sealed class DesktopHost : IDisposable
         var dll = Directory.GetFiles(Path.Combine(dir, "stubs", "PlatformApi", "bin"), "FlowDesk.Stubs.PlatformApi.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase}")
+        // Releases are offered from a downloads folder of this host's own (empty until a test puts
+        // an installer there).
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {ApiBase} --downloads \"{Path.Combine(Root, "downloads")}\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -159,15 +153,16 @@ public sealed class DesktopHost : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        using var client = new HttpClient();
-        for (var attempt = 0; attempt < 100; attempt++)
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        // A loaded machine can take a while to start a .NET process: up to a minute.
+        for (var attempt = 0; attempt < 600; attempt++)
         {
             try
             {
                 client.GetAsync(ApiBase + "/api/v1/whatsapp/pricing").GetAwaiter().GetResult();
                 return process;
             }
-            catch (HttpRequestException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 Thread.Sleep(100);
             }
@@ -175,6 +170,20 @@ public sealed class DesktopHost : IDisposable
 
         throw new InvalidOperationException("The platform stand-in did not start.");
     }
+}
+
+/// <summary>Posts through a control of the UI thread itself, as .NET's WinForms context does.</summary>
+internal sealed class UiThreadContext : SynchronizationContext
+{
+    private readonly Control _control = new();
+
+    public UiThreadContext() => _control.CreateControl();
+
+    public override void Post(SendOrPostCallback d, object? state) => _control.BeginInvoke(d, state);
+
+    public override void Send(SendOrPostCallback d, object? state) => _control.Invoke(d, state);
+
+    public override SynchronizationContext CreateCopy() => this;
 }
 
 [CollectionDefinition(Name, DisableParallelization = true)]
