@@ -23,6 +23,9 @@ public sealed class DesktopHost : IDisposable
 {
     private readonly Process _platform;
 
+    /// <summary>The PlaceholderText binding Program's start-up settings register before any view exists.</summary>
+    static DesktopHost() => FrameworkExtensions.RegisterPlaceholderTextBinding();
+
     public DesktopHost()
     {
         Root = Path.Combine(Path.GetTempPath(), "flowdesk-host-" + Guid.NewGuid().ToString("N"));
