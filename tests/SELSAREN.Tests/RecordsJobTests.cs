@@ -34,13 +34,6 @@ public sealed class RecordsJobTests
     private const string Lic = "agent@flowdesk.test";
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
 
-    /// <summary>Program.Main prepares WinForms before the host; two views bind PlaceholderText.</summary>
-    private static readonly Lazy<bool> WinForms = new(() =>
-    {
-        FrameworkExtensions.RegisterPlaceholderTextBinding();
-        return true;
-    });
-
     [Fact]
     public void Catalogue_sync_stores_the_stand_in_catalogue_and_keeps_a_workflow_the_program_uploaded() => DesktopHost.RunOnUiThread(async () =>
     {
@@ -383,7 +376,6 @@ public sealed class RecordsJobTests
     /// </summary>
     private static async Task ShellAsync(DesktopHost host, string email)
     {
-        _ = WinForms.Value;
         var navigation = host.Get<INavigationService>();
         navigation.Initialize(host.Get<MainForm>().ContentHost);
         var login = await host.Get<IAuthenticationService>().LoginAsync(email, "Passw0rd!");

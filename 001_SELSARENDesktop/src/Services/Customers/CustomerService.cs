@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using SELSAREN.Desktop.Infrastructure.Persistence;
 using SELSAREN.Desktop.Infrastructure.Persistence.Entities;
+using SELSAREN.Desktop.Services.Communication.WhatsApp;
 using SELSAREN.Shared.Contracts.Enums;
 using SELSAREN.Shared.Results;
 
@@ -22,10 +23,9 @@ public sealed class CustomerService : ICustomerService
 
     /// <summary>
     /// Keeps the ASCII digits only, e.g. "+91 98765-43210" gives "919876543210"; an empty result
-    /// tells the importer that the cell held no number at all.
+    /// tells the importer that the cell held no number at all. The same rule as the WhatsApp link's.
     /// </summary>
-    public static string NormalizeMobile(string? mobileNumber) =>
-        new((mobileNumber ?? string.Empty).Where(c => c is >= '0' and <= '9').ToArray());
+    public static string NormalizeMobile(string? mobileNumber) => WhatsAppDeepLink.NormalizePhone(mobileNumber);
 
     public async Task<Customer?> FindByMobileAsync(string mobileNumber, CancellationToken cancellationToken = default)
     {

@@ -1030,11 +1030,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// Slashes are trimmed on both sides so settings like "…/" and "/v1/" still join with exactly
     /// one "/".
     /// </summary>
-    private string BuildGraphRoot()
-    {
-        var options = _options.Value;
-        return options.GraphBaseUrl.TrimEnd('/') + "/" + options.ApiVersion.Trim('/');
-    }
+    private string BuildGraphRoot() => _options.Value.GraphRoot;
 
     /// <summary>
     /// Null, blank and unknown categories all become "UTILITY", so the value sent is always one of

@@ -208,11 +208,7 @@ public sealed class WhatsAppInboundSetupService
 
     private HttpClient GraphClient() => _httpClientFactory.CreateClient("WhatsApp.Graph");
 
-    private string GraphRoot()
-    {
-        var options = _options.Value;
-        return options.GraphBaseUrl.TrimEnd('/') + "/" + options.ApiVersion.Trim('/');
-    }
+    private string GraphRoot() => _options.Value.GraphRoot;
 
     private static bool IsTransientNetworkFailure(Exception exception)
     {
