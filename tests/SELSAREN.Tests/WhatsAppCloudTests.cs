@@ -33,11 +33,11 @@ public sealed class WhatsAppCloudTests
             " ca_gst_documents ", WhatsAppApprovalStatus.Approved, null, names,
             new Dictionary<string, object> { ["name"] = "Asha" });
 
-        Assert.Equal("Hi {{1}}, {{2}} for {{1}} on {{Due Date}}", body);
-        Assert.Equal(["Name", "Ref"], names);
+        Assert.Equal("Hi {{1}}, {{2}} for {{1}} on {{3}}", body);
+        Assert.Equal(["Name", "Ref", "Due Date"], names);
         Assert.Equal(("true", "Approved", "en", "ca_gst_documents"),
             (metadata["RequireApprovedTemplate"], metadata["WhatsAppApprovalStatus"], metadata["MetaLanguage"], metadata["MetaTemplateName"]));
-        Assert.Equal("""["Asha",""]""", metadata["TemplateParametersJson"]);
+        Assert.Equal("""["Asha","",""]""", metadata["TemplateParametersJson"]);
         var missing = Assert.Throws<InvalidOperationException>(() => MetaTemplatePlaceholderMapper.EnsureCloudApiSendReady(metadata));
         Assert.Equal(MetaTemplatePlaceholderMapper.MissingParameterMessage("Ref"), missing.Message);
     }

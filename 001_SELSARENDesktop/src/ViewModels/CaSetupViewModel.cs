@@ -97,7 +97,9 @@ public partial class CaSetupViewModel : ObservableObject
 
     [ObservableProperty] private string _templateCode = string.Empty;
     [ObservableProperty] private string _templateName = string.Empty;
-    [ObservableProperty] private string _templateContent = string.Empty;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SubmitTemplateCommand))]
+    private string _templateContent = string.Empty;
     [ObservableProperty] private string _templateApprovalStatus = string.Empty;
     /// <summary>
     /// GoNext is gated on this flag and on TemplateSubmitRequired below, so both must re-query
@@ -798,8 +800,8 @@ public partial class CaSetupViewModel : ObservableObject
     private bool CanFinish() => !IsBusy && CurrentPhase == CaSetupPhase.Complete;
 
     /// <summary>
-    /// Submitting is disabled while the body is blank, but TemplateContent does not re-query this
-    /// command when it changes. Only the explicit NotifyCanExecuteChanged calls refresh it.
+    /// Submitting is disabled while the body is blank; TemplateContent re-queries this command
+    /// whenever it changes.
     /// </summary>
     private bool CanSubmitTemplate() =>
         !IsBusy

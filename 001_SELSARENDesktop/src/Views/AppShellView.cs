@@ -19,8 +19,8 @@ public sealed class AppShellView : UserControl, INavigationAware
     private readonly Panel _menuPanel = new() { Dock = DockStyle.Left, Width = 210, BackColor = Color.FromArgb(24, 56, 74) };
     private readonly FlowLayoutPanel _menuButtons = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8, 4, 8, 4) };
     private readonly Panel _headerPanel = new() { Dock = DockStyle.Top, Height = 64, Padding = new Padding(12, 6, 12, 6) };
-    private readonly Label _organizationLabel = new() { AutoSize = true, Location = new Point(12, 6), Font = new Font("Segoe UI Semibold", 12f, FontStyle.Bold) };
-    private readonly Label _taglineLabel = new() { AutoSize = true, Location = new Point(12, 30), ForeColor = SystemColors.GrayText };
+    private readonly Label _organizationLabel = new() { AutoSize = true, UseMnemonic = false, Location = new Point(12, 6), Font = new Font("Segoe UI Semibold", 12f, FontStyle.Bold) };
+    private readonly Label _taglineLabel = new() { AutoSize = true, UseMnemonic = false, Location = new Point(12, 30), ForeColor = SystemColors.GrayText };
     private readonly Button _readyButton = new() { Text = "WhatsApp Ready", Anchor = AnchorStyles.Top | AnchorStyles.Right, Size = new Size(130, 30) };
     private readonly Button _signOutButton = new() { Text = "Sign out", Anchor = AnchorStyles.Top | AnchorStyles.Right, Size = new Size(90, 30) };
     private readonly Label _statusLabel = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(12, 4, 12, 4), BackColor = Color.LightYellow, Visible = false };

@@ -125,7 +125,8 @@ public partial class NewFilingTypeWizardView : UserControl, INavigationAware, ID
         if (e.PropertyName is nameof(_viewModel.GoNextCommand)
             or nameof(_viewModel.IsBusy)
             or nameof(_viewModel.IsTemplateSubmitted)
-            or nameof(_viewModel.TemplateSubmitRequired))
+            or nameof(_viewModel.TemplateSubmitRequired)
+            or nameof(_viewModel.TemplateContent))
         {
             UpdateCommandButtons();
         }

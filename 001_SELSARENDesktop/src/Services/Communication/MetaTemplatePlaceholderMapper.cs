@@ -295,9 +295,9 @@ public static partial class MetaTemplatePlaceholderMapper
     }
 
     /// <summary>
-    /// Only identifier-like names match, with optional inner spaces; placeholders such as {{Due
-    /// Date}} are left untouched in the body.
+    /// Identifier-like names match, inner spaces included, so a file header such as {{Due Date}}
+    /// is numbered like any other; spaces around the name are not part of it.
     /// </summary>
-    [GeneratedRegex(@"\{\{\s*([A-Za-z_][A-Za-z0-9_]*)\s*\}\}", RegexOptions.Compiled)]
+    [GeneratedRegex(@"\{\{\s*([A-Za-z_][A-Za-z0-9_ ]*?)\s*\}\}", RegexOptions.Compiled)]
     private static partial Regex PlaceholderRegex();
 }
