@@ -139,14 +139,14 @@ public sealed class AccountTests
         Assert.True(heartbeat.IsRunning);
 
         var store = host.Get<ILocalDeviceStateStore>();
-        await UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc is not null);
+        await DesktopHost.UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc is not null);
         var first = (await store.GetAsync())!.LastHeartbeatUtc;
-        await UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc > first);
+        await DesktopHost.UntilAsync(async () => (await store.GetAsync())!.LastHeartbeatUtc > first);
         Assert.NotEqual(first, (await store.GetAsync())!.LastHeartbeatUtc);
 
         using var stub = host.Stub();
         (await stub.PostAsync($"stub/devices/{(await store.GetAsync())!.MachineIdentity}/revoke", null)).EnsureSuccessStatusCode();
-        await UntilAsync(() => Task.FromResult(navigation.CurrentViewType == typeof(LicenseActivationView)));
+        await DesktopHost.UntilAsync(() => Task.FromResult(navigation.CurrentViewType == typeof(LicenseActivationView)));
 
         Assert.Equal(typeof(LicenseActivationView), navigation.CurrentViewType);
         Assert.Equal(ErrorCodes.DeviceRevoked, lost?.Code);
@@ -252,14 +252,5 @@ public sealed class AccountTests
             .Where(code => code.GetProperty("kind").GetString() == kind)
             .Select(code => code.GetProperty("token").GetString()!)
             .ToList();
-    }
-
-    /// <summary>Waits on the UI thread's loop (so posted work runs) for at most ten seconds.</summary>
-    private static async Task UntilAsync(Func<Task<bool>> condition)
-    {
-        for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
-        {
-            await Task.Delay(100);
-        }
     }
 }

@@ -316,10 +316,7 @@ public sealed class ImportTests : IDisposable
     private static async Task PassAsync(IHostedService watcher, params string[] dropped)
     {
         await watcher.StartAsync(CancellationToken.None);
-        for (var wait = 0; wait < 100 && dropped.Any(File.Exists); wait++)
-        {
-            await Task.Delay(100);
-        }
+        await DesktopHost.UntilAsync(() => Task.FromResult(!dropped.Any(File.Exists)));
 
         await watcher.StopAsync(CancellationToken.None);
     }

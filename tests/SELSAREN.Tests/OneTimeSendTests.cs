@@ -180,8 +180,7 @@ public sealed class OneTimeSendTests : IDisposable
 
         var watcher = Host.Services.GetServices<IHostedService>().OfType<OneTimeSendFolderWatcherService>().Single();
         await watcher.StartAsync(CancellationToken.None);
-        for (var wait = 0; wait < 100 && Directory.EnumerateFiles(folder).Count() > 1; wait++)
-            await Task.Delay(100);
+        await DesktopHost.UntilAsync(() => Task.FromResult(Directory.EnumerateFiles(folder).Count() <= 1));
         await watcher.StopAsync(CancellationToken.None);
 
         Assert.True(File.Exists(Path.Combine(folder, "_processed", "good.csv")));

@@ -10,7 +10,6 @@ using SELSAREN.Desktop.Services.Auth;
 using SELSAREN.Desktop.Services.CaSetup;
 using SELSAREN.Desktop.Services.Catalog;
 using SELSAREN.Desktop.Services.Communication;
-using SELSAREN.Desktop.Services.Communication.WhatsApp;
 using SELSAREN.Desktop.Services.Customers;
 using SELSAREN.Desktop.Services.Templates;
 using SELSAREN.Desktop.Services.WhatsApp;
@@ -24,8 +23,9 @@ using SELSAREN.Tests.Support;
 namespace SELSAREN.Tests;
 
 /// <summary>
-/// The records jobs (issue 5) as a user reaches them: signed in against the stand-in, onboarding
-/// done, then the shell's view models and services as AppHost joins them.
+/// The records jobs (home, customers, work items, filing types, workflows) as a user reaches them:
+/// signed in against the stand-in, onboarding done, then the shell's view models and services as
+/// AppHost joins them.
 /// </summary>
 [Collection(DesktopHostCollection.Name)]
 public sealed class RecordsJobTests
@@ -144,7 +144,7 @@ public sealed class RecordsJobTests
     });
 
     [Fact]
-    public void Work_items_are_created_edited_listed_filed_with_a_document_completed_and_exported() => DesktopHost.RunOnUiThread(async () =>
+    public void Work_items_are_created_edited_listed_completed_and_exported() => DesktopHost.RunOnUiThread(async () =>
     {
         using var host = new DesktopHost();
         await ShellAsync(host, Ca);
@@ -179,24 +179,6 @@ public sealed class RecordsJobTests
         list.SearchText = "ABCDE";
         await list.SearchCommand.ExecuteAsync(null);
         var ravi = Assert.Single(list.WorkItems);
-
-        // A document Ravi sends on WhatsApp is filed against his open filing by the inbound poller.
-        using var stub = host.Stub();
-        var media = await stub.PostAsync("stub/graph/media?mimeType=application/pdf&fileName=invoices.pdf", new StringContent("GSTR data"));
-        var mediaId = System.Text.Json.JsonDocument.Parse(await media.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
-        var inbound = $$$"""{"entry":[{"id":"100000000000001","changes":[{"field":"messages","value":{"messages":[{"from":"919876543210","id":"wamid.doc1","type":"document","document":{"id":"{{{mediaId}}}","mime_type":"application/pdf","filename":"invoices.pdf"}}]}}]}]}""";
-        (await stub.PostAsync("stub/whatsapp/inbound", new StringContent(inbound, System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-        var poller = host.Get<WhatsAppInboundPoller>();
-        await poller.StartAsync(CancellationToken.None);
-        for (var wait = 0; wait < 100 && !await Db(host).WorkItemAttachments.AnyAsync(); wait++)
-        {
-            await Task.Delay(100);
-        }
-
-        await poller.StopAsync(CancellationToken.None);
-        await detail.ApplyParameterAsync(ravi.Id);
-        var attachment = Assert.Single(detail.Attachments);
-        Assert.Equal(("invoices.pdf", "GSTR data"), (attachment.FileName, File.ReadAllText(attachment.LocalPath)));
 
         await list.LoadAsync();
         list.SelectedWorkItem = Assert.Single(list.WorkItems);

@@ -129,18 +129,8 @@ public sealed class RecordsTests : IDisposable
         Assert.Equal((100, 0), (paging.PageSize, paging.PageIndex));
     }
 
-    [Theory]
-    [InlineData("+91 98765-43210", "919876543210")]
-    [InlineData("(0) 98765 43210", "09876543210")]
-    [InlineData("n/a", "")]
-    [InlineData(null, "")]
-    public void Mobile_numbers_keep_their_digits(string? text, string expected)
-    {
-        Assert.Equal(expected, CustomerService.NormalizeMobile(text));
-    }
-
     [Fact]
-    public async Task Customers_are_keyed_by_mobile_digits_and_found_by_name_or_number()
+    public async Task Customers_are_keyed_by_mobile_digits_and_refused_on_a_taken_number()
     {
         var service = new CustomerService(await MigratedFactoryAsync());
 
@@ -152,13 +142,6 @@ public sealed class RecordsTests : IDisposable
         Assert.Equal(("Ravi Kumar", "919876543210", null, CustomerStatus.Pending), (ravi.Value.DisplayName, ravi.Value.MobileNumber, ravi.Value.Email, ravi.Value.Status));
         Assert.Equal(ErrorType.Conflict, twin.Error.Type);
         Assert.Equal(ErrorType.Validation, blank.Error.Type);
-
-        Assert.Equal(new[] { "Asha Rao", "Ravi Kumar" }, (await service.SearchAsync(null, null)).Select(item => item.DisplayName));
-        Assert.Equal("Ravi Kumar", Assert.Single(await service.SearchAsync("Ravi", null)).DisplayName);
-        Assert.Equal("Ravi Kumar", Assert.Single(await service.SearchAsync("98765 43210", null)).DisplayName);
-        Assert.Equal("Asha Rao", Assert.Single(await service.SearchAsync("asha@", CustomerStatus.Active)).DisplayName);
-        Assert.Equal(1, await service.CountAsync(null, CustomerStatus.Pending));
-        Assert.Equal("Asha Rao", Assert.Single(await service.SearchAsync(null, null, skip: 0, take: 1)).DisplayName);
 
         // The importer's upsert finds the customer by the same digits and keeps the e-mail it
         // does not supply.

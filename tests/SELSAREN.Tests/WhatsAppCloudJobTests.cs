@@ -126,11 +126,11 @@ public sealed class WhatsAppCloudJobTests
 
         await FeedAsync(stub, DocumentMessage(await UploadMediaAsync(stub, "GST March.pdf")));
         var expected = DocumentPathBuilder.Build(root, "Asha Rao", DateTime.Now, "GST March.pdf");
-        Assert.True(await WaitAsync(() => Task.FromResult(File.Exists(expected))), "The document was not filed.");
+        Assert.True(await DesktopHost.UntilAsync(() => Task.FromResult(File.Exists(expected))), "The document was not filed.");
         await FeedAsync(stub, $$$"""{"from":"{{{Mobile}}}","id":"wamid.TXT1","type":"text","text":{"body":" submitted "}}""");
 
         var factory = host.Get<IDbContextFactory<DesktopDbContext>>();
-        Assert.True(await WaitAsync(async () =>
+        Assert.True(await DesktopHost.UntilAsync(async () =>
         {
             using var db = factory.CreateDbContext();
             return await db.WorkflowInstances.AnyAsync(instance => instance.WorkItemId == workItemId && instance.Status == WorkflowInstanceStatus.Completed);
@@ -295,7 +295,7 @@ public sealed class WhatsAppCloudJobTests
         if (createGroup)
             await detail.CreateWhatsAppGroupAsync();
         await detail.SaveCommand.ExecuteAsync(null);
-        Assert.True(detail.ErrorMessage is null, string.Join("\n", Directory.GetFiles(Path.Combine(host.Root, "data", "FlowDesk-dev"), "*.log").Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }).Select(t => t.Substring(Math.Max(0, t.IndexOf("[ERR]"))))));
+        Assert.Null(detail.ErrorMessage);
         using var db = host.Get<IDbContextFactory<DesktopDbContext>>().CreateDbContext();
         return db.WorkItems.Single().Id;
     }
@@ -343,16 +343,4 @@ public sealed class WhatsAppCloudJobTests
 
     private static async Task<JsonElement> Account(DesktopHost host, string wabaId) =>
         (await host.Stub().GetFromJsonAsync<JsonElement>("stub/graph/accounts")).EnumerateArray().Single(item => item.GetProperty("wabaId").GetString() == wabaId);
-
-    private static async Task<bool> WaitAsync(Func<Task<bool>> condition)
-    {
-        for (var tries = 0; tries < 100; tries++)
-        {
-            if (await condition())
-                return true;
-            await Task.Delay(100);
-        }
-
-        return false;
-    }
 }

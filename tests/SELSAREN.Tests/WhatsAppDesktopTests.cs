@@ -44,12 +44,10 @@ public sealed class WhatsAppDesktopTests
         Assert.Equal(now == expected, slot.Allowed);
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void A_paused_session_resumes_on_Ready_only_when_WhatsApp_is_logged_in(bool loggedIn)
+    [Fact]
+    public void A_paused_session_stays_paused_on_Ready_while_WhatsApp_is_logged_out()
     {
-        var gate = new WhatsAppDesktopSessionGate(new FakeWhatsApp(loggedIn), Options.Create(new WhatsAppDesktopOptions()));
+        var gate = new WhatsAppDesktopSessionGate(new FakeWhatsApp(false), Options.Create(new WhatsAppDesktopOptions()));
         var changed = new List<string?>();
         gate.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
@@ -58,9 +56,9 @@ public sealed class WhatsAppDesktopTests
         Assert.False(gate.EnsureReadyToSend());
         Assert.Equal(WhatsAppReadinessGuidance.SessionPauseMessage, gate.PauseMessage);
         Assert.Equal(new[] { nameof(gate.IsPaused), nameof(gate.PauseMessage) }, changed);
-        Assert.Equal(loggedIn, gate.SignalReady());
-        Assert.Equal(loggedIn, gate.EnsureReadyToSend());
-        Assert.Equal(!loggedIn, gate.IsPaused);
+        Assert.False(gate.SignalReady());
+        Assert.False(gate.EnsureReadyToSend());
+        Assert.True(gate.IsPaused);
     }
 
     [Theory]

@@ -41,3 +41,12 @@ namespace SELSAREN.Desktop.Services.Communication
         private static partial Regex PlaceholderRegex() => GeneratedRegexCache.For(typeof(MetaTemplatePlaceholderMapper), nameof(PlaceholderRegex));
     }
 }
+
+namespace SELSAREN.Desktop.Services.Templates
+{
+    public sealed partial class WhatsAppTemplateRepositoryService
+    {
+        private static partial Regex PositionalPlaceholderRegex() =>
+            GeneratedRegexCache.For(typeof(WhatsAppTemplateRepositoryService), nameof(PositionalPlaceholderRegex));
+    }
+}

@@ -18,18 +18,11 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, I
     {
     }
 
-    public static DateOnly MinValue => new(0);
-    public static DateOnly MaxValue => FromDateTime(DateTime.MaxValue);
-
     public int Year => ToDateTime().Year;
     public int Month => ToDateTime().Month;
     public int Day => ToDateTime().Day;
-    public DayOfWeek DayOfWeek => ToDateTime().DayOfWeek;
-    public int DayOfYear => ToDateTime().DayOfYear;
-    public int DayNumber => _dayNumber;
 
     public static DateOnly FromDateTime(DateTime dateTime) => new((int)(dateTime.Ticks / TimeSpan.TicksPerDay));
-    public static DateOnly FromDayNumber(int dayNumber) => new(dayNumber);
 
     public DateOnly AddDays(int days) => new(_dayNumber + days);
     public DateOnly AddMonths(int months) => FromDateTime(ToDateTime().AddMonths(months));
@@ -39,34 +32,8 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, I
     public DateTime ToDateTime(TimeOnly time) => ToDateTime().Add(time.ToTimeSpan());
     public DateTime ToDateTime(TimeOnly time, DateTimeKind kind) => DateTime.SpecifyKind(ToDateTime(time), kind);
 
-    public static DateOnly Parse(string s) => FromDateTime(DateTime.Parse(s, CultureInfo.CurrentCulture));
-    public static DateOnly Parse(string s, IFormatProvider? provider) => FromDateTime(DateTime.Parse(s, provider));
     public static DateOnly ParseExact(string s, string format, IFormatProvider? provider) =>
         FromDateTime(DateTime.ParseExact(s, format, provider));
-
-    public static bool TryParse(string? s, out DateOnly result) =>
-        TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out result);
-
-    public static bool TryParse(string? s, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
-    {
-        var ok = DateTime.TryParse(s, provider, style, out var value);
-        result = ok ? FromDateTime(value) : default;
-        return ok;
-    }
-
-    public static bool TryParseExact(string? s, string format, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
-    {
-        var ok = DateTime.TryParseExact(s, format, provider, style, out var value);
-        result = ok ? FromDateTime(value) : default;
-        return ok;
-    }
-
-    public static bool TryParseExact(string? s, string[] formats, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
-    {
-        var ok = DateTime.TryParseExact(s, formats, provider, style, out var value);
-        result = ok ? FromDateTime(value) : default;
-        return ok;
-    }
 
     public int CompareTo(DateOnly other) => _dayNumber.CompareTo(other._dayNumber);
     public int CompareTo(object? obj) => obj is DateOnly other ? CompareTo(other) : 1;

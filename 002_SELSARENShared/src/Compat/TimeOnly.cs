@@ -25,11 +25,7 @@ public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, I
     }
 
     public static TimeOnly MinValue => new(0);
-    public static TimeOnly MaxValue => new(TimeSpan.TicksPerDay - 1);
 
-    public int Hour => ToTimeSpan().Hours;
-    public int Minute => ToTimeSpan().Minutes;
-    public int Second => ToTimeSpan().Seconds;
     public long Ticks => _ticks;
 
     public static TimeOnly FromDateTime(DateTime dateTime) => new(dateTime.TimeOfDay.Ticks);
@@ -39,22 +35,9 @@ public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, I
 
     public TimeOnly Add(TimeSpan value) => new(_ticks + value.Ticks);
     public TimeOnly AddHours(double hours) => Add(TimeSpan.FromHours(hours));
-    public TimeOnly AddMinutes(double minutes) => Add(TimeSpan.FromMinutes(minutes));
 
-    /// <summary>
-    /// True when this time falls in [start, end), wrapping past midnight when end is before start.
-    /// </summary>
-    public bool IsBetween(TimeOnly start, TimeOnly end) =>
-        start._ticks <= end._ticks
-            ? _ticks >= start._ticks && _ticks < end._ticks
-            : _ticks >= start._ticks || _ticks < end._ticks;
-
-    public static TimeOnly Parse(string s) => Parse(s, CultureInfo.CurrentCulture);
     public static TimeOnly Parse(string s, IFormatProvider? provider) =>
         TryParse(s, provider, DateTimeStyles.None, out var value) ? value : throw new FormatException($"'{s}' is not a time of day.");
-
-    public static bool TryParse(string? s, out TimeOnly result) =>
-        TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out result);
 
     public static bool TryParse(string? s, IFormatProvider? provider, DateTimeStyles style, out TimeOnly result)
     {

@@ -80,6 +80,22 @@ public sealed class DesktopHost : IDisposable
         done.Task.GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// Waits, awaiting so that work posted to the UI thread runs, until the condition holds or ten
+    /// seconds have passed; the result says which.
+    /// </summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> condition)
+    {
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            if (await condition())
+                return true;
+            await Task.Delay(100);
+        }
+
+        return false;
+    }
+
     private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
     {
         var started = new TaskCompletionSource<SynchronizationContext>();

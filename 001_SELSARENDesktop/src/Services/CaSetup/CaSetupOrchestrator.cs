@@ -387,7 +387,7 @@ public sealed class CaSetupOrchestrator : ICaSetupOrchestrator
         var steps = new List<CaSetupStepPackage>();
         foreach (var step in detail.Steps)
         {
-            // A step with no template id, or whose template is not found, is shown as NotSubmitted
+            // A step with no template id, or whose template is not found, is shown as Draft
             // with no code or name.
             var approvalStatus = WhatsAppApprovalStatus.Draft;
             string? templateCode = null;

@@ -30,7 +30,7 @@ public sealed class CaSetupStepPackage
     public string? TemplateName { get; init; }
     public WhatsAppApprovalStatus ApprovalStatus { get; init; } = WhatsAppApprovalStatus.Draft;
     /// <summary>
-    /// True once a template has been sent for approval, whatever the outcome; Unknown and any other
+    /// True once a template has been sent for approval, whatever the outcome; Draft and any other
     /// status count as not submitted.
     /// </summary>
     public bool IsTemplateSubmitted => ApprovalStatus is WhatsAppApprovalStatus.Pending or WhatsAppApprovalStatus.Approved or WhatsAppApprovalStatus.Rejected;

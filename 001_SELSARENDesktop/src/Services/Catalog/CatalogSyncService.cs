@@ -560,7 +560,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
             .FirstOrDefault();
 
         // A candidate counts as an approval source if it has a Meta template name or has moved
-        // past PendingSubmission. Ties are broken by latest submission, then progress, then latest
+        // past Draft. Ties are broken by latest submission, then progress, then latest
         // sync.
         var approvalSource = candidates
             .Where(template => !string.IsNullOrWhiteSpace(template.MetaTemplateName)
@@ -983,7 +983,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
         WhatsAppApprovalStatus status)
     {
         // A WhatsApp template must go through approval, so NotApplicable is raised to
-        // PendingSubmission.
+        // Draft.
         if (channel == CommunicationProvider.WhatsApp && status == WhatsAppApprovalStatus.NotApplicable)
         {
             return WhatsAppApprovalStatus.Draft;

@@ -427,7 +427,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
                 AddLog(dbContext, job, CommunicationLogStatus.Failed, failureText);
                 job.Status = CommunicationQueueStatus.Failed;
                 // A recipient who is not on WhatsApp is final: retrying cannot succeed, so the
-                // step is closed as ManuallyExecuted with no retry count.
+                // step is closed as Failed with no retry count.
                 step.Status = WorkflowStepInstanceStatus.Failed;
                 step.ExecutedOn = DateTimeOffset.UtcNow;
                 await EnsureOccurrenceCompletedIfAllStepsDoneAsync(dbContext, step, cancellationToken);
@@ -453,7 +453,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
 
             job.RetryCount++;
             // MaxRetryCount is raised to at least 1. For example, with 3, the third ordinary
-            // failure ends the job and closes the step as ManuallyExecuted; the first two leave it
+            // failure ends the job and closes the step as Failed; the first two leave it
             // Pending for the next poll.
             var maxRetries = Math.Max(1, _options.Value.MaxRetryCount);
 

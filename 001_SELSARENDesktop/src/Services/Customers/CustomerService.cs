@@ -207,7 +207,7 @@ public sealed class CustomerService : ICustomerService
             customer => customer.MobileNumber == mobile && customer.Id != customerId,
             cancellationToken);
         return taken
-            ? Result.Failure<string>(new Error("customer_mobile_exists", "Another customer already has this mobile number.", ErrorType.Conflict))
+            ? Result.Failure<string>(new Error(DesktopErrorCodes.DuplicateCustomer, "Another customer already has this mobile number.", ErrorType.Conflict))
             : Result.Success(mobile);
     }
 

@@ -14,8 +14,6 @@ public sealed class OneTimeSendSettingsService(IAppSettingsStore settingsStore) 
     private const string PreferredSendTimeKey = "OneTimeSend.PreferredSendTime";
     private const string TimeFormat = "HH:mm";
 
-    private static readonly Random Jitter = new();
-
     public async Task<bool> GetIntroMessageEnabledAsync(CancellationToken cancellationToken = default) =>
         bool.TryParse(await settingsStore.GetAsync(IntroMessageEnabledKey, cancellationToken), out var enabled)
             ? enabled
@@ -24,13 +22,9 @@ public sealed class OneTimeSendSettingsService(IAppSettingsStore settingsStore) 
     public Task SetIntroMessageEnabledAsync(bool enabled, CancellationToken cancellationToken = default) =>
         settingsStore.SetAsync(IntroMessageEnabledKey, enabled ? "true" : "false", cancellationToken);
 
-    /// <summary>
-    /// A stored value is clamped on read too, so a hand-edited setting cannot stall or rush the
-    /// main messages.
-    /// </summary>
     public async Task<int> GetIntroToMainDelayMinutesAsync(CancellationToken cancellationToken = default) =>
         int.TryParse(await settingsStore.GetAsync(IntroToMainDelayMinutesKey, cancellationToken), NumberStyles.Integer, CultureInfo.InvariantCulture, out var minutes)
-            ? Clamp(minutes)
+            ? minutes
             : IOneTimeSendSettingsService.DefaultIntroToMainDelayMinutes;
 
     public Task SetIntroToMainDelayMinutesAsync(int minutes, CancellationToken cancellationToken = default) =>
@@ -39,14 +33,7 @@ public sealed class OneTimeSendSettingsService(IAppSettingsStore settingsStore) 
     public async Task<TimeSpan> GetIntroToMainDelayWithJitterAsync(CancellationToken cancellationToken = default)
     {
         var minutes = await GetIntroToMainDelayMinutesAsync(cancellationToken);
-        double factor;
-        // Random is not thread-safe and the queue worker and the UI may ask at the same time.
-        lock (Jitter)
-        {
-            factor = 0.8 + (Jitter.NextDouble() * 0.4);
-        }
-
-        return TimeSpan.FromMinutes(minutes * factor);
+        return TimeSpan.FromMinutes(minutes * (0.8 + (Random.Shared.NextDouble() * 0.4)));
     }
 
     public async Task<TimeOnly?> GetPreferredSendTimeAsync(CancellationToken cancellationToken = default) =>

@@ -173,7 +173,7 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
             }
 
             // An approved, rejected or paused remote template no longer describes the edited body,
-            // so the status goes back to NotSubmitted; a pending status is left as is.
+            // so the status goes back to Draft; a pending status is left as is.
             var needsResubmit = contentChanged || codeChanged;
             if (needsResubmit
                 && existing.WhatsAppApprovalStatus is WhatsAppApprovalStatus.Approved
@@ -1030,7 +1030,11 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
     /// Slashes are trimmed on both sides so settings like "…/" and "/v1/" still join with exactly
     /// one "/".
     /// </summary>
-    private string BuildGraphRoot() => _options.Value.GraphRoot;
+    private string BuildGraphRoot()
+    {
+        var options = _options.Value;
+        return options.GraphBaseUrl.TrimEnd('/') + "/" + options.ApiVersion.Trim('/');
+    }
 
     /// <summary>
     /// Null, blank and unknown categories all become "UTILITY", so the value sent is always one of

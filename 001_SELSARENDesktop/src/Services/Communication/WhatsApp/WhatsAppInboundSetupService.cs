@@ -208,7 +208,11 @@ public sealed class WhatsAppInboundSetupService
 
     private HttpClient GraphClient() => _httpClientFactory.CreateClient("WhatsApp.Graph");
 
-    private string GraphRoot() => _options.Value.GraphRoot;
+    private string GraphRoot()
+    {
+        var options = _options.Value;
+        return options.GraphBaseUrl.TrimEnd('/') + "/" + options.ApiVersion.Trim('/');
+    }
 
     private static bool IsTransientNetworkFailure(Exception exception)
     {
