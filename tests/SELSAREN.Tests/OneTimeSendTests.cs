@@ -192,7 +192,7 @@ public sealed class OneTimeSendTests : IDisposable
         Assert.Equal((OneTimeSendSource.Auto, AdHocBatchStatus.Queued, 1), (auto.Source, auto.Status, auto.TotalCount));
         var detail = await sends.GetDetailAsync(auto.BatchId);
         Assert.Equal(("Hi", "Hello {{Name}}"), (detail.IntroContent, Assert.Single(detail.MainMessages)));
-        Assert.Contains(batches, batch => batch.Name == "Auto Send failed: Columns missing from the file: Mobile." && batch.Status == AdHocBatchStatus.Cancelled);
+        Assert.Contains(batches, batch => batch.Name == "Auto Send failed: Missing columns: Mobile." && batch.Status == AdHocBatchStatus.Cancelled);
 
         var settings = Host.Get<SystemSettingsViewModel>();
         await settings.InitializeAsync();

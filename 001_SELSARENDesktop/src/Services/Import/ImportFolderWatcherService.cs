@@ -82,9 +82,9 @@ public sealed class ImportFolderWatcherService : BackgroundService
 
             // Oldest first, so a later file's due dates win over an earlier one's.
             var files = new DirectoryInfo(settings.WatchFolderPath!).GetFiles()
-                .Where(file => string.Equals(file.Extension, settings.FileExtension, StringComparison.OrdinalIgnoreCase)
+                .Where(file => string.Equals(file.Extension, "." + settings.FileExtension, StringComparison.OrdinalIgnoreCase)
                                && !WasProcessed(settings, file)
-                               && !IsStillBeingWritten(file))
+                               && !WatchFolderFiles.IsStillBeingWritten(file.FullName))
                 .OrderBy(file => file.LastWriteTimeUtc);
 
             foreach (var file in files)
@@ -132,25 +132,14 @@ public sealed class ImportFolderWatcherService : BackgroundService
             _logger.LogWarning("Auto Import {Mode} rejected {FileName}: {Problem}", settings.Mode, file.Name, problem);
         }
 
-        MoveInto(file, Path.Combine(settings.WatchFolderPath!, problem is null ? settings.ProcessedSubfolderName : settings.RejectedSubfolderName));
+        WatchFolderFiles.MoveInto(file.FullName, Path.Combine(settings.WatchFolderPath!, problem is null ? settings.ProcessedSubfolderName : settings.RejectedSubfolderName), _logger);
         await _watchSettingsService.MarkProcessedAsync(settings.Mode, fileName, DateTimeOffset.UtcNow, cancellationToken);
     }
 
-    /// <summary>
-    /// A file belongs to the watch only when it carries every header of the file Auto Import was
-    /// set up with; the saved column mapping names those headers.
-    /// </summary>
     private async Task<string?> CheckLayoutAsync(ImportWatchSettingsDto settings, FileInfo file, CancellationToken cancellationToken)
     {
         var inspect = await _importService.InspectAsync(file.FullName, cancellationToken);
-        if (inspect.IsFailure)
-        {
-            return inspect.Error.Message;
-        }
-
-        var headers = new HashSet<string>(inspect.Value.Headers.Select(header => header.Trim()), StringComparer.OrdinalIgnoreCase);
-        var missing = settings.PersistedHeaders.Where(header => !string.IsNullOrWhiteSpace(header) && !headers.Contains(header.Trim())).ToList();
-        return missing.Count == 0 ? null : $"Missing columns: {string.Join(", ", missing)}.";
+        return inspect.IsFailure ? inspect.Error.Message : WatchFolderFiles.MissingColumns(settings.PersistedHeaders, inspect.Value.Headers);
     }
 
     /// <summary>
@@ -160,42 +149,4 @@ public sealed class ImportFolderWatcherService : BackgroundService
         string.Equals(file.Name, settings.LastSeenFileName, StringComparison.OrdinalIgnoreCase)
         && settings.LastProcessedUtc is { } processedUtc
         && file.LastWriteTimeUtc <= processedUtc.UtcDateTime;
-
-    /// <summary>
-    /// A file still being copied in cannot be opened exclusively; it is picked up on a later poll.
-    /// </summary>
-    private static bool IsStillBeingWritten(FileInfo file)
-    {
-        try
-        {
-            using var stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.None);
-            return false;
-        }
-        catch (IOException)
-        {
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// Never overwrites: a name already taken gets a timestamp, as the import screen does.
-    /// </summary>
-    private void MoveInto(FileInfo file, string folder)
-    {
-        try
-        {
-            Directory.CreateDirectory(folder);
-            var destination = Path.Combine(folder, file.Name);
-            if (File.Exists(destination))
-            {
-                destination = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(file.Name)}_{DateTime.Now:yyyyMMddHHmmss}{file.Extension}");
-            }
-
-            file.MoveTo(destination);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            _logger.LogWarning(ex, "Auto Import could not move {FileName} to {Folder}.", file.Name, folder);
-        }
-    }
 }

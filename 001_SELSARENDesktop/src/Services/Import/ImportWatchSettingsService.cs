@@ -50,8 +50,8 @@ public sealed class ImportWatchSettingsService : IImportWatchSettingsService
         return SaveAsync(mode, row =>
         {
             row.WatchFolderPath = watchFolderPath.Trim();
-            // Stored with its dot, as Path.GetExtension gives it, so the watcher compares directly.
-            row.FileExtension = string.IsNullOrWhiteSpace(fileExtension) ? null : "." + fileExtension.Trim().TrimStart('.');
+            // Stored without its dot, as the Auto Send watch stores it.
+            row.FileExtension = string.IsNullOrWhiteSpace(fileExtension) ? null : fileExtension.Trim().TrimStart('.');
             row.PersistedHeadersJson = JsonSerializer.Serialize(headers);
             row.ColumnOverridesJson = JsonSerializer.Serialize(columnOverrides);
             row.AutoImportEnabled = true;

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SELSAREN.Desktop.Services.AdHoc;
+using SELSAREN.Desktop.Services.Import;
 using SELSAREN.Shared.Contracts.Enums;
 
 namespace SELSAREN.Desktop.Services.OneTimeSend;
@@ -85,7 +86,7 @@ public sealed class OneTimeSendFolderWatcherService(
 
         foreach (var file in files)
         {
-            if (!IsReadable(file.Path))
+            if (WatchFolderFiles.IsStillBeingWritten(file.Path))
                 break;
 
             await HandleFileAsync(settings, file.Path, cancellationToken);
@@ -113,21 +114,8 @@ public sealed class OneTimeSendFolderWatcherService(
             await adHocSendService.RecordAutoSendFailureAsync(fileName, failure, templateId: settings.TemplateId, cancellationToken: cancellationToken);
         }
 
-        var subfolder = Path.Combine(settings.WatchFolderPath!, failure is null ? settings.ProcessedSubfolderName : settings.RejectedSubfolderName);
-        try
-        {
-            Directory.CreateDirectory(subfolder);
-            var target = Path.Combine(subfolder, fileName);
-            if (File.Exists(target))
-                target = Path.Combine(subfolder, $"{Path.GetFileNameWithoutExtension(fileName)}-{DateTime.Now:yyyyMMddHHmmss}{Path.GetExtension(fileName)}");
-            File.Move(path, target);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // The file stays behind but is older than the watch mark, so it is not sent again.
-            logger.LogWarning(ex, "Could not move {FileName} out of the watch folder.", fileName);
-        }
-
+        // A file left behind is older than the watch mark, so it is not sent again.
+        WatchFolderFiles.MoveInto(path, Path.Combine(settings.WatchFolderPath!, failure is null ? settings.ProcessedSubfolderName : settings.RejectedSubfolderName), logger);
         await watchSettings.MarkProcessedAsync(fileName, DateTimeOffset.UtcNow, cancellationToken);
     }
 
@@ -142,11 +130,8 @@ public sealed class OneTimeSendFolderWatcherService(
             return inspect.Error.Message;
 
         var headers = inspect.Value.Headers;
-        var missing = settings.PersistedHeaders
-            .Where(saved => !headers.Any(header => string.Equals(header?.Trim(), saved.Trim(), StringComparison.OrdinalIgnoreCase)))
-            .ToList();
-        if (missing.Count > 0)
-            return $"Columns missing from the file: {string.Join(", ", missing)}.";
+        if (WatchFolderFiles.MissingColumns(settings.PersistedHeaders, headers) is { } missing)
+            return missing;
 
         var mobileHeader = OneTimeSendHeaderResolver.FindMobileHeaderIndex(headers, settings.MobileHeaderName) >= 0
             ? settings.MobileHeaderName
@@ -210,21 +195,5 @@ public sealed class OneTimeSendFolderWatcherService(
         var created = File.GetCreationTimeUtc(path);
         var written = File.GetLastWriteTimeUtc(path);
         return new DateTimeOffset(created > written ? created : written, TimeSpan.Zero);
-    }
-
-    /// <summary>
-    /// A file another program still holds open is being written; it is picked up on a later poll.
-    /// </summary>
-    private static bool IsReadable(string path)
-    {
-        try
-        {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
-            return true;
-        }
-        catch (IOException)
-        {
-            return false;
-        }
     }
 }
