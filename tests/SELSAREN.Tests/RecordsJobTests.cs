@@ -198,6 +198,22 @@ public sealed class RecordsJobTests
     });
 
     [Fact]
+    public void Load_from_work_item_shows_the_found_rows_and_loads_the_chosen_one() => DesktopHost.RunOnUiThread(async () =>
+    {
+        using var host = new DesktopHost();
+        await ShellAsync(host, Lic);
+        var policy = await PolicyAsync(host, await CustomerAsync(host, "Ravi Kumar", "919876543210"), "POL-1", Today.AddDays(10));
+        using var picker = new LoadFromWorkItemDialog(host.Get<IWorkItemService>(), "LIC", new Dictionary<string, ModuleUiFieldVocabulary>());
+        picker.Show();
+        var grid = picker.Controls.OfType<DataGridView>().Single();
+        await DesktopHost.UntilAsync(() => Task.FromResult(grid.Rows.Count > 0));
+
+        Assert.Equal(["POL-1", "Ravi Kumar", "919876543210"], grid.Rows[0].Cells.Cast<DataGridViewCell>().Take(3).Select(cell => cell.FormattedValue));
+        picker.Controls.OfType<Button>().Single(button => button.Text == "Load").PerformClick();
+        Assert.Equal(policy, picker.SelectedWorkItemId);
+    });
+
+    [Fact]
     public void Filing_types_are_toggled_edited_and_created_by_the_wizard_and_reach_the_stand_in() => DesktopHost.RunOnUiThread(async () =>
     {
         using var host = new DesktopHost();
@@ -219,9 +235,16 @@ public sealed class RecordsJobTests
         Assert.Equal(("Income tax return (ITR)", 7, 30), (itr.Name, itr.DefaultMonth, itr.DefaultDayOfMonth));
 
         var wizard = host.Get<NewFilingTypeWizardViewModel>();
-        wizard.Initialize();
+        using var view = new NewFilingTypeWizardView(wizard);
+        view.OnNavigatedTo(null);
         (wizard.FilingCode, wizard.FilingName, wizard.WorkflowName) = ("PF", "Provident fund", "PF reminders");
         await wizard.GoNextCommand.ExecuteAsync(null);
+        // Submit follows the template text, emptied and typed again.
+        var message = wizard.TemplateContent;
+        wizard.TemplateContent = " ";
+        Assert.False(DesktopHost.Button(view, "Submit template").Enabled);
+        wizard.TemplateContent = message;
+        Assert.True(DesktopHost.Button(view, "Submit template").Enabled);
         while (wizard.IsStepsStep)
         {
             await wizard.SubmitTemplateCommand.ExecuteAsync(null);

@@ -5,6 +5,7 @@ using SELSAREN.Desktop;
 using SELSAREN.Desktop.Infrastructure;
 using SELSAREN.Desktop.Infrastructure.Persistence;
 using SELSAREN.Desktop.Navigation;
+using SELSAREN.Desktop.Services.CaSetup;
 using SELSAREN.Desktop.Services.Communication;
 using SELSAREN.Desktop.Services.Communication.Providers;
 using SELSAREN.Desktop.Services.Communication.WhatsApp;
@@ -148,7 +149,7 @@ public sealed class WhatsAppCloudJobTests
         var wizard = host.Get<WhatsAppApiOnboardingViewModel>();
         await wizard.InitializeAsync();
         var sample = Path.Combine(host.Root, "sample.csv");
-        File.WriteAllText(sample, $"ClientName,Mobile,Period\nAsha Rao,{Mobile},03_2024\n");
+        File.WriteAllText(sample, $"Client Name,Mobile,Due Date\nAsha Rao,{Mobile},03_2024\n");
 
         (wizard.WhatsAppPhoneNumberId, wizard.WhatsAppWabaId, wizard.WhatsAppAccessToken) = (SeededPhone, SeededWaba, SeededToken);
         await wizard.TestConnectionCommand.ExecuteAsync(null);
@@ -157,7 +158,7 @@ public sealed class WhatsAppCloudJobTests
         await wizard.GoNextCommand.ExecuteAsync(null);
         await wizard.SetFilePathAsync(sample);
         await wizard.GoNextCommand.ExecuteAsync(null);
-        Assert.Equal((WhatsAppApiOnboardingStep.Template, "Hello {{ClientName}} {{Mobile}} {{Period}}."), (wizard.CurrentStep, wizard.TemplateBody));
+        Assert.Equal((WhatsAppApiOnboardingStep.Template, "Hello {{Client Name}} {{Mobile}} {{Due Date}}."), (wizard.CurrentStep, wizard.TemplateBody));
         await wizard.SubmitTemplateCommand.ExecuteAsync(null);
         for (var tries = 0; !wizard.IsGetStartedStep && tries < 5; tries++)
             await wizard.RefreshTemplateStatusCommand.ExecuteAsync(null);
@@ -166,6 +167,7 @@ public sealed class WhatsAppCloudJobTests
         Assert.Null(wizard.ErrorMessage);
         Assert.Equal(typeof(AppShellView), navigation.CurrentViewType);
         Assert.True(await host.Get<IWhatsAppApiOnboardingService>().IsCompleteAsync());
+        Assert.Contains("\"Hello {{1}} {{2}} {{3}}.\"", await host.Stub().GetStringAsync("stub/graph/templates"));
         await host.Host.StopAsync();
     });
 
@@ -304,9 +306,20 @@ public sealed class WhatsAppCloudJobTests
     private static async Task WalkCaSetupAsync(DesktopHost host, object? parameter)
     {
         var wizard = host.Get<CaSetupViewModel>();
+        using var view = new CaSetupView(wizard);
         await wizard.InitializeAsync(parameter);
         for (var step = 0; !wizard.IsAddNewPromptStep && step < 30; step++)
         {
+            if (wizard.TemplateSubmitRequired && wizard.CurrentPhase == CaSetupPhase.WorkflowStep)
+            {
+                // Submit follows the template text, emptied and typed again.
+                var message = wizard.TemplateContent;
+                wizard.TemplateContent = " ";
+                Assert.False(DesktopHost.Button(view, "Submit to WhatsApp").Enabled);
+                wizard.TemplateContent = message;
+                Assert.True(DesktopHost.Button(view, "Submit to WhatsApp").Enabled);
+            }
+
             if (wizard.TemplateSubmitRequired)
                 await wizard.SubmitTemplateCommand.ExecuteAsync(null);
             Assert.Null(wizard.ErrorMessage);

@@ -137,10 +137,10 @@ public sealed class LoadFromWorkItemDialog : Form
         var rows = await _workItemService.SearchAsync(_searchTextBox.Text.Trim(), WorkItemStatus.Active, 0, 100, moduleType: _moduleType);
         _rows.Clear();
         _rows.AddRange(rows);
-        // Clearing the source first makes the binding reload, since the same _rows list is
+        // The grid is rebound as the other views rebind theirs, since the same _rows list is
         // assigned again after its contents change.
-        _bindingSource.DataSource = null;
         _bindingSource.DataSource = _rows;
+        WinFormsViewBinding.ResetGridDataSource(_grid, _bindingSource);
     }
 
     private void AcceptSelection()

@@ -96,6 +96,10 @@ public sealed class DesktopHost : IDisposable
         return false;
     }
 
+    /// <summary>The button a user sees with this text, anywhere in a view (the views name none).</summary>
+    public static Button Button(Control root, string text) =>
+        root.Controls.Cast<Control>().Select(child => child as Button is { } button && button.Text == text ? button : Button(child, text)).FirstOrDefault(found => found is not null)!;
+
     private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
     {
         var started = new TaskCompletionSource<SynchronizationContext>();
