@@ -56,25 +56,22 @@ public class WorkflowDetailView : UserControl, INavigationAware, IDefaultActionV
 
     private void WireViewModel()
     {
-        // Control DataBindings do not follow INotifyPropertyChanged under Mono, so the view model's
-        // values are pushed to the controls here and the controls write back through their events.
-        WinFormsViewBinding.BindMessageLabel(titleLabel, _viewModel, () => _viewModel.HeaderText, () => true, nameof(WorkflowDetailViewModel.HeaderText));
-        WinFormsViewBinding.BindMessageLabel(metaLabel, _viewModel, () => _viewModel.MetaText, () => true, nameof(WorkflowDetailViewModel.MetaText));
-        WinFormsViewBinding.BindMessageLabel(hintLabel, _viewModel, () => _viewModel.PreferredSendTimeHint, () => true, nameof(WorkflowDetailViewModel.PreferredSendTimeHint));
+        titleLabel.DataBindings.Add(nameof(Label.Text), _viewModel, nameof(WorkflowDetailViewModel.HeaderText), false, DataSourceUpdateMode.OnPropertyChanged);
+        metaLabel.DataBindings.Add(nameof(Label.Text), _viewModel, nameof(WorkflowDetailViewModel.MetaText), false, DataSourceUpdateMode.OnPropertyChanged);
+        hintLabel.DataBindings.Add(nameof(Label.Text), _viewModel, nameof(WorkflowDetailViewModel.PreferredSendTimeHint), false, DataSourceUpdateMode.OnPropertyChanged);
+        toggleActiveButton.DataBindings.Add(nameof(Button.Text), _viewModel, nameof(WorkflowDetailViewModel.ToggleActiveLabel), false, DataSourceUpdateMode.OnPropertyChanged);
+        sendImmediatelyCheckBox.DataBindings.Add(nameof(CheckBox.Checked), _viewModel, nameof(WorkflowDetailViewModel.SendImmediately), false, DataSourceUpdateMode.OnPropertyChanged);
         WinFormsViewBinding.BindEnabled(sendTimePicker, _viewModel, () => !_viewModel.SendImmediately, nameof(WorkflowDetailViewModel.SendImmediately));
 
         // TimeOnly has no picker of its own: the picker shows it on today's date and hands back
         // only the time of day. Writing back an equal value raises nothing, so this cannot loop.
-        void ShowState()
+        void ShowSendTime() => sendTimePicker.Value = DateTime.Today.Add(_viewModel.PreferredSendTime.ToTimeSpan());
+        ShowSendTime();
+        _viewModel.PropertyChanged += (_, e) =>
         {
-            toggleActiveButton.Text = _viewModel.ToggleActiveLabel;
-            sendImmediatelyCheckBox.Checked = _viewModel.SendImmediately;
-            sendTimePicker.Value = DateTime.Today.Add(_viewModel.PreferredSendTime.ToTimeSpan());
-        }
-
-        ShowState();
-        _viewModel.PropertyChanged += (_, _) => ShowState();
-        sendImmediatelyCheckBox.CheckedChanged += (_, _) => _viewModel.SendImmediately = sendImmediatelyCheckBox.Checked;
+            if (e.PropertyName is null or nameof(WorkflowDetailViewModel.PreferredSendTime))
+                ShowSendTime();
+        };
         sendTimePicker.ValueChanged += (_, _) => _viewModel.PreferredSendTime = TimeOnly.FromDateTime(sendTimePicker.Value);
 
         stepsGrid.AutoGenerateColumns = false;

@@ -101,13 +101,7 @@ public class WorkflowsView : UserControl, INavigationAware, IDefaultActionView
                 BindGrid();
         };
 
-        // Control DataBindings do not follow INotifyPropertyChanged under Mono, so the label is set
-        // from the view model's change events.
-        _viewModel.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is null or nameof(WorkflowsViewModel.ToggleActiveLabel))
-                toggleActiveButton.Text = _viewModel.ToggleActiveLabel;
-        };
+        toggleActiveButton.DataBindings.Add(nameof(Button.Text), _viewModel, nameof(WorkflowsViewModel.ToggleActiveLabel), false, DataSourceUpdateMode.OnPropertyChanged);
         WinFormsViewBinding.BindVisible(toggleActiveButton, _viewModel, () => _viewModel.HasSelection, nameof(WorkflowsViewModel.HasSelection));
         WinFormsViewBinding.BindEnabled(openButton, _viewModel, () => _viewModel.HasSelection, nameof(WorkflowsViewModel.HasSelection));
         WinFormsViewBinding.BindMessageLabel(errorLabel, _viewModel, () => _viewModel.ErrorMessage, () => _viewModel.HasErrorMessage,
