@@ -606,6 +606,7 @@ public class CaSetupView : UserControl, INavigationAware, IDefaultActionView
 
         progressLabel.Location = new Point(24, 52);
         progressLabel.AutoSize = true;
+        progressLabel.UseMnemonic = false;
         progressLabel.ForeColor = Color.FromArgb(80, 80, 80);
 
         ConfigureContentPanel(introPanel);

@@ -103,6 +103,7 @@ partial class NewFilingTypeWizardView
         titleLabel.Text = "New filing type";
 
         progressLabel.AutoSize = true;
+        progressLabel.UseMnemonic = false;
         progressLabel.Location = new System.Drawing.Point(24, 52);
         progressLabel.ForeColor = System.Drawing.SystemColors.GrayText;
 
