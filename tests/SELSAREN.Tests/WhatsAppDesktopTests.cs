@@ -47,7 +47,7 @@ public sealed class WhatsAppDesktopTests
     [Fact]
     public void A_paused_session_stays_paused_on_Ready_while_WhatsApp_is_logged_out()
     {
-        var gate = new WhatsAppDesktopSessionGate(new FakeWhatsApp(false), Options.Create(new WhatsAppDesktopOptions()));
+        var gate = new WhatsAppDesktopSessionGate(new LoggedOutWhatsApp(), Options.Create(new WhatsAppDesktopOptions()));
         var changed = new List<string?>();
         gate.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
@@ -78,9 +78,9 @@ public sealed class WhatsAppDesktopTests
         Assert.Equal(sessionFailure, WhatsAppSendFailureClassifier.IsSessionFailure(failure));
     }
 
-    private sealed class FakeWhatsApp(bool loggedIn) : IWhatsAppDesktopUiAutomation
+    private sealed class LoggedOutWhatsApp : IWhatsAppDesktopUiAutomation
     {
-        public bool TryProbeLoggedIn(IReadOnlyList<string> processNames) => loggedIn;
+        public bool TryProbeLoggedIn(IReadOnlyList<string> processNames) => false;
 
         public Task FocusReadyWindowAsync(IReadOnlyList<string> processNames, TimeSpan timeout, CancellationToken cancellationToken = default) =>
             throw new NotSupportedException();
