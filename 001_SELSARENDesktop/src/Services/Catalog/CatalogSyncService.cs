@@ -589,6 +589,7 @@ public sealed class CatalogSyncService : ICatalogSyncService
         CancellationToken cancellationToken)
     {
         var syncedProfileIds = new HashSet<Guid>();
+        var syncedDefinitions = new List<WorkflowDefinition>();
 
         foreach (var profile in profiles)
         {
@@ -636,6 +637,13 @@ public sealed class CatalogSyncService : ICatalogSyncService
             // Steps must be synced first, because the migration matches old steps to the new ones
             // by Sequence.
             await SyncStepsAsync(dbContext, definition, profile, syncedAt, cancellationToken);
+            syncedDefinitions.Add(definition);
+        }
+
+        // Overrides are migrated once every profile is applied, so live definitions that share a
+        // module type and name carry this run's sync time and are not treated as superseded.
+        foreach (var definition in syncedDefinitions)
+        {
             await MigrateLocalOverridesFromSupersededDefinitionsAsync(dbContext, definition, cancellationToken);
         }
 
@@ -857,16 +865,18 @@ public sealed class CatalogSyncService : ICatalogSyncService
         WorkflowDefinition definition,
         CancellationToken cancellationToken)
     {
-        // Superseded means a different Id with exactly the same module type and name. Matching is
-        // exact and case-sensitive in the query.
-        var supersededDefinitions = await dbContext.WorkflowDefinitions
+        // Superseded means a different Id with exactly the same module type and name, not synced
+        // in this run. Matching is exact and case-sensitive in the query.
+        var supersededDefinitions = (await dbContext.WorkflowDefinitions
             .Include(item => item.Steps)
             .ThenInclude(step => step.Template)
             .Where(item =>
                 item.Id != definition.Id &&
                 item.ModuleType == definition.ModuleType &&
                 item.Name == definition.Name)
-            .ToListAsync(cancellationToken);
+            .ToListAsync(cancellationToken))
+            .Where(item => item.LastSyncedUtc != definition.LastSyncedUtc)
+            .ToList();
 
         foreach (var superseded in supersededDefinitions)
         {
