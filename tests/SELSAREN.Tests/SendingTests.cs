@@ -54,7 +54,7 @@ public sealed class SendingTests
     });
 
     [Fact]
-    public void Intro_goes_first_and_its_main_waits_the_intro_delay_even_within_one_pass() => DesktopHost.RunOnUiThread(async () =>
+    public void Intro_goes_first_its_main_waits_the_intro_delay_even_within_one_pass_and_still_goes_out_a_day_late() => DesktopHost.RunOnUiThread(async () =>
     {
         using var fast = SendingSetup.FastSending();
         using var host = new DesktopHost();
@@ -71,6 +71,12 @@ public sealed class SendingTests
         var main = db.CommunicationQueue.Single(job => job.MessageKind == CommunicationMessageKind.Main);
         // The default intro delay is 5 minutes give or take a fifth.
         Assert.InRange(main.ScheduledTime, DateTimeOffset.UtcNow.AddMinutes(3.9), DateTimeOffset.UtcNow.AddMinutes(6.1));
+
+        // The program did not run that day: a one-time send is not tied to it and goes out now.
+        main.ScheduledTime = DateTimeOffset.UtcNow.AddDays(-1);
+        await db.SaveChangesAsync();
+        await processor.ProcessDueJobsAsync();
+        Assert.Equal(AdHocBatchStatus.Completed, (await host.Get<IAdHocSendService>().GetDetailAsync(batchId)).Header.Status);
     });
 
     [Fact]

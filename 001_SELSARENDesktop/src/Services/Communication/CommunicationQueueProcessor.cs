@@ -117,22 +117,25 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
             .Where(job => job.Status == CommunicationQueueStatus.Pending)
             .ToListAsync(cancellationToken);
 
-        // A job is due only when its time has passed and it falls on today's local date. A job
-        // from an earlier day is never sent late here; the same-day skip pass handles it instead.
+        // A job is due only when its time has passed and, unless it is an ad hoc job, it falls on
+        // today's local date. A reminder job from an earlier day is never sent late here; the
+        // same-day skip pass handles it instead.
         // For example, with a batch size of 5 and 12 eligible jobs, the 5 earliest are taken and
         // the rest wait for a later poll.
         var dueJobs = pendingJobs
             .Where(job => job.ScheduledTime <= now &&
-                          CommunicationQueueSync.ToLocalDate(job.ScheduledTime) == today)
+                          (job.AdHocBatchRowId is not null ||
+                           CommunicationQueueSync.ToLocalDate(job.ScheduledTime) == today))
             .OrderBy(job => job.ScheduledTime)
             .Take(batchSize)
             .ToList();
 
         var whatsAppApiOnboardingComplete = await _whatsAppApiOnboardingService.IsCompleteAsync(cancellationToken);
 
-        // Keep-awake is decided from every pending desktop job, not just the due ones, so the
-        // machine stays awake while later sends are still queued for today.
-        var hasPendingWhatsAppWork = pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider));
+        // Keep-awake is decided from every pending desktop job up to today, not just the due ones,
+        // so the machine stays awake while later sends are still queued for today.
+        var hasPendingWhatsAppWork = pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider) &&
+            CommunicationQueueSync.ToLocalDate(job.ScheduledTime) <= today);
         UpdateKeepAwake(hasPendingWhatsAppWork);
 
         var processed = 0;
@@ -223,7 +226,8 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         // Keep-awake is checked again after the loop, because sends, skips and failures may have
         // left no desktop work pending. A paused session still keeps the machine awake.
         UpdateKeepAwake(
-            pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider) && job.Status == CommunicationQueueStatus.Pending) ||
+            pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider) && job.Status == CommunicationQueueStatus.Pending &&
+                CommunicationQueueSync.ToLocalDate(job.ScheduledTime) <= today) ||
             _whatsAppSessionGate.IsPaused);
 
         return Result.Success(processed);
