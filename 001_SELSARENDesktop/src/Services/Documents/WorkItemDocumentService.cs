@@ -21,7 +21,7 @@ public sealed class WorkItemDocumentService(IDbContextFactory<DesktopDbContext> 
         using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
         // SourceMessageId acts as the idempotency key: a message already stored returns its
         // existing row and no second file is written.
-        var existing = await dbContext.WorkItemAttachments
+        var existing = sourceMessageId is null ? null : await dbContext.WorkItemAttachments
             .AsNoTracking()
             .FirstOrDefaultAsync(item => item.SourceMessageId == sourceMessageId, cancellationToken);
         if (existing is not null)
