@@ -213,6 +213,22 @@ public sealed class ImportTests : IDisposable
     });
 
     [Fact]
+    public void Ca_master_import_dates_the_filing_and_its_reminder_by_the_filing_types_schedule() => DesktopHost.RunOnUiThread(async () =>
+    {
+        using var host = await SignedInAsync("ca@flowdesk.test");
+        var import = host.Get<ImportViewModel>();
+        await import.SetFilePathAsync(Write("filings.csv", "Policy no.,Client Name,Mobile Number,Next Period,Filing\nABCDE1234F,Sharma Traders,9876543210,01/01/2030,GST\n"));
+        await import.GoNextCommand.ExecuteAsync(null);
+        await import.ApplyCommand.ExecuteAsync(null);
+        Assert.Equal(1, import.SummaryCreated);
+
+        // GST is due on the 11th: the filing and its reminder both take that date, not the row's.
+        using var db = await host.Get<IDbContextFactory<DesktopDbContext>>().CreateDbContextAsync();
+        var reminder = await db.WorkflowInstances.Include(instance => instance.WorkItem).SingleAsync();
+        Assert.Equal((11, reminder.WorkItem!.StartDate), (reminder.DueDate.Day, reminder.DueDate));
+    });
+
+    [Fact]
     public void Auto_import_takes_dropped_files_per_mode_and_settings_stop_resume_and_move_the_watch() => DesktopHost.RunOnUiThread(async () =>
     {
         using var host = await SignedInAsync();
@@ -289,12 +305,12 @@ public sealed class ImportTests : IDisposable
 
     private static string Due(int months) => DateTime.Today.AddMonths(months).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
-    /// <summary>Signs in as the LIC agent and pulls the catalog, whose workflow new policies join.</summary>
-    private static async Task<DesktopHost> SignedInAsync()
+    /// <summary>Signs in (as the LIC agent unless told) and pulls the catalog, whose workflow new items join.</summary>
+    private static async Task<DesktopHost> SignedInAsync(string email = "agent@flowdesk.test")
     {
         var host = new DesktopHost();
-        var login = await host.Get<IAuthenticationService>().LoginAsync("agent@flowdesk.test", "Passw0rd!");
-        await host.Get<ISessionService>().ApplyAuthenticationAsync(login.Value, "agent@flowdesk.test");
+        var login = await host.Get<IAuthenticationService>().LoginAsync(email, "Passw0rd!");
+        await host.Get<ISessionService>().ApplyAuthenticationAsync(login.Value, email);
         Assert.True((await host.Get<ICatalogSyncService>().SyncAsync()).IsSuccess);
         return host;
     }

@@ -592,11 +592,11 @@ public sealed class LicImportService : ILicImportService
             return Result.Failure(upsertResult.Error);
         }
 
-        // The reminder is refreshed with the date from the row, not with nextDueDate. In the CA
-        // module these can differ, because nextDueDate comes from the catalog schedule.
+        // The reminder is refreshed with nextDueDate, the same date stored on the work item. In the
+        // CA module this comes from the catalog schedule rather than the row.
         var refreshResult = await _reminderEngine.RefreshPendingInstanceAsync(
             upsertResult.Value.Id,
-            row.RenewingOn!.Value,
+            nextDueDate,
             cancellationToken);
 
         return refreshResult.IsSuccess ? Result.Success() : Result.Failure(refreshResult.Error);
