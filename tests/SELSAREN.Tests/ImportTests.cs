@@ -131,12 +131,16 @@ public sealed class ImportTests : IDisposable
             sheet.Cell("D4").Value = new DateTime(2027, 2, 2);
             sheet.Cell("C6").Value = "1002";
             sheet.Cell("D6").Value = "soon";
+            // A number shown with a unit is no date.
+            sheet.Cell("C7").Value = "1003";
+            sheet.Cell("D7").Value = 30;
+            sheet.Cell("D7").Style.NumberFormat.Format = "0 \"days\"";
             workbook.SaveAs(path);
         }
 
         var excel = await new ExcelSpreadsheetReader().ReadAsync(path);
         Assert.Equal(["Policy", "Due"], excel.Headers);
-        Assert.Equal([["1001", "2027-02-02"], ["1002", "soon"]], excel.Rows);
+        Assert.Equal([["1001", "2027-02-02"], ["1002", "soon"], ["1003", "30 days"]], excel.Rows);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace SELSAREN.Desktop.Services.Import.Readers;
@@ -109,7 +110,7 @@ public sealed class ExcelSpreadsheetReader : ISpreadsheetReader
                 return DateOnly.FromDateTime(cell.GetDateTime())
                     .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException or InvalidCastException)
             {
                 // Not a real date — fall through to default formatting
             }
@@ -120,8 +121,9 @@ public sealed class ExcelSpreadsheetReader : ISpreadsheetReader
     }
     private static bool LooksLikeDateFormat(string format)
     {
-        // Any y, d or m in the format counts as a date, so a format holding only m (such as
-        // minutes) also matches.
+        // Any y, d or m outside quoted or escaped literal text counts as a date, so a format
+        // holding only m (such as minutes) also matches.
+        format = Regex.Replace(format, "\"[^\"]*\"|\\\\.", string.Empty);
         return format.Contains('y', StringComparison.OrdinalIgnoreCase)
                || format.Contains('d', StringComparison.OrdinalIgnoreCase)
                || format.Contains('m', StringComparison.OrdinalIgnoreCase);
