@@ -45,7 +45,7 @@ public static class CalendarScheduleCalculator
         // AddMonths already trims to short months, so re-clamping restores the configured day: a
         // 31st anchor clamped to Feb 28 moves to Mar 31, not Mar 28.
         return frequency is RecurrenceFrequency.Monthly or RecurrenceFrequency.Yearly
-            ? Clamp(next.Year, monthOfYear ?? next.Month, dayOfMonth)
+            ? Clamp(next.Year, next.Month, dayOfMonth)
             : next;
     }
 
