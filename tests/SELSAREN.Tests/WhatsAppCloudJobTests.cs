@@ -93,6 +93,12 @@ public sealed class WhatsAppCloudJobTests
         var rows = templates.Templates.ToDictionary(item => item.Code);
         Assert.Equal((nameof(WhatsAppApprovalStatus.Approved), null), (rows["gst_due"].ApprovalStatus, rows["gst_due"].RejectionReason));
         Assert.Equal((nameof(WhatsAppApprovalStatus.Rejected), "INVALID_FORMAT"), (rows["gst_bad"].ApprovalStatus, rows["gst_bad"].RejectionReason));
+
+        // In another language the approved template is submitted again, in that language.
+        await templates.SaveAsync(new UpsertDesktopTemplateRequest { Id = rows["gst_due"].Id, Code = "gst_due", Name = "gst_due", Language = "hi", Content = "Dear {{CustomerName}}, GST is due.", Channel = CommunicationProvider.WhatsApp });
+        templates.SelectedTemplate = templates.Templates.Single(item => item.Code == "gst_due");
+        Assert.True(await templates.SubmitSelectedAsync(), templates.ErrorMessage);
+        Assert.Contains("\"name\":\"gst_due\",\"language\":\"hi\"", await host.Stub().GetStringAsync("stub/graph/templates"));
         await host.Host.StopAsync();
     });
 

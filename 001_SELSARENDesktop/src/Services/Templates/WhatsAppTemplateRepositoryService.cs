@@ -146,7 +146,14 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
 
             existing.Code = request.Code.Trim();
             existing.Name = request.Name.Trim();
-            existing.Language = string.IsNullOrWhiteSpace(request.Language) ? "en" : request.Language.Trim();
+            var newLanguage = string.IsNullOrWhiteSpace(request.Language) ? "en" : request.Language.Trim();
+            var languageChanged = !string.Equals(existing.Language, newLanguage, StringComparison.Ordinal);
+            if (languageChanged)
+            {
+                existing.MetaLanguage = newLanguage;
+            }
+
+            existing.Language = newLanguage;
             existing.Content = request.Content;
             existing.MetaCategory = NormalizeCategory(request.MetaCategory);
             existing.Channel = request.Channel;
@@ -172,9 +179,9 @@ public sealed partial class WhatsAppTemplateRepositoryService : IWhatsAppTemplat
                 existing.MetaTemplateName = null;
             }
 
-            // An approved, rejected or paused remote template no longer describes the edited body,
-            // so the status goes back to Draft; a pending status is left as is.
-            var needsResubmit = contentChanged || codeChanged;
+            // An approved, rejected or paused remote template no longer describes the edited body
+            // or language, so the status goes back to Draft; a pending status is left as is.
+            var needsResubmit = contentChanged || codeChanged || languageChanged;
             if (needsResubmit
                 && existing.WhatsAppApprovalStatus is WhatsAppApprovalStatus.Approved
                     or WhatsAppApprovalStatus.Rejected
