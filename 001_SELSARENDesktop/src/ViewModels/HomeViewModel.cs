@@ -286,14 +286,22 @@ public partial class HomeViewModel : ObservableObject
     {
         // Reselecting the current mode is a no-op, which avoids a save call and two reloads.
         if (MessagingMode == mode) return;
-        // The choice is saved before the local property changes; if saving throws, the displayed
-        // mode stays as it was.
-        await _onboardingService.SetMessagingModeAsync(mode);
-        MessagingMode = mode;
-        // Both panels depend on IsWorkflowMode, so they are reloaded after the mode changes. The
-        // monthly cost does not depend on the mode and is not reloaded.
-        await LoadSnapshotAsync();
-        await LoadUpcomingAndAttentionAsync();
+        ErrorMessage = null;
+        try
+        {
+            // The choice is saved before the local property changes; if saving throws, the displayed
+            // mode stays as it was.
+            await _onboardingService.SetMessagingModeAsync(mode);
+            MessagingMode = mode;
+            // Both panels depend on IsWorkflowMode, so they are reloaded after the mode changes. The
+            // monthly cost does not depend on the mode and is not reloaded.
+            await LoadSnapshotAsync();
+            await LoadUpcomingAndAttentionAsync();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = _exceptionManager.Handle(ex, "Home");
+        }
     }
 
     private async Task LoadSnapshotAsync()
