@@ -152,12 +152,13 @@ public sealed class RecordsJobTests
         await CustomerAsync(host, "Asha Rao", "919988776655");
         var meera = await CustomerAsync(host, "Meera Shah", "919812345678");
         var detail = host.Get<WorkItemDetailViewModel>();
-        foreach (var (customer, reference) in new[] { ("Ravi", "ABCDE1234F"), ("Asha", "ASHA0001G"), ("Asha", "ASHA0002G") })
+        foreach (var (customer, reference, frequency) in new[] { ("Ravi", "ABCDE1234F", "Monthly"), ("Asha", "ASHA0001G", "Monthly"), ("Asha", "ASHA0002G", "Yearly") })
         {
             await detail.ApplyParameterAsync(null);
             detail.SelectedCustomer = detail.Customers.Single(option => option.Display.StartsWith(customer));
             detail.ReferenceNumber = reference;
             detail.SelectedFilingType = detail.FilingTypes.Single(option => option.Code == "GST");
+            (detail.PaymentFrequency, detail.DefaultMonth) = (frequency, 7);
             await detail.SaveCommand.ExecuteAsync(null);
             Assert.Null(detail.ErrorMessage);
         }
@@ -172,10 +173,15 @@ public sealed class RecordsJobTests
         list.SearchText = "ASHA0002";
         await list.SearchCommand.ExecuteAsync(null);
         var moved = Assert.Single(list.WorkItems).Id;
-        await detail.ApplyParameterAsync(moved);
-        detail.SelectedCustomer = detail.Customers.Single(option => option.Id == meera);
-        await detail.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(meera, (await host.Get<IWorkItemService>().GetByIdAsync(moved))!.CustomerId);
+        var yearlyDue = (await host.Get<IWorkItemService>().GetByIdAsync(moved))!.NextDueDate;
+        // Opened afresh, as the program opens each edit.
+        var editor = host.Get<WorkItemDetailViewModel>();
+        await editor.ApplyParameterAsync(moved);
+        editor.SelectedCustomer = editor.Customers.Single(option => option.Id == meera);
+        await editor.SaveCommand.ExecuteAsync(null);
+        var edited = (await host.Get<IWorkItemService>().GetByIdAsync(moved))!;
+        // The yearly filing keeps its July due date through the edit.
+        Assert.Equal((meera, yearlyDue, 7), (edited.CustomerId, edited.NextDueDate, yearlyDue.Month));
         list.SearchText = "ABCDE";
         await list.SearchCommand.ExecuteAsync(null);
         var ravi = Assert.Single(list.WorkItems);

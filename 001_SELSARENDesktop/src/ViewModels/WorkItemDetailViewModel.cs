@@ -493,6 +493,7 @@ public partial class WorkItemDetailViewModel : ObservableObject
         AgentReference = detail.AgentReference ?? string.Empty;
         // When no day of month is stored, the day of the loaded due date is used.
         DayOfMonth = detail.DayOfMonth ?? NextDueDate.Day;
+        DefaultMonth = NextDueDate.Month;
         WhatsAppGroupId = detail.WhatsAppGroupId ?? string.Empty;
         Attachments.Clear();
         IReadOnlyList<WorkItemAttachment> attachments = await _documentService.ListAsync(detail.Id);
