@@ -421,6 +421,8 @@ public class CaSetupView : UserControl, INavigationAware, IDefaultActionView
         // Both data sources are assigned once, on the first sync. Each combo gets its own list
         // copy so the two never share a CurrencyManager, and selecting in one cannot move the
         // other.
+        var paymentFrequency = _viewModel.PaymentFrequency;
+        var newPaymentFrequency = _viewModel.NewPaymentFrequency;
         if (frequencyCombo.DataSource is null)
         {
             frequencyCombo.DataSource = _viewModel.FrequencyOptions.ToList();
@@ -429,12 +431,14 @@ public class CaSetupView : UserControl, INavigationAware, IDefaultActionView
 
         // This assignment raises SelectedIndexChanged, which writes the same value back to the
         // view model.
-        frequencyCombo.SelectedItem = _viewModel.PaymentFrequency;
-        newFrequencyCombo.SelectedItem = _viewModel.NewPaymentFrequency;
+        frequencyCombo.SelectedItem = paymentFrequency;
+        newFrequencyCombo.SelectedItem = newPaymentFrequency;
     }
 
     private void SyncMonthCombos()
     {
+        var defaultMonth = _viewModel.DefaultMonth;
+        var newDefaultMonth = _viewModel.NewDefaultMonth;
         if (monthCombo.DataSource is null)
         {
             var months = _viewModel.MonthOptions
@@ -450,8 +454,8 @@ public class CaSetupView : UserControl, INavigationAware, IDefaultActionView
             newMonthCombo.DataSource = months.ToList();
         }
 
-        SelectMonth(monthCombo, _viewModel.DefaultMonth);
-        SelectMonth(newMonthCombo, _viewModel.NewDefaultMonth);
+        SelectMonth(monthCombo, defaultMonth);
+        SelectMonth(newMonthCombo, newDefaultMonth);
     }
 
     /// <summary>
