@@ -72,6 +72,7 @@ public sealed class TemplateEditDialog : Form
             Location = new Point(16, 188),
             Size = new Size(504, 180),
             Multiline = true,
+            AcceptsReturn = true,
             ScrollBars = ScrollBars.Vertical,
             Text = existing?.Content ?? "Dear {{CustomerName}}, ...",
         };
