@@ -162,7 +162,7 @@ public partial class AdHocComposeView : UserControl, INavigationAware, IDefaultA
             // If main message 1 is empty, the body is seeded with a sample that uses the {{Name}}
             // placeholder. Otherwise the current main message 1 is offered as the API template
             // body.
-            var bodyBox = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Location = new System.Drawing.Point(12, 96), Size = new System.Drawing.Size(440, 100), Text = string.IsNullOrWhiteSpace(_viewModel.MainMessage1) ? "Hello {{Name}}, this is a message from your business." : _viewModel.MainMessage1 };
+            var bodyBox = new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Location = new System.Drawing.Point(12, 96), Size = new System.Drawing.Size(440, 100), Text = string.IsNullOrWhiteSpace(_viewModel.MainMessage1) ? "Hello {{Name}}, this is a message from your business." : _viewModel.MainMessage1 };
             var okButton = new Button { Text = "Submit to WhatsApp", DialogResult = DialogResult.OK, Location = new System.Drawing.Point(236, 214), Width = 130 };
             var cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new System.Drawing.Point(376, 214), Width = 75 };
             prompt.Controls.AddRange([nameLabel, nameBox, bodyLabel, bodyBox, okButton, cancelButton]);
