@@ -134,8 +134,9 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
 
         // Keep-awake is decided from every pending desktop job up to today, not just the due ones,
         // so the machine stays awake while later sends are still queued for today.
-        var hasPendingWhatsAppWork = pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider) &&
-            CommunicationQueueSync.ToLocalDate(job.ScheduledTime) <= today);
+        bool IsDesktopWorkUpToToday(CommunicationQueueItem job) =>
+            IsWhatsAppDesktop(job.Provider) && CommunicationQueueSync.ToLocalDate(job.ScheduledTime) <= today;
+        var hasPendingWhatsAppWork = pendingJobs.Any(IsDesktopWorkUpToToday);
         UpdateKeepAwake(hasPendingWhatsAppWork);
 
         var processed = 0;
@@ -226,8 +227,7 @@ public sealed class CommunicationQueueProcessor : ICommunicationQueueProcessor
         // Keep-awake is checked again after the loop, because sends, skips and failures may have
         // left no desktop work pending. A paused session still keeps the machine awake.
         UpdateKeepAwake(
-            pendingJobs.Any(job => IsWhatsAppDesktop(job.Provider) && job.Status == CommunicationQueueStatus.Pending &&
-                CommunicationQueueSync.ToLocalDate(job.ScheduledTime) <= today) ||
+            pendingJobs.Any(job => job.Status == CommunicationQueueStatus.Pending && IsDesktopWorkUpToToday(job)) ||
             _whatsAppSessionGate.IsPaused);
 
         return Result.Success(processed);
