@@ -35,7 +35,7 @@ public sealed class RecordsTests : IDisposable
     [InlineData("2024-09-10", RecurrenceFrequency.Yearly, 2, 15, 3, "2026-03-15")]
     [InlineData("2024-02-10", RecurrenceFrequency.Monthly, 1, 31, null, "2024-02-29")]
     [InlineData("2024-03-20", RecurrenceFrequency.Monthly, 3, 15, null, "2024-06-15")]
-    [InlineData("2024-03-20", RecurrenceFrequency.Daily, 2, 15, null, "2024-03-17")]
+    [InlineData("2024-03-20", RecurrenceFrequency.Daily, 2, 15, null, "2024-03-21")]
     public void Next_anchor_clamps_short_months_and_skips_a_passed_day(string from, RecurrenceFrequency frequency, int interval, int day, int? month, string expected)
     {
         Assert.Equal(D(expected), CalendarScheduleCalculator.NextAnchor(D(from), frequency, interval, day, month));

@@ -17,9 +17,15 @@ public static class CalendarScheduleCalculator
         }
 
         var monthlyAnchor = Clamp(fromDate.Year, fromDate.Month, dayOfMonth);
-        // When this month's day has passed, one step forward is taken from the clamped anchor, so
-        // a daily schedule lands on the anchor plus interval days, not today.
-        return monthlyAnchor >= fromDate ? monthlyAnchor : AdvanceAnchor(monthlyAnchor, frequency, interval, dayOfMonth, monthOfYear);
+        // When this month's day has passed, the clamped anchor steps forward until it reaches
+        // fromDate, so a daily or weekly schedule lands on the first anchor plus whole intervals
+        // from today, never before it.
+        while (monthlyAnchor < fromDate)
+        {
+            monthlyAnchor = AdvanceAnchor(monthlyAnchor, frequency, interval, dayOfMonth, monthOfYear);
+        }
+
+        return monthlyAnchor;
     }
 
     public static DateOnly AdvanceAnchor(DateOnly anchor, RecurrenceFrequency frequency, int interval, int dayOfMonth, int? monthOfYear = null)
