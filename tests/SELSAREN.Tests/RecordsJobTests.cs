@@ -150,6 +150,13 @@ public sealed class RecordsJobTests
         await ShellAsync(host, Ca);
         await CustomerAsync(host, "Ravi Kumar", "919876543210");
         await CustomerAsync(host, "Asha Rao", "919988776655");
+        using (var db = Db(host))
+        {
+            // 500 more put Meera and Ravi past the first page of the customer picker.
+            db.Customers.AddRange(Enumerable.Range(0, 500).Select(index => new Desktop.Infrastructure.Persistence.Entities.Customer { Id = Guid.NewGuid(), DisplayName = $"Bulk {index:000}", MobileNumber = $"91900000{index:0000}" }));
+            await db.SaveChangesAsync();
+        }
+
         var meera = await CustomerAsync(host, "Meera Shah", "919812345678");
         var detail = host.Get<WorkItemDetailViewModel>();
         foreach (var (customer, reference, frequency) in new[] { ("Ravi", "ABCDE1234F", "Monthly"), ("Asha", "ASHA0001G", "Monthly"), ("Asha", "ASHA0002G", "Yearly") })

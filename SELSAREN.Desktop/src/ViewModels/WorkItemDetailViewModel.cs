@@ -371,15 +371,22 @@ public partial class WorkItemDetailViewModel : ObservableObject
     private async Task LoadLookupsAsync()
     {
         Customers.Clear();
-        IReadOnlyList<CustomerListItem> customers = await _customerService.SearchAsync(null, CustomerStatus.Active, 0, 200);
-        foreach (CustomerListItem customer in customers)
+        IReadOnlyList<CustomerListItem> customers;
+        // Every active customer is listed, a page of 500 (the most one search returns) at a time,
+        // so an item's customer can be chosen and matched however many customers there are.
+        do
         {
-            Customers.Add(new WorkItemCustomerOption
+            customers = await _customerService.SearchAsync(null, CustomerStatus.Active, Customers.Count, 500);
+            foreach (CustomerListItem customer in customers)
             {
-                Id = customer.Id,
-                Display = $"{customer.DisplayName} ({customer.MobileNumber})"
-            });
+                Customers.Add(new WorkItemCustomerOption
+                {
+                    Id = customer.Id,
+                    Display = $"{customer.DisplayName} ({customer.MobileNumber})"
+                });
+            }
         }
+        while (customers.Count == 500);
 
         Workflows.Clear();
         _allWorkflows.Clear();
