@@ -371,12 +371,13 @@ public partial class WorkItemDetailViewModel : ObservableObject
     private async Task LoadLookupsAsync()
     {
         Customers.Clear();
+        const int customerPageSize = 500;
         IReadOnlyList<CustomerListItem> customers;
         // Every active customer is listed, a page of 500 (the most one search returns) at a time,
         // so an item's customer can be chosen and matched however many customers there are.
         do
         {
-            customers = await _customerService.SearchAsync(null, CustomerStatus.Active, Customers.Count, 500);
+            customers = await _customerService.SearchAsync(null, CustomerStatus.Active, Customers.Count, customerPageSize);
             foreach (CustomerListItem customer in customers)
             {
                 Customers.Add(new WorkItemCustomerOption
@@ -386,7 +387,7 @@ public partial class WorkItemDetailViewModel : ObservableObject
                 });
             }
         }
-        while (customers.Count == 500);
+        while (customers.Count == customerPageSize);
 
         Workflows.Clear();
         _allWorkflows.Clear();
